@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Pritatro.IMPRESReprogrammer.CommonUtilsLib;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Pritatro.IMPRESReprogrammer.Tests
+{
+    public class EventBusTests
+    {
+        private readonly RemoteEventManager Manager = RemoteEventManager.InstanceRemoteEventManager;
+
+        [Fact]
+        public void RaisedEventReachesHandlerAndRepliesReachCaller()
+        {
+            // Started off xunit's synchronization context, which would wait for the endless worker.
+            Task.Run(() => Manager.Start()).Wait();
+            ProgramingEvent received = null;
+            Assert.True(Manager.Register<ProgramingEvent>(new DelegateReference<ProgramingEvent>(evt =>
+            {
+                received = evt;
+                Manager.Response(evt, new DefaultAsyncRemoteResult { State = AsyncRemoteState.COMPLETED, Message = "Begin", ProgressRatio = 5 });
+                Manager.AsyncResponse(evt, new DefaultAsyncRemoteResult { State = AsyncRemoteState.COMPLETED, Message = "Done", ProgressRatio = 100, IsCompleted = true }, null);
+            })));
+            try
+            {
+                Assert.False(Manager.Register<ProgramingEvent>(new DelegateReference<ProgramingEvent>(evt => { })));
+
+                var updates = new List<string>();
+                var completed = new ManualResetEventSlim();
+                RemoteEventArgs final = null;
+                var result = new DefaultAsyncRemoteResult();
+                result.OnUpdate = e => { lock (updates) updates.Add(e.Result.Message + ":" + e.Result.ProgressRatio); };
+                result.OnComplete = e => { final = e; completed.Set(); };
+                var programEvent = new ProgramingEvent(SitePointHelper.TheSite, SitePointHelper.AnySite) { device = "BDR (COM1)" };
+
+                Assert.True(Manager.RaiseEvent(programEvent, result));
+                Assert.True(completed.Wait(TimeSpan.FromSeconds(15)));
+
+                Assert.Equal("BDR (COM1)", received.device);
+                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.True(result.IsCompleted);
+                Assert.Equal(100, result.ProgressRatio);
+                Assert.Equal("Done", result.Message);
+                SpinWait.SpinUntil(() => { lock (updates) return updates.Count == 2; }, 5000);
+                Assert.Contains("Begin:5", updates);
+                Assert.Contains("Done:100", updates);
+
+                // The session ended with the completed reply: a further reply is dropped.
+                Assert.False(Manager.Response(programEvent, new DefaultAsyncRemoteResult { IsCompleted = true }));
+            }
+            finally
+            {
+                Assert.True(Manager.Remove<ProgramingEvent>());
+            }
+        }
+
+        [Fact]
+        public void EveryFailureNameIsTheStateTheUiTests()
+        {
+            foreach (var state in new[] { AsyncRemoteState.Fail, AsyncRemoteState.FAILED, AsyncRemoteState.ERROR, AsyncRemoteState.RemoteException, AsyncRemoteState.InterruptFinished })
+            {
+                Assert.Equal(AsyncRemoteState.Failed, state);
+            }
+            Assert.Equal(AsyncRemoteState.Completed, AsyncRemoteState.COMPLETED);
+            Assert.NotEqual(AsyncRemoteState.Completed, AsyncRemoteState.Failed);
+        }
+    }
+}
