@@ -15,12 +15,7 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
         {
             lock (Listeners)
             {
-                List<SitePoint> sites;
-                if (!Listeners.TryGetValue(EventId, out sites))
-                {
-                    sites = new List<SitePoint>();
-                    Listeners[EventId] = sites;
-                }
+                List<SitePoint> sites = GetOrAdd(Listeners, EventId);
                 // Registrations are refreshed periodically, so a site already listening is kept once.
                 if (!sites.Contains(source))
                 {
@@ -93,14 +88,19 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
         {
             lock (Inbox)
             {
-                Queue<RemoteEventArgs> queue;
-                if (!Inbox.TryGetValue(site, out queue))
-                {
-                    queue = new Queue<RemoteEventArgs>();
-                    Inbox[site] = queue;
-                }
-                queue.Enqueue(e);
+                GetOrAdd(Inbox, site).Enqueue(e);
             }
+        }
+
+        private static TValue GetOrAdd<TKey, TValue>(Dictionary<TKey, TValue> table, TKey key) where TValue : new()
+        {
+            TValue value;
+            if (!table.TryGetValue(key, out value))
+            {
+                value = new TValue();
+                table[key] = value;
+            }
+            return value;
         }
     }
 }

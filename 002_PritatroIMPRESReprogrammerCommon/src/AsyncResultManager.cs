@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 
 namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
@@ -10,8 +9,8 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
     public class AsyncResultManager
     {
         private static AsyncResultManager _instanceAsyncResultManager = new AsyncResultManager();
-        private Dictionary<SessionToken, IAsyncRemoteResult> ResultList =
-            new Dictionary<SessionToken, IAsyncRemoteResult>();
+        private ThreadSafeDictionary<SessionToken, IAsyncRemoteResult> ResultList =
+            new ThreadSafeDictionary<SessionToken, IAsyncRemoteResult>();
 
         private AsyncResultManager()
         {
@@ -24,23 +23,12 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
 
         public bool Add(SessionToken token, IAsyncRemoteResult result)
         {
-            lock (ResultList)
-            {
-                if (ResultList.ContainsKey(token))
-                {
-                    return false;
-                }
-                ResultList[token] = result;
-            }
-            return true;
+            return ResultList.Add(token, result);
         }
 
         public bool Remove(SessionToken token)
         {
-            lock (ResultList)
-            {
-                return ResultList.Remove(token);
-            }
+            return ResultList.Remove(token);
         }
 
         /// <summary>
@@ -48,11 +36,7 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
         /// </summary>
         public IAsyncRemoteResult TryGetValue(SessionToken token)
         {
-            lock (ResultList)
-            {
-                IAsyncRemoteResult result;
-                return ResultList.TryGetValue(token, out result) ? result : null;
-            }
+            return ResultList.TryGetValue(token);
         }
 
         /// <summary>
@@ -62,12 +46,9 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
         /// </summary>
         public void Update()
         {
-            lock (ResultList)
+            foreach (SessionToken token in ResultList.AsEnumerable().Select(pair => pair.Key).Where(t => t.TTL < 0).ToList())
             {
-                foreach (SessionToken token in ResultList.Keys.Where(t => t.TTL < 0).ToList())
-                {
-                    ResultList.Remove(token);
-                }
+                ResultList.Remove(token);
             }
         }
     }

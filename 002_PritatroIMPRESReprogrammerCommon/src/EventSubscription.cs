@@ -58,10 +58,7 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
         /// </summary>
         public List<string> GetEventIds()
         {
-            lock (ActionList)
-            {
-                return ActionList.AsEnumerable().Select(pair => pair.Key).ToList();
-            }
+            return ActionList.AsEnumerable().Select(pair => pair.Key).ToList();
         }
     }
 }
