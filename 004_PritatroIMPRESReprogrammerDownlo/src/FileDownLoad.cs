@@ -1,6 +1,7 @@
 using Pritatro.IMPRESReprogrammer.CommonUtilsLib;
 using Pritatro.IMPRESReprogrammer.Loggerlib;
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -11,6 +12,22 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
 {
     public class FileDownload
     {
+        /// <summary>
+        /// The server of UpdateFile.xml: appSetting UpdateServer in App.config, else the product's.
+        /// </summary>
+        public static string UpdateServer
+        {
+            get { return ConfigurationManager.AppSettings["UpdateServer"] ?? "https://updates.example/firmware/fleet-management-app"; }
+        }
+
+        /// <summary>
+        /// The server of the firmware files: appSetting FirmwareServer in App.config, else the product's.
+        /// </summary>
+        public static string FirmwareServer
+        {
+            get { return ConfigurationManager.AppSettings["FirmwareServer"] ?? "https://firmware.example/content/firmware/fleet-management-app"; }
+        }
+
         #region DownloadUpdateFile
         /// <summary>
         /// Download update information file from server via wget process
@@ -230,7 +247,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                         txtUSBFile = firmwareFilePath;
                         isFileExist = true;
                     }
-                    else if (AsyncDownloadFile("https://firmware.example/content/firmware/fleet-management-app", file.FileName, firmwareFilePath, ref webclient))
+                    else if (AsyncDownloadFile(FirmwareServer, file.FileName, firmwareFilePath, ref webclient))
                     {
                         txtUSBFile = firmwareFilePath;
                     }
@@ -284,7 +301,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                         txtPocketFile = firmwareFilePath;
                         isFileExist = true;
                     }
-                    else if (AsyncDownloadFile("https://firmware.example/content/firmware/fleet-management-app", file.FileName, firmwareFilePath, ref webclient))
+                    else if (AsyncDownloadFile(FirmwareServer, file.FileName, firmwareFilePath, ref webclient))
                     {
                         txtPocketFile = firmwareFilePath;
                     }
@@ -338,7 +355,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                         txtUSBFile = firmwareFilePath;
                         isFileExist = true;
                     }
-                    else if (AsyncWgetDownloadFile("https://firmware.example/content/firmware/fleet-management-app", file.FileName, firmwareFilePath))
+                    else if (AsyncWgetDownloadFile(FirmwareServer, file.FileName, firmwareFilePath))
                     {
                         txtUSBFile = firmwareFilePath;
                     }
@@ -392,7 +409,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                         txtPocketFile = firmwareFilePath;
                         isFileExist = true;
                     }
-                    else if (AsyncWgetDownloadFile("https://firmware.example/content/firmware/fleet-management-app", file.FileName, firmwareFilePath))
+                    else if (AsyncWgetDownloadFile(FirmwareServer, file.FileName, firmwareFilePath))
                     {
                         txtPocketFile = firmwareFilePath;
                         isFileExist = true;

@@ -164,7 +164,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                 FileDownload wget = new FileDownload();
                 PritatroIMPRESLogger.log.Info("Prepare Download for Device Type " + tempDevType.ToString());
 
-                if (wget.BypassSecurityProtocol(String.Format("{0}/{1}", "https://updates.example/firmware/fleet-management-app", "UpdateFile.xml")))
+                if (wget.BypassSecurityProtocol(String.Format("{0}/{1}", FileDownload.UpdateServer, "UpdateFile.xml")))
                 {
 
                     if (tempDevType == DeviceType.DUC || tempDevType == DeviceType.GEN2 || tempDevType == DeviceType.GEN2V || tempDevType == DeviceType.GEN2E)
@@ -463,7 +463,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                     if (tempDevType == DeviceType.DUC)
                     {
                         FileDownload wget = new FileDownload();
-                        if (wget.BypassSecurityProtocol(String.Format("{0}/{1}", "https://updates.example/firmware/fleet-management-app", "UpdateFile.xml")))
+                        if (wget.BypassSecurityProtocol(String.Format("{0}/{1}", FileDownload.UpdateServer, "UpdateFile.xml")))
                         {
                             isFileExist = false;
                             PritatroIMPRESLogger.log.Info("Start USB File Download for " + CurrentDevice.Name);
