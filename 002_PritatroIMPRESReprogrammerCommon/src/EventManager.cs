@@ -513,7 +513,7 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
             return new RemoveDelegate<TEvent>(this.Remove<TEvent>).BeginInvoke(null, asyncState);
         }
 
-        public IAsyncResult AsyncResponse<TEvent>(TEvent evt, IAsyncRemoteResult result, object asyncState) where TEvent : RemoteEventBase
+        public IAsyncResult AsyncResponse<TEvent>(TEvent evt, IAsyncRemoteResult result, object asyncState = null) where TEvent : RemoteEventBase
         {
             TEvent newEvt;
             lock (evt)

@@ -1,5 +1,5 @@
 using log4net;
-using Pritatro.IMPRESReprogrammer.LoggerUtilsLib;
+using Pritatro.IMPRESReprogrammer.Loggerlib;
 
 namespace Pritatro.IMPRESReprogrammer.DeviceLib
 {

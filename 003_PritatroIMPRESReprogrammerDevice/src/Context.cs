@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Pritatro.IMPRESReprogrammer.LoggerUtilsLib;
+using Pritatro.IMPRESReprogrammer.Loggerlib;
 using Pritatro.IMPRESReprogrammer.CommonUtilsLib;
 
 

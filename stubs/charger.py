@@ -1,0 +1,112 @@
+#!/usr/bin/env python3
+"""Stand-in for a battery charger on a serial line.
+
+Plays one charger of a family (BDR, CIU, DUC) on stdin/stdout. socat runs it on a
+pseudo-terminal linked as COMn, so the program's adapter opens it as its serial port:
+
+    socat PTY,link=COM5,raw,echo=0,wait-slave EXEC:"python3 charger.py BDR 1.2.3"
+
+It answers from its own state: the device information carries the version (and, for CIU and
+DUC, the pocket count and manufacture number) it was started with. The frames are the ones the
+adapters build and parse (BDRAdapter, CIUAdapter, DUCAdapter; ids in DeviceLib/MessageIds.cs).
+
+Options: --pockets N, --id N (manufacture number), --silent (never answers).
+When the program closes the port, socat ends and so does this stand-in.
+"""
+import argparse
+import os
+import sys
+
+BDR_ACK, BDR_DEVICE_INFO = 0x06, 0xA0
+IMPRES_ACK, IMPRES_DEVICE_INFO = 0x01, 0x03
+BUILD_DATE, BUILD_TIME = b"Mar 14 2024", b"10:20:30"
+
+
+class Closed(Exception):
+    pass
+
+
+def read_exact(count):
+    data = b""
+    while len(data) < count:
+        chunk = os.read(0, count - len(data))
+        if not chunk:
+            raise Closed()
+        data += chunk
+    return data
+
+
+def send(frame):
+    os.write(1, bytes(frame))
+
+
+def crc8(data):
+    """CRC-8, reflected polynomial 0x8C, initial value 0 (DeviceLib CRCCalculate)."""
+    crc = 0
+    for byte in data:
+        crc ^= byte
+        for _ in range(8):
+            crc = (crc >> 1) ^ 0x8C if crc & 1 else crc >> 1
+    return crc
+
+
+def impres_frame(channel, message_id, body):
+    """channel, 16-bit little-endian length of the whole frame, id, body, CRC."""
+    frame = bytearray([channel, 0, 0, message_id]) + bytes(body)
+    length = len(frame) + 1
+    frame[1], frame[2] = length & 0xFF, length >> 8
+    return frame + bytes([crc8(frame)])
+
+
+class Bdr:
+    """One type byte per message; the device info frame ends its version with a zero byte."""
+
+    def __init__(self, args):
+        self.args = args
+
+    def step(self):
+        message = read_exact(1)[0]
+        if message == BDR_DEVICE_INFO:
+            send(bytes([BDR_DEVICE_INFO]) + self.args.version.encode()[:6] + b"\0" + BUILD_DATE + b" "
+                 + BUILD_TIME + b" " + bytes([0, 0]))
+
+
+class Impres:
+    """CIU and DUC: channel, length, id, body, CRC."""
+
+    def __init__(self, args):
+        self.args = args
+
+    def step(self):
+        header = read_exact(4)
+        length = header[1] | header[2] << 8
+        read_exact(length - 4)
+        channel, message = header[0], header[3]
+        if message == IMPRES_DEVICE_INFO:
+            version = self.args.version.encode()[:6].ljust(6, b" ")
+            body = (bytes([0, self.args.pockets]) + version + b" " + BUILD_DATE + b" " + BUILD_TIME
+                    + bytes(3) + self.args.id.to_bytes(8, "big"))
+            send(impres_frame(channel, IMPRES_DEVICE_INFO, body))
+
+
+def main():
+    parser = argparse.ArgumentParser()
+    parser.add_argument("family", choices=["BDR", "CIU", "DUC"])
+    parser.add_argument("version")
+    parser.add_argument("--pockets", type=int, default=0)
+    parser.add_argument("--id", type=int, default=0)
+    parser.add_argument("--silent", action="store_true")
+    args = parser.parse_args()
+    charger = Bdr(args) if args.family == "BDR" else Impres(args)
+    try:
+        while True:
+            if args.silent:
+                read_exact(1)
+            else:
+                charger.step()
+    except Closed:
+        sys.stderr.write("charger: port closed\n")
+
+
+if __name__ == "__main__":
+    main()
