@@ -1,16 +1,18 @@
 #!/usr/bin/env python3
 """Stand-in for a battery charger on a serial line.
 
-Plays one charger of a family (BDR, CIU, DUC) on stdin/stdout. socat runs it on a
+Plays one charger of a family (BDR, CIU, DUC, GEN2) on stdin/stdout. socat runs it on a
 pseudo-terminal linked as COMn, so the program's adapter opens it as its serial port:
 
     socat PTY,link=COM5,raw,echo=0,wait-slave EXEC:"python3 charger.py BDR 1.2.3"
 
 It answers from its own state: the device information carries the version (and, for CIU and
 DUC, the pocket count and manufacture number) it was started with. The frames are the ones the
-adapters build and parse (BDRAdapter, CIUAdapter, DUCAdapter; ids in DeviceLib/MessageIds.cs).
+adapters build and parse (BDRAdapter, CIUAdapter, DUCAdapter, GEN2Adapter; ids in
+DeviceLib/MessageIds.cs).
 
-Options: --pockets N, --id N (manufacture number), --silent (never answers).
+Options: --pockets N, --id N (manufacture number), --tier GEN2|GEN2V|GEN2E, --battery N (a
+battery sits in pocket N), --silent (never answers).
 When the program closes the port, socat ends and so does this stand-in.
 """
 import argparse
@@ -19,6 +21,8 @@ import sys
 
 BDR_ACK, BDR_DEVICE_INFO = 0x06, 0xA0
 IMPRES_ACK, IMPRES_DEVICE_INFO = 0x01, 0x03
+GEN2_ACK, GEN2_DEVICE_INFO, GEN2_PING = 0x01, 0x03, 0xFE
+GEN2_TIERS = {"GEN2": 0, "GEN2V": 1, "GEN2E": 2}
 BUILD_DATE, BUILD_TIME = b"Mar 14 2024", b"10:20:30"
 
 
@@ -89,15 +93,49 @@ class Impres:
             send(impres_frame(channel, IMPRES_DEVICE_INFO, body))
 
 
+def gen2_frame(pocket, message_id, body):
+    """to the program (0), from the pocket, 16-bit little-endian length of the whole frame, id,
+    body, CRC."""
+    frame = bytearray([0, pocket, 0, 0, message_id]) + bytes(body)
+    length = len(frame) + 1
+    frame[2], frame[3] = length & 0xFF, length >> 8
+    return frame + bytes([crc8(frame)])
+
+
+class Gen2:
+    """Each pocket answers a ping with its device information and a device info request with an
+    ACK."""
+
+    def __init__(self, args):
+        self.args = args
+
+    def step(self):
+        header = read_exact(4)
+        length = header[2] | header[3] << 8
+        rest = read_exact(length - 4)
+        pocket, message = header[0], rest[0]
+        if not 1 <= pocket <= self.args.pockets:
+            return
+        if message == GEN2_PING:
+            body = (bytes([0, self.args.pockets]) + self.args.version.encode()[:7].ljust(7, b"\0")
+                    + BUILD_DATE + b" " + BUILD_TIME + b" " + bytes([pocket == self.args.battery, 0, 0])
+                    + bytes([GEN2_TIERS[self.args.tier]]))
+            send(gen2_frame(pocket, GEN2_DEVICE_INFO, body))
+        elif message == GEN2_DEVICE_INFO:
+            send(gen2_frame(pocket, GEN2_ACK, [GEN2_DEVICE_INFO]))
+
+
 def main():
     parser = argparse.ArgumentParser()
-    parser.add_argument("family", choices=["BDR", "CIU", "DUC"])
+    parser.add_argument("family", choices=["BDR", "CIU", "DUC", "GEN2"])
     parser.add_argument("version")
     parser.add_argument("--pockets", type=int, default=0)
     parser.add_argument("--id", type=int, default=0)
+    parser.add_argument("--tier", choices=sorted(GEN2_TIERS), default="GEN2")
+    parser.add_argument("--battery", type=int, default=0)
     parser.add_argument("--silent", action="store_true")
     args = parser.parse_args()
-    charger = Bdr(args) if args.family == "BDR" else Impres(args)
+    charger = {"BDR": Bdr, "CIU": Impres, "DUC": Impres, "GEN2": Gen2}[args.family](args)
     try:
         while True:
             if args.silent:

@@ -11,13 +11,13 @@ namespace Pritatro.IMPRESReprogrammer.Tests
     {
         private readonly List<DetectedDeviceArgs> Detected = new List<DetectedDeviceArgs>();
 
-        private DetectedDeviceArgs AddAndWait(string port, string pid, int seconds = 15)
+        private DetectedDeviceArgs AddAndWait(string port, string pid, int seconds = 15, string serial = "", string product = "")
         {
             EventHandler<DetectedDeviceArgs> handler = (sender, e) => { lock (Detected) Detected.Add(e); };
             EventSet.GetInstance().RealTimeDeviceEventHandler += handler;
             try
             {
-                DeviceModel.Instance().DeviceHandler_AddDevice(new DeviceInfo(port, pid), false);
+                DeviceModel.Instance().DeviceHandler_AddDevice(new DeviceInfo(port, pid, serial, product), false);
                 DetectedDeviceArgs found = null;
                 SpinWait.SpinUntil(() => { lock (Detected) return (found = Detected.Find(d => d.PortName == port)) != null; }, seconds * 1000);
                 return found;
@@ -50,6 +50,26 @@ namespace Pritatro.IMPRESReprogrammer.Tests
                 Remove(port, pid);
                 Assert.True(SpinWait.SpinUntil(() => charger.Closed, 5000));
                 Assert.Null(DeviceModel.Instance().GetContextByName(found.DeviceName));
+            }
+        }
+
+        [Theory]
+        [InlineData("COM26", "1606", "GEN2", "GEN2")]
+        [InlineData("COM27", "1611", "GEN2V", "GEN2V")]
+        public void Gen2ChargerIsReportedWithItsPocketsAndTier(string port, string pid, string tier, string type)
+        {
+            using (var charger = new ChargerStandIn(port, "GEN2 V02.07 --pockets 3 --tier " + tier))
+            {
+                DetectedDeviceArgs found = AddAndWait(port, pid, 30, "0042", "Charger");
+                Assert.NotNull(found);
+                Assert.Equal("V02.07", found.Version);
+                Assert.Equal(3, found.NumberOfPockets);
+                Assert.Equal(tier, found.Gen2Tier);
+                Context context = DeviceModel.Instance().GetContextByName("Pritatro IMPRES GEN2 Charger:0042 (" + port + ")");
+                Assert.Same(context, DeviceModel.Instance().GetContextByName(found.DeviceName));
+                Assert.Equal(type, context.DeviceNode.Type);
+                Remove(port, pid);
+                Assert.True(SpinWait.SpinUntil(() => charger.Closed, 5000));
             }
         }
 

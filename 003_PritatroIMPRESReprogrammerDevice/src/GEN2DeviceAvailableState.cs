@@ -459,6 +459,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         }
                         msg.ConnectMessage = MessageType.ConnectDevice;
                         msg.DeviceName = Context.Adapter.DeviceName;
+                        msg.DeviceType = GetDeviceTypeFromMessage(Context);
                         // If any pocket runs one of the three listed versions,
                         // IsSerialPocketUpadteReq is set on the first known pocket's entry.
                         bool UpdateKPPocket = false;

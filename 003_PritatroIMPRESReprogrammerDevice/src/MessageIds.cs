@@ -113,7 +113,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         MSG_BATT_RESPONSE = 0x0C,
         MSG_BATT_INSERTED = 0x10,
         MSG_BATT_REMOVE = 0x11,
-        MSG_REQ_DEVICE_INFO = 0x12,
+        MSG_REQ_DEVICE_INFO = MSG_DEVICE_INFO,
         MSG_REQ_STATUS = 0x13,
         MSG_CONNECT = 0x14,
         MSG_CONVP_V1_CLEAR = 0x15,
