@@ -7,19 +7,24 @@ pseudo-terminal linked as COMn, so the program's adapter opens it as its serial 
     socat PTY,link=COM5,raw,echo=0,wait-slave EXEC:"python3 charger.py BDR 1.2.3"
 
 It answers from its own state: the device information carries the version (and, for CIU and
-DUC, the pocket count and manufacture number) it was started with. The frames are the ones the
+DUC, the pocket count and manufacture number) it was started with, and a reprogramming session
+writes the image it receives into its flash, which --store PATH saves when the session ends. The frames are the ones the
 adapters build and parse (BDRAdapter, CIUAdapter, DUCAdapter, GEN2Adapter; ids in
 DeviceLib/MessageIds.cs).
 
 Options: --pockets N, --id N (manufacture number), --tier GEN2|GEN2V|GEN2E, --battery N (a
-battery sits in pocket N), --silent (never answers).
+battery sits in pocket N), --silent (never answers), --store PATH, --fail-after N (stops
+answering after N image blocks).
 When the program closes the port, socat ends and so does this stand-in.
 """
 import argparse
 import os
+import select
+import struct
 import sys
 
 BDR_ACK, BDR_DEVICE_INFO = 0x06, 0xA0
+BDR_FLASH_ERASE, BDR_FLASH_WRITE, BDR_FLASH_READ, BDR_RESET = 0xB0, 0xB1, 0xB2, 0xB3
 IMPRES_ACK, IMPRES_DEVICE_INFO = 0x01, 0x03
 GEN2_ACK, GEN2_DEVICE_INFO, GEN2_PING = 0x01, 0x03, 0xFE
 GEN2_TIERS = {"GEN2": 0, "GEN2V": 1, "GEN2E": 2}
@@ -33,6 +38,17 @@ class Closed(Exception):
 def read_exact(count):
     data = b""
     while len(data) < count:
+        chunk = os.read(0, count - len(data))
+        if not chunk:
+            raise Closed()
+        data += chunk
+    return data
+
+
+def read_upto(count):
+    """Up to count bytes, ending early when the line stays quiet for 0.2 s."""
+    data = b""
+    while len(data) < count and select.select([0], [], [], 0.2)[0]:
         chunk = os.read(0, count - len(data))
         if not chunk:
             raise Closed()
@@ -62,17 +78,61 @@ def impres_frame(channel, message_id, body):
     return frame + bytes([crc8(frame)])
 
 
-class Bdr:
-    """One type byte per message; the device info frame ends its version with a zero byte."""
+class Flash:
+    """The charger's flash: erased bytes read 0xFF; save writes the written range to --store."""
 
     def __init__(self, args):
         self.args = args
+        self.memory = {}
+        self.blocks = 0
+
+    def write(self, address, data):
+        self.blocks += 1
+        for offset, byte in enumerate(data):
+            self.memory[address + offset] = byte
+
+    def read(self, address, size):
+        return bytes(self.memory.get(a, 0xFF) for a in range(address, address + size))
+
+    def failing(self):
+        return self.args.fail_after is not None and self.blocks >= self.args.fail_after
+
+    def save(self):
+        if self.args.store and self.memory:
+            start, end = min(self.memory), max(self.memory) + 1
+            with open(self.args.store, "wb") as store:
+                store.write(self.read(start, end - start))
+
+
+class Bdr:
+    """One type byte per message; the device info frame ends its version with a zero byte. Flash
+    commands carry a 4-byte address and 2-byte size, little-endian."""
+
+    def __init__(self, args):
+        self.args = args
+        self.flash = Flash(args)
 
     def step(self):
         message = read_exact(1)[0]
         if message == BDR_DEVICE_INFO:
             send(bytes([BDR_DEVICE_INFO]) + self.args.version.encode()[:6] + b"\0" + BUILD_DATE + b" "
                  + BUILD_TIME + b" " + bytes([0, 0]))
+        elif message == BDR_FLASH_ERASE:
+            read_exact(1)
+            self.flash.memory.clear()
+        elif message in (BDR_FLASH_WRITE, BDR_FLASH_READ):
+            header = read_exact(6)
+            address, size = struct.unpack("<IH", header)
+            data = read_upto(size) if message == BDR_FLASH_WRITE else b""
+            if self.flash.failing():
+                return
+            if message == BDR_FLASH_WRITE:
+                self.flash.write(address, data)
+                send(bytes([BDR_FLASH_WRITE]) + header)
+            else:
+                send(bytes([BDR_FLASH_READ]) + header + self.flash.read(address, size))
+        elif message == BDR_RESET:
+            self.flash.save()
 
 
 class Impres:
@@ -134,6 +194,8 @@ def main():
     parser.add_argument("--tier", choices=sorted(GEN2_TIERS), default="GEN2")
     parser.add_argument("--battery", type=int, default=0)
     parser.add_argument("--silent", action="store_true")
+    parser.add_argument("--store")
+    parser.add_argument("--fail-after", type=int)
     args = parser.parse_args()
     charger = {"BDR": Bdr, "CIU": Impres, "DUC": Impres, "GEN2": Gen2}[args.family](args)
     try:

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
+using Pritatro.IMPRESReprogrammer.CommonUtilsLib;
+using Pritatro.IMPRESReprogrammer.DeviceLib;
 
 namespace Pritatro.IMPRESReprogrammer.Tests
 {
@@ -11,6 +15,12 @@ namespace Pritatro.IMPRESReprogrammer.Tests
     /// </summary>
     public sealed class ChargerStandIn : IDisposable
     {
+        /// <summary>
+        /// DeviceModel starts the event manager's endless worker when it is created; it is created
+        /// off xunit's synchronization context, which would wait for that worker.
+        /// </summary>
+        public static readonly DeviceModel Devices = Task.Run(() => DeviceModel.Instance()).Result;
+
         private readonly Process Socat;
         public readonly string Port;
 
@@ -37,6 +47,33 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         public bool Closed
         {
             get { return Socat.HasExited; }
+        }
+
+        /// <summary>
+        /// Adds the device as the program does and waits for its DetectedDeviceArgs (null when none
+        /// comes in time).
+        /// </summary>
+        public static DetectedDeviceArgs AddAndWait(string port, string pid, int seconds = 15, string serial = "", string product = "")
+        {
+            var detected = new List<DetectedDeviceArgs>();
+            EventHandler<DetectedDeviceArgs> handler = (sender, e) => { lock (detected) detected.Add(e); };
+            EventSet.GetInstance().RealTimeDeviceEventHandler += handler;
+            try
+            {
+                Devices.DeviceHandler_AddDevice(new DeviceInfo(port, pid, serial, product), false);
+                DetectedDeviceArgs found = null;
+                SpinWait.SpinUntil(() => { lock (detected) return (found = detected.Find(d => d.PortName == port)) != null; }, seconds * 1000);
+                return found;
+            }
+            finally
+            {
+                EventSet.GetInstance().RealTimeDeviceEventHandler -= handler;
+            }
+        }
+
+        public static void Remove(string port, string pid)
+        {
+            Devices.DeviceHandler_RemoveDevice(new DeviceInfo(port, pid));
         }
 
         public void Dispose()

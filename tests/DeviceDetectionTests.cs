@@ -9,30 +9,6 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 {
     public class DeviceDetectionTests
     {
-        private readonly List<DetectedDeviceArgs> Detected = new List<DetectedDeviceArgs>();
-
-        private DetectedDeviceArgs AddAndWait(string port, string pid, int seconds = 15, string serial = "", string product = "")
-        {
-            EventHandler<DetectedDeviceArgs> handler = (sender, e) => { lock (Detected) Detected.Add(e); };
-            EventSet.GetInstance().RealTimeDeviceEventHandler += handler;
-            try
-            {
-                DeviceModel.Instance().DeviceHandler_AddDevice(new DeviceInfo(port, pid, serial, product), false);
-                DetectedDeviceArgs found = null;
-                SpinWait.SpinUntil(() => { lock (Detected) return (found = Detected.Find(d => d.PortName == port)) != null; }, seconds * 1000);
-                return found;
-            }
-            finally
-            {
-                EventSet.GetInstance().RealTimeDeviceEventHandler -= handler;
-            }
-        }
-
-        private static void Remove(string port, string pid)
-        {
-            DeviceModel.Instance().DeviceHandler_RemoveDevice(new DeviceInfo(port, pid));
-        }
-
         [Theory]
         [InlineData("COM21", "1602", "BDR 3.4.5", "3.4.5", 0)]
         [InlineData("COM22", "1603", "CIU 2.10.7 --pockets 4", "2.10.7", 4)]
@@ -41,15 +17,15 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         {
             using (var charger = new ChargerStandIn(port, standIn))
             {
-                DetectedDeviceArgs found = AddAndWait(port, pid);
+                DetectedDeviceArgs found = ChargerStandIn.AddAndWait(port, pid);
                 Assert.NotNull(found);
                 Assert.Equal(version, found.Version);
                 Assert.Equal(pockets, found.NumberOfPockets);
                 Assert.Equal(pid, found.DeviceType);
 
-                Remove(port, pid);
+                ChargerStandIn.Remove(port, pid);
                 Assert.True(SpinWait.SpinUntil(() => charger.Closed, 5000));
-                Assert.Null(DeviceModel.Instance().GetContextByName(found.DeviceName));
+                Assert.Null(ChargerStandIn.Devices.GetContextByName(found.DeviceName));
             }
         }
 
@@ -60,15 +36,15 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         {
             using (var charger = new ChargerStandIn(port, "GEN2 V02.07 --pockets 3 --tier " + tier))
             {
-                DetectedDeviceArgs found = AddAndWait(port, pid, 30, "0042", "Charger");
+                DetectedDeviceArgs found = ChargerStandIn.AddAndWait(port, pid, 30, "0042", "Charger");
                 Assert.NotNull(found);
                 Assert.Equal("V02.07", found.Version);
                 Assert.Equal(3, found.NumberOfPockets);
                 Assert.Equal(tier, found.Gen2Tier);
-                Context context = DeviceModel.Instance().GetContextByName("Pritatro IMPRES GEN2 Charger:0042 (" + port + ")");
-                Assert.Same(context, DeviceModel.Instance().GetContextByName(found.DeviceName));
+                Context context = ChargerStandIn.Devices.GetContextByName("Pritatro IMPRES GEN2 Charger:0042 (" + port + ")");
+                Assert.Same(context, ChargerStandIn.Devices.GetContextByName(found.DeviceName));
                 Assert.Equal(type, context.DeviceNode.Type);
-                Remove(port, pid);
+                ChargerStandIn.Remove(port, pid);
                 Assert.True(SpinWait.SpinUntil(() => charger.Closed, 5000));
             }
         }
@@ -78,12 +54,12 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         {
             using (new ChargerStandIn("COM24", "BDR 1.0.0 --silent"))
             {
-                AddAndWait("COM24", "1602", 1);
-                Context context = DeviceModel.Instance().GetContextByName("Pritatro IMPRES BDR (COM24)");
+                ChargerStandIn.AddAndWait("COM24", "1602", 1);
+                Context context = ChargerStandIn.Devices.GetContextByName("Pritatro IMPRES BDR (COM24)");
                 Assert.True(SpinWait.SpinUntil(() => context.DeviceNode.DeviceInformation != null, 10000));
                 Assert.Equal("Unknown Device Information", context.DeviceNode.DeviceInformation.VersionNum[0]);
                 Assert.True(context.Adapter.hasUnknownId);
-                Remove("COM24", "1602");
+                ChargerStandIn.Remove("COM24", "1602");
             }
         }
 
@@ -92,12 +68,12 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         {
             using (new ChargerStandIn("COM25", "CIU 2.00.0 --pockets 1 --id 7788"))
             {
-                Assert.NotNull(AddAndWait("COM25", "1603"));
-                Context byPort = DeviceModel.Instance().GetContextByName("Pritatro IMPRES CIU (COM25)");
+                Assert.NotNull(ChargerStandIn.AddAndWait("COM25", "1603"));
+                Context byPort = ChargerStandIn.Devices.GetContextByName("Pritatro IMPRES CIU (COM25)");
                 Assert.NotNull(byPort);
                 Assert.True(SpinWait.SpinUntil(() => byPort.Adapter.DeviceName.Contains("(ID: 7788)"), 5000));
-                Assert.Same(byPort, DeviceModel.Instance().GetContextByName(byPort.Adapter.DeviceName));
-                Remove("COM25", "1603");
+                Assert.Same(byPort, ChargerStandIn.Devices.GetContextByName(byPort.Adapter.DeviceName));
+                ChargerStandIn.Remove("COM25", "1603");
             }
         }
     }

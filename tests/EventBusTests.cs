@@ -9,6 +9,18 @@ using Xunit;
 
 namespace Pritatro.IMPRESReprogrammer.Tests
 {
+    /// <summary>
+    /// The program registers ProgramingEvent itself (DeviceModel), so the bus is driven with an
+    /// event type of the tests' own.
+    /// </summary>
+    [Serializable]
+    public class BusTestEvent : ProgramingEvent
+    {
+        public BusTestEvent() : base(SitePointHelper.TheSite, SitePointHelper.AnySite)
+        {
+        }
+    }
+
     public class EventBusTests
     {
         private readonly RemoteEventManager Manager = RemoteEventManager.InstanceRemoteEventManager;
@@ -18,8 +30,8 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         {
             // Started off xunit's synchronization context, which would wait for the endless worker.
             Task.Run(() => Manager.Start()).Wait();
-            ProgramingEvent received = null;
-            Assert.True(Manager.Register<ProgramingEvent>(new DelegateReference<ProgramingEvent>(evt =>
+            BusTestEvent received = null;
+            Assert.True(Manager.Register<BusTestEvent>(new DelegateReference<BusTestEvent>(evt =>
             {
                 received = evt;
                 Manager.Response(evt, new DefaultAsyncRemoteResult { State = AsyncRemoteState.COMPLETED, Message = "Begin", ProgressRatio = 5 });
@@ -27,7 +39,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             })));
             try
             {
-                Assert.False(Manager.Register<ProgramingEvent>(new DelegateReference<ProgramingEvent>(evt => { })));
+                Assert.False(Manager.Register<BusTestEvent>(new DelegateReference<BusTestEvent>(evt => { })));
 
                 var updates = new List<string>();
                 var completed = new ManualResetEventSlim();
@@ -35,7 +47,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
                 var result = new DefaultAsyncRemoteResult();
                 result.OnUpdate = e => { lock (updates) updates.Add(e.Result.Message + ":" + e.Result.ProgressRatio); };
                 result.OnComplete = e => { final = e; completed.Set(); };
-                var programEvent = new ProgramingEvent(SitePointHelper.TheSite, SitePointHelper.AnySite) { device = "BDR (COM1)" };
+                var programEvent = new BusTestEvent { device = "BDR (COM1)" };
 
                 Assert.True(Manager.RaiseEvent(programEvent, result));
                 Assert.True(completed.Wait(TimeSpan.FromSeconds(15)));
@@ -54,7 +66,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             }
             finally
             {
-                Assert.True(Manager.Remove<ProgramingEvent>());
+                Assert.True(Manager.Remove<BusTestEvent>());
             }
         }
 

@@ -1,3 +1,4 @@
+using Pritatro.IMPRESReprogrammer.CommonUtilsLib;
 using Pritatro.IMPRESReprogrammer.Loggerlib;
 using System;
 using System.Collections.Generic;
@@ -45,6 +46,32 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
         private DeviceModel()
         {
+            // The device side of an upgrade: the UI raises a ProgramingEvent naming the device.
+            RemoteEventManager.InstanceRemoteEventManager.Register<ProgramingEvent>(new DelegateReference<ProgramingEvent>(ProgramingEventHandler));
+            RemoteEventManager.InstanceRemoteEventManager.Start();
+        }
+
+        /// <summary>
+        /// Hands the request to the named device's context, whose available state starts the
+        /// reprogramming; an unknown name is answered at once.
+        /// </summary>
+        private void ProgramingEventHandler(ProgramingEvent programingEvent)
+        {
+            Context context = GetContextByName(programingEvent.device);
+            if (context == null)
+            {
+                RemoteEventManager.InstanceRemoteEventManager.Response(programingEvent, new DefaultAsyncRemoteResult
+                {
+                    IsCompleted = true,
+                    State = AsyncRemoteState.Failed,
+                    Message = "DeviceIsNotFound"
+                });
+                return;
+            }
+            StateMessage message = new StateMessage();
+            message.DeviceMessage = MessageType.ReprogramBegin;
+            message.Tag = programingEvent;
+            context.SendMessage(message);
         }
 
         /// <summary>
