@@ -14,7 +14,8 @@ DeviceLib/MessageIds.cs).
 
 Options: --pockets N, --id N (manufacture number), --tier GEN2|GEN2V|GEN2E, --battery N (a
 battery sits in pocket N), --silent (never answers), --store PATH, --fail-after N (stops
-answering after N image blocks).
+answering after N image blocks), --refuse CODE (refuses a reprogramming session with that fault
+code).
 When the program closes the port, socat ends and so does this stand-in.
 """
 import argparse
@@ -25,7 +26,8 @@ import sys
 
 BDR_ACK, BDR_DEVICE_INFO = 0x06, 0xA0
 BDR_FLASH_ERASE, BDR_FLASH_WRITE, BDR_FLASH_READ, BDR_RESET = 0xB0, 0xB1, 0xB2, 0xB3
-IMPRES_ACK, IMPRES_DEVICE_INFO = 0x01, 0x03
+IMPRES_ACK, IMPRES_DEVICE_INFO, IMPRES_DEVICE_WRITE = 0x01, 0x03, 0x07
+IMPRES_REPROG_START, IMPRES_REPROG_READY, IMPRES_REPROG_END, IMPRES_DEVICE_FAIL = 0x09, 0x0A, 0x0B, 0x0C
 GEN2_ACK, GEN2_DEVICE_INFO, GEN2_PING = 0x01, 0x03, 0xFE
 GEN2_TIERS = {"GEN2": 0, "GEN2V": 1, "GEN2E": 2}
 BUILD_DATE, BUILD_TIME = b"Mar 14 2024", b"10:20:30"
@@ -79,29 +81,33 @@ def impres_frame(channel, message_id, body):
 
 
 class Flash:
-    """The charger's flash: erased bytes read 0xFF; save writes the written range to --store."""
+    """The charger's flash, one per channel (0: the charger, n: pocket n): erased bytes read
+    0xFF; save writes each channel's written range to the file --store.n."""
 
     def __init__(self, args):
         self.args = args
         self.memory = {}
         self.blocks = 0
 
-    def write(self, address, data):
+    def write(self, address, data, channel=0):
         self.blocks += 1
+        memory = self.memory.setdefault(channel, {})
         for offset, byte in enumerate(data):
-            self.memory[address + offset] = byte
+            memory[address + offset] = byte
 
-    def read(self, address, size):
-        return bytes(self.memory.get(a, 0xFF) for a in range(address, address + size))
+    def read(self, address, size, channel=0):
+        memory = self.memory.get(channel, {})
+        return bytes(memory.get(a, 0xFF) for a in range(address, address + size))
 
     def failing(self):
         return self.args.fail_after is not None and self.blocks >= self.args.fail_after
 
     def save(self):
-        if self.args.store and self.memory:
-            start, end = min(self.memory), max(self.memory) + 1
-            with open(self.args.store, "wb") as store:
-                store.write(self.read(start, end - start))
+        for channel, memory in self.memory.items():
+            if self.args.store and memory:
+                start, end = min(memory), max(memory) + 1
+                with open("%s.%d" % (self.args.store, channel), "wb") as store:
+                    store.write(self.read(start, end - start, channel))
 
 
 class Bdr:
@@ -136,17 +142,39 @@ class Bdr:
 
 
 class Impres:
-    """CIU and DUC: channel, length, id, body, CRC."""
+    """CIU and DUC: channel, length, id, body, CRC. A reprogramming session is a start request
+    (answered with ACK and READY, or refused with --refuse CODE), image blocks written to the
+    channel's flash (each ACKed), and REPROG_END once the line has been quiet for a second."""
 
     def __init__(self, args):
         self.args = args
+        self.flash = Flash(args)
+        self.session = False
 
     def step(self):
+        if self.session and self.flash.blocks and not self.flash.failing() and not select.select([0], [], [], 1.0)[0]:
+            self.session = False
+            self.flash.save()
+            send(impres_frame(0, IMPRES_REPROG_END, b""))
+            return
         header = read_exact(4)
         length = header[1] | header[2] << 8
-        read_exact(length - 4)
+        body = read_exact(length - 4)
         channel, message = header[0], header[3]
-        if message == IMPRES_DEVICE_INFO:
+        if message == IMPRES_REPROG_START:
+            if self.args.refuse is not None:
+                send(impres_frame(0, IMPRES_DEVICE_FAIL, [self.args.refuse]))
+                return
+            self.flash.memory.clear()
+            self.flash.blocks = 0
+            self.session = True
+            send(impres_frame(0, IMPRES_ACK, [IMPRES_REPROG_START]))
+            send(impres_frame(0, IMPRES_REPROG_READY, b""))
+        elif message == IMPRES_DEVICE_WRITE and not self.flash.failing():
+            address, size = struct.unpack("<IH", body[1:7])
+            self.flash.write(address, body[7:7 + size], channel)
+            send(impres_frame(channel, IMPRES_ACK, [IMPRES_DEVICE_WRITE]))
+        elif message == IMPRES_DEVICE_INFO:
             version = self.args.version.encode()[:6].ljust(6, b" ")
             body = (bytes([0, self.args.pockets]) + version + b" " + BUILD_DATE + b" " + BUILD_TIME
                     + bytes(3) + self.args.id.to_bytes(8, "big"))
@@ -196,6 +224,7 @@ def main():
     parser.add_argument("--silent", action="store_true")
     parser.add_argument("--store")
     parser.add_argument("--fail-after", type=int)
+    parser.add_argument("--refuse", type=int)
     args = parser.parse_args()
     charger = {"BDR": Bdr, "CIU": Impres, "DUC": Impres, "GEN2": Gen2}[args.family](args)
     try:

@@ -76,7 +76,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
                 Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
                 Assert.Equal("Finished", final.Result.Message);
                 lock (Updates) Assert.Contains("TransferImage", Updates);
-                Assert.Equal(image, File.ReadAllBytes(store));
+                Assert.Equal(image, File.ReadAllBytes(store + ".0"));
                 Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
                 Assert.True(SpinWait.SpinUntil(() => context.CurrentState is BDRDeviceAvailableState, 5000));
                 ChargerStandIn.Remove("COM31", "1602");
@@ -98,6 +98,86 @@ namespace Pritatro.IMPRESReprogrammer.Tests
                 Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
                 Assert.True(SpinWait.SpinUntil(() => context.CurrentState is BDRDeviceAvailableState, 5000));
                 ChargerStandIn.Remove("COM32", "1602");
+            }
+        }
+
+        /// <summary>
+        /// The flash the stand-in stored is the image's start, blank blocks skipped but kept as
+        /// 0xFF in between.
+        /// </summary>
+        private static void AssertStored(byte[] image, byte[] written, string file)
+        {
+            byte[] stored = File.ReadAllBytes(file);
+            Assert.True(stored.Length >= written.Length);
+            Assert.Equal(image.Take(stored.Length), stored);
+        }
+
+        [Fact]
+        public void CiuIsReprogrammedWithTheUsbImage()
+        {
+            string store = Store("COM33");
+            using (new ChargerStandIn("COM33", "CIU 1.00.0 --pockets 1 --store " + store))
+            {
+                DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM33", "1603");
+                byte[] low = TestFirmware.Data(700, 21), high = TestFirmware.Data(100, 22);
+                var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, low), new KeyValuePair<int, byte[]>(0x2000, high));
+
+                RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.CIU, lines, null, 60);
+
+                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal("Complete", final.Result.Message);
+                lock (Updates) Assert.Contains("TransferImage", Updates);
+                byte[] image = new Reprogrammer().GetUpdateData(DeviceType.CIU, Path.Combine(Work, device.DeviceName + ".usb"), null).USBImage;
+                AssertStored(image, new byte[0x2000 + 100], store + ".0");
+                Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
+                Assert.True(SpinWait.SpinUntil(() => context.CurrentState is CIUDeviceAvailableState, 5000));
+                ChargerStandIn.Remove("COM33", "1603");
+            }
+        }
+
+        [Fact]
+        public void DucIsReprogrammedWithItsUsbAndPocketImages()
+        {
+            string store = Store("COM34");
+            using (new ChargerStandIn("COM34", "DUC 1.00.0 --pockets 2 --store " + store))
+            {
+                DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM34", "1604");
+                var usbLines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(600, 31)));
+                var pocketLines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0x100, TestFirmware.Data(900, 32)));
+
+                RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.DUC, usbLines, pocketLines, 60);
+
+                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal("Complete", final.Result.Message);
+                lock (Updates)
+                {
+                    Assert.Contains("TransferUsbImage", Updates);
+                    Assert.Contains("TransferPocketImage", Updates);
+                }
+                FirmwareData data = new Reprogrammer().GetUpdateData(DeviceType.DUC, Path.Combine(Work, device.DeviceName + ".usb"), Path.Combine(Work, device.DeviceName + ".pocket"));
+                AssertStored(data.USBImage, new byte[600], store + ".0");
+                AssertStored(data.PocketImage.Skip(0x100).ToArray(), new byte[900], store + ".1");
+                Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
+                Assert.True(SpinWait.SpinUntil(() => context.CurrentState is DUCDeviceAvailableState, 5000));
+                ChargerStandIn.Remove("COM34", "1604");
+            }
+        }
+
+        [Fact]
+        public void CiuThatRefusesTheSessionEndsWithItsFault()
+        {
+            using (new ChargerStandIn("COM35", "CIU 1.00.0 --pockets 1 --refuse 1"))
+            {
+                DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM35", "1603");
+                var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(300, 23)));
+
+                RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.CIU, lines, null, 30);
+
+                Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+                Assert.Equal("PocketNotAvailable", final.Result.Message);
+                Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
+                Assert.True(SpinWait.SpinUntil(() => context.CurrentState is CIUDeviceAvailableState, 5000));
+                ChargerStandIn.Remove("COM35", "1603");
             }
         }
 

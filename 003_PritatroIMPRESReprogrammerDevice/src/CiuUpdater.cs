@@ -56,9 +56,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         {
             // Blocks are at most 256 bytes, and the last block holds whatever remains. For
             // example, a 600-byte image gives blocks of 256, 256 and 88 bytes. When no bytes
-            // remain, the method returns an empty array, not null.
+            // remain, the method returns null, which ends the adapter's skipping of blank blocks.
             int len = Image.Length - NextBlkAddress >= 256 ? 256 : Image.Length - NextBlkAddress;
-            if (len < 0)
+            if (len <= 0)
             {
                 return null;
             }

@@ -144,6 +144,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 // parenthesised suffix is dropped before the ID is added.
                                 string[] devicename = Context.Adapter.DeviceName.Split('(');
                                 Context.Adapter.DeviceName = devicename[0] + " (ID: " + DeviceData.ManufactureNumber + ")";
+                                DeviceModel.Instance().SetPortIdPair(Context.Adapter.PortName, Context.Adapter.DeviceName);
                             }
                         }
 

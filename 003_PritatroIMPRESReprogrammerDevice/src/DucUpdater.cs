@@ -29,12 +29,13 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
         /// <summary>
         /// Takes the next block of up to 256 bytes and moves NextBlkAddress forward by its length.
-        /// At the end of the image len is 0, so an empty block is returned, not null.
+        /// At the end of the image len is 0 and null is returned, which ends the adapter's
+        /// skipping of blank blocks.
         /// </summary>
         public Byte[] NextBlk()
         {
             int len = Image.Length - NextBlkAddress >= 256 ? 256 : Image.Length - NextBlkAddress;
-            if (len < 0)
+            if (len <= 0)
                 return null;
             Byte[] blk = new Byte[len];
             Array.Copy(Image, NextBlkAddress, blk, 0, len);

@@ -54,7 +54,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
     {
         MSG_ACK = 0x01,
         MSG_NAK = 0x02,
-        MSG_NACK = MSG_NAK,
+        // A refusal carrying a fault code: DUC reads it as NACK, CIU as DEVICE_FAIL.
+        MSG_NACK = 0x0C,
         MSG_DEVICE_INFO = 0x03,
         MSG_FAULT = 0x04,
         MSG_BATT_READ = 0x05,
@@ -64,7 +65,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         MSG_REPROG_START = 0x09,
         MSG_REPROG_READY = 0x0A,
         MSG_REPROG_END = 0x0B,
-        MSG_DEVICE_FAIL = 0x0C,
+        MSG_DEVICE_FAIL = MSG_NACK,
         MSG_BATT_INSERTED = 0x10,
         MSG_BATT_REMOVE = 0x11,
         MSG_CUSTOMIZED_TIMEOUT = MessageType.TimeoutEvent,
