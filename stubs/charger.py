@@ -29,6 +29,7 @@ BDR_FLASH_ERASE, BDR_FLASH_WRITE, BDR_FLASH_READ, BDR_RESET = 0xB0, 0xB1, 0xB2, 
 IMPRES_ACK, IMPRES_DEVICE_INFO, IMPRES_DEVICE_WRITE = 0x01, 0x03, 0x07
 IMPRES_REPROG_START, IMPRES_REPROG_READY, IMPRES_REPROG_END, IMPRES_DEVICE_FAIL = 0x09, 0x0A, 0x0B, 0x0C
 GEN2_ACK, GEN2_DEVICE_INFO, GEN2_PING = 0x01, 0x03, 0xFE
+GEN2_DEVICE_READ, GEN2_DEVICE_WRITE, GEN2_REPROG_START, GEN2_REPROG_READY, GEN2_RESET = 0x06, 0x07, 0x09, 0x0A, 0x17
 GEN2_TIERS = {"GEN2": 0, "GEN2V": 1, "GEN2E": 2}
 BUILD_DATE, BUILD_TIME = b"Mar 14 2024", b"10:20:30"
 
@@ -192,19 +193,39 @@ def gen2_frame(pocket, message_id, body):
 
 class Gen2:
     """Each pocket answers a ping with its device information and a device info request with an
-    ACK."""
+    ACK. Reprogramming: a pocket ACKs the start request and reports READY, ACKs each image line
+    written to its flash, answers a read with its flash, and ACKs its reset; the reset of pocket
+    1, the last one, ends the session."""
 
     def __init__(self, args):
         self.args = args
+        self.flash = Flash(args)
 
     def step(self):
         header = read_exact(4)
         length = header[2] | header[3] << 8
         rest = read_exact(length - 4)
         pocket, message = header[0], rest[0]
-        if not 1 <= pocket <= self.args.pockets:
+        if not 1 <= pocket <= self.args.pockets or (message != GEN2_PING and self.flash.failing()):
             return
-        if message == GEN2_PING:
+        if message == GEN2_REPROG_START:
+            if pocket == 1:
+                self.flash.memory.clear()
+                self.flash.blocks = 0
+            send(gen2_frame(pocket, GEN2_ACK, [GEN2_REPROG_START]))
+            send(gen2_frame(pocket, GEN2_REPROG_READY, b""))
+        elif message == GEN2_DEVICE_WRITE:
+            address, size = struct.unpack("<IH", rest[2:8])
+            self.flash.write(address, rest[8:8 + size], pocket)
+            send(gen2_frame(pocket, GEN2_ACK, [GEN2_DEVICE_WRITE]))
+        elif message == GEN2_DEVICE_READ:
+            address, size = struct.unpack("<IH", rest[2:8])
+            send(gen2_frame(pocket, GEN2_DEVICE_READ, rest[1:8] + self.flash.read(address, size, pocket)))
+        elif message == GEN2_RESET:
+            send(gen2_frame(pocket, GEN2_ACK, [GEN2_RESET]))
+            if pocket == 1:
+                self.flash.save()
+        elif message == GEN2_PING:
             body = (bytes([0, self.args.pockets]) + self.args.version.encode()[:7].ljust(7, b"\0")
                     + BUILD_DATE + b" " + BUILD_TIME + b" " + bytes([pocket == self.args.battery, 0, 0])
                     + bytes([GEN2_TIERS[self.args.tier]]))

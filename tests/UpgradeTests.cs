@@ -182,6 +182,48 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         }
 
         [Fact]
+        public void Gen2PocketsAreReprogrammedLineByLine()
+        {
+            string store = Store("COM36");
+            using (new ChargerStandIn("COM36", "GEN2 V02.00 --pockets 2 --store " + store))
+            {
+                DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM36", "1606", 30, "0036", "Charger");
+                byte[] image = TestFirmware.Data(500, 41);
+                var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0x400, image));
+
+                RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2, null, lines, 90);
+
+                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal("Complete", final.Result.Message);
+                lock (Updates)
+                {
+                    Assert.Contains("Begin Prepare Pocket 2", Updates);
+                    Assert.Contains("TransferPocketImage", Updates);
+                }
+                Assert.Equal(image, File.ReadAllBytes(store + ".1"));
+                Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
+                Assert.True(SpinWait.SpinUntil(() => context.CurrentState is GEN2DeviceAvailableState && !context.IsUpgradeInProgress, 5000));
+                ChargerStandIn.Remove("COM36", "1606");
+            }
+        }
+
+        [Fact]
+        public void Gen2WithABatteryInAPocketIsNotReprogrammed()
+        {
+            using (new ChargerStandIn("COM37", "GEN2 V02.00 --pockets 2 --battery 2"))
+            {
+                DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM37", "1606", 30, "0037", "Charger");
+                var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(64, 42)));
+
+                RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2, null, lines, 30);
+
+                Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+                Assert.Equal("BatteryInPocketCannotReprogram", final.Result.Message);
+                ChargerStandIn.Remove("COM37", "1606");
+            }
+        }
+
+        [Fact]
         public void UnknownDeviceEndsDeviceIsNotFound()
         {
             GC.KeepAlive(ChargerStandIn.Devices);
