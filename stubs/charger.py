@@ -30,6 +30,12 @@ IMPRES_ACK, IMPRES_DEVICE_INFO, IMPRES_DEVICE_WRITE = 0x01, 0x03, 0x07
 IMPRES_REPROG_START, IMPRES_REPROG_READY, IMPRES_REPROG_END, IMPRES_DEVICE_FAIL = 0x09, 0x0A, 0x0B, 0x0C
 GEN2_ACK, GEN2_DEVICE_INFO, GEN2_PING = 0x01, 0x03, 0xFE
 GEN2_DEVICE_READ, GEN2_DEVICE_WRITE, GEN2_REPROG_START, GEN2_REPROG_READY, GEN2_RESET = 0x06, 0x07, 0x09, 0x0A, 0x17
+GEN2_ENTRY_MODE = 0xFF
+# GEN2E entry mode: command frames SOH, length, command, data, sum, ETX; data frames STX, length
+# (0 for 256), data, sum, ETX; answers STX, length, status, ..., sum, ETX.
+SOH, STX, ETX, STATUS_ACK, STATUS_NAK = 0x01, 0x02, 0x03, 0x06, 0x15
+ENTRY_BAUD_RATE, ENTRY_RESET, ENTRY_SIGNATURE, ENTRY_ERASE, ENTRY_PROGRAM, ENTRY_VERIFY = 0x9A, 0x00, 0xC0, 0x22, 0x40, 0x13
+CODE_FLASH_END = 0x1FFF
 GEN2_TIERS = {"GEN2": 0, "GEN2V": 1, "GEN2E": 2}
 BUILD_DATE, BUILD_TIME = b"Mar 14 2024", b"10:20:30"
 
@@ -182,6 +188,26 @@ class Impres:
             send(impres_frame(channel, IMPRES_DEVICE_INFO, body))
 
 
+def read_entry_command():
+    """The next command frame's command and data (a lone 0x00 is the sync byte)."""
+    while True:
+        start = read_exact(1)[0]
+        if start == SOH:
+            length = read_exact(1)[0]
+            frame = read_exact(length + 2)
+            return frame[0], frame[1:length]
+
+
+def read_entry_data():
+    header = read_exact(2)
+    length = header[1] or 256
+    return read_exact(length + 2)[:length]
+
+
+def address(data, offset):
+    return data[offset] | data[offset + 1] << 8 | data[offset + 2] << 16
+
+
 def gen2_frame(pocket, message_id, body):
     """to the program (0), from the pocket, 16-bit little-endian length of the whole frame, id,
     body, CRC."""
@@ -191,11 +217,19 @@ def gen2_frame(pocket, message_id, body):
     return frame + bytes([crc8(frame)])
 
 
+def entry_answer(*data):
+    frame = [STX, len(data)] + list(data)
+    return frame + [-sum(frame[1:]) & 0xFF, ETX]
+
+
 class Gen2:
     """Each pocket answers a ping with its device information and a device info request with an
     ACK. Reprogramming: a pocket ACKs the start request and reports READY, ACKs each image line
     written to its flash, answers a read with its flash, and ACKs its reset; the reset of pocket
-    1, the last one, ends the session."""
+    1, the last one, ends the session. A GEN2E enters its entry mode on message 0xFF: its
+    signature gives the code flash end (0x1FFF), it erases 1 KB blocks, programs and verifies
+    256-byte frames, and leaves the mode after the verification; --refuse makes it refuse the
+    erase."""
 
     def __init__(self, args):
         self.args = args
@@ -208,7 +242,10 @@ class Gen2:
         pocket, message = header[0], rest[0]
         if not 1 <= pocket <= self.args.pockets or (message != GEN2_PING and self.flash.failing()):
             return
-        if message == GEN2_REPROG_START:
+        if message == GEN2_ENTRY_MODE:
+            send(gen2_frame(pocket, GEN2_ACK, [GEN2_ENTRY_MODE]))
+            self.entry_mode()
+        elif message == GEN2_REPROG_START:
             if pocket == 1:
                 self.flash.memory.clear()
                 self.flash.blocks = 0
@@ -232,6 +269,42 @@ class Gen2:
             send(gen2_frame(pocket, GEN2_DEVICE_INFO, body))
         elif message == GEN2_DEVICE_INFO:
             send(gen2_frame(pocket, GEN2_ACK, [GEN2_DEVICE_INFO]))
+
+    def entry_mode(self):
+        while True:
+            command, data = read_entry_command()
+            if command == ENTRY_BAUD_RATE:
+                send(entry_answer(STATUS_ACK, 0, 0))
+            elif command in (ENTRY_RESET, ENTRY_SIGNATURE):
+                send(entry_answer(STATUS_ACK))
+                if command == ENTRY_SIGNATURE:
+                    signature = [0x10, 0x00, 0x06] + list(b"GEN2E     ") + [CODE_FLASH_END & 0xFF, CODE_FLASH_END >> 8, 0,
+                                                                             0xFF, 0x17, 0x0F, 1, 0, 0]
+                    send(entry_answer(*signature))
+            elif command == ENTRY_ERASE:
+                start = address(data, 0)
+                if self.args.refuse is not None:
+                    send(entry_answer(STATUS_NAK))
+                    return
+                for a in range(start, start + 1024):
+                    self.flash.memory.setdefault(0, {}).pop(a, None)
+                send(entry_answer(STATUS_ACK))
+            elif command in (ENTRY_PROGRAM, ENTRY_VERIFY):
+                start, end = address(data, 0), address(data, 3)
+                send(entry_answer(STATUS_ACK))
+                same = True
+                for chunk in range(start, end + 1, 256):
+                    block = read_entry_data()
+                    if command == ENTRY_PROGRAM:
+                        self.flash.write(chunk, block)
+                    else:
+                        same = self.flash.read(chunk, 256) == block
+                    send(entry_answer(STATUS_ACK, STATUS_ACK if same else STATUS_NAK))
+                if command == ENTRY_PROGRAM:
+                    send(entry_answer(STATUS_ACK))
+                    self.flash.save()
+                else:
+                    return
 
 
 def main():

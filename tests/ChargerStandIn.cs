@@ -24,14 +24,16 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         private readonly Process Socat;
         public readonly string Port;
 
-        public ChargerStandIn(string port, string arguments)
+        /// <param name="keepAcrossClose">false: socat, and the charger, end when the program closes
+        /// the port; true: they stay for the port to be opened again.</param>
+        public ChargerStandIn(string port, string arguments, bool keepAcrossClose = false)
         {
             Port = port;
             string link = Path.Combine(Environment.CurrentDirectory, port);
             File.Delete(link);
             string charger = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "charger.py");
             Socat = Process.Start(new ProcessStartInfo("socat",
-                string.Format("PTY,link={0},raw,echo=0,wait-slave \"EXEC:python3 {1} {2}\"", link, charger, arguments))
+                string.Format("PTY,link={0},raw,echo=0{3} \"EXEC:python3 {1} {2}\"", link, charger, arguments, keepAcrossClose ? "" : ",wait-slave"))
             {
                 UseShellExecute = false,
             });

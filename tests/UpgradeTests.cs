@@ -224,6 +224,49 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         }
 
         [Fact]
+        public void Gen2EIsProgrammedThroughItsEntryModeUpToTheCodeFlashEnd()
+        {
+            string store = Store("COM38");
+            using (new ChargerStandIn("COM38", "GEN2 V03.00 --pockets 1 --tier GEN2E --store " + store, true))
+            {
+                DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM38", "1606", 30, "0038", "Charger");
+                var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0x400, TestFirmware.Data(300, 51)),
+                    new KeyValuePair<int, byte[]>(0x1800, TestFirmware.Data(1024, 52)),
+                    new KeyValuePair<int, byte[]>(0x3000, TestFirmware.Data(64, 53)));
+
+                RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2E, null, lines, 90);
+
+                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal("Complete", final.Result.Message);
+                lock (Updates) Assert.Contains("TransferPocketImage", Updates);
+                byte[] image = new Reprogrammer().GetUpdateData(DeviceType.GEN2E, null, Path.Combine(Work, device.DeviceName + ".pocket")).PocketImage;
+                byte[] stored = File.ReadAllBytes(store + ".0");
+                // Blocks 1 (from 0x400) to 6 (to 0x1BFF): the data at 0x3000 lies past the code flash.
+                Assert.Equal(0x1C00 - 0x400, stored.Length);
+                Assert.Equal(image.Skip(0x400).Take(stored.Length), stored);
+                GEN2Adapter adapter = (GEN2Adapter)ChargerStandIn.Devices.GetContextByName(device.DeviceName).Adapter;
+                Assert.False(adapter.rts_status()); // the serial port is open again
+                ChargerStandIn.Remove("COM38", "1606");
+            }
+        }
+
+        [Fact]
+        public void Gen2EThatRefusesTheEraseEndsFailed()
+        {
+            using (new ChargerStandIn("COM39", "GEN2 V03.00 --pockets 1 --tier GEN2E --refuse 1", true))
+            {
+                DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM39", "1606", 30, "0039", "Charger");
+                var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(64, 54)));
+
+                RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2E, null, lines, 60);
+
+                Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+                Assert.Equal("ReprogrammingError", final.Result.Message);
+                ChargerStandIn.Remove("COM39", "1606");
+            }
+        }
+
+        [Fact]
         public void UnknownDeviceEndsDeviceIsNotFound()
         {
             GC.KeepAlive(ChargerStandIn.Devices);
