@@ -17,10 +17,16 @@ battery sits in pocket N), --silent (never answers), --store PATH, --fail-after 
 answering after N image blocks), --refuse CODE (refuses a reprogramming session with that fault
 code).
 When the program closes the port, socat ends and so does this stand-in.
+
+--port COMn --announce DEVICEID [--product NAME] plugs it in: it writes the PnP entity it is
+(DeviceID, Name "... (COMn)", and for the Cypress list the product name) as COMn.pnp in the
+working directory, where the System.Management and cyusbserial stand-ins read it, and removes
+the file when it ends.
 """
 import argparse
 import os
 import select
+import signal
 import struct
 import sys
 
@@ -319,8 +325,18 @@ def main():
     parser.add_argument("--store")
     parser.add_argument("--fail-after", type=int)
     parser.add_argument("--refuse", type=int)
+    parser.add_argument("--port")
+    parser.add_argument("--announce")
+    parser.add_argument("--product")
     args = parser.parse_args()
     charger = {"BDR": Bdr, "CIU": Impres, "DUC": Impres, "GEN2": Gen2}[args.family](args)
+    announcement = args.port + ".pnp" if args.announce else None
+    if announcement:
+        with open(announcement, "w") as entity:
+            entity.write("%s\nCharger stand-in (%s)\n" % (args.announce, args.port))
+            if args.product:
+                entity.write(args.product + "\n")
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     try:
         while True:
             if args.silent:
@@ -329,6 +345,9 @@ def main():
                 charger.step()
     except Closed:
         sys.stderr.write("charger: port closed\n")
+    finally:
+        if announcement and os.path.exists(announcement):
+            os.remove(announcement)
 
 
 if __name__ == "__main__":

@@ -24,6 +24,8 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         private readonly Process Socat;
         public readonly string Port;
 
+        /// <param name="arguments">charger.py's arguments; Mono's argument splitting unescapes a
+        /// backslash once and socat twice, so each is passed as eight.</param>
         /// <param name="keepAcrossClose">false: socat, and the charger, end when the program closes
         /// the port; true: they stay for the port to be opened again.</param>
         public ChargerStandIn(string port, string arguments, bool keepAcrossClose = false)
@@ -33,13 +35,15 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             File.Delete(link);
             string charger = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "charger.py");
             Socat = Process.Start(new ProcessStartInfo("socat",
-                string.Format("PTY,link={0},raw,echo=0{3} \"EXEC:python3 {1} {2}\"", link, charger, arguments, keepAcrossClose ? "" : ",wait-slave"))
+                string.Format("PTY,link={0},raw,echo=0{3} \"EXEC:python3 {1} {2}\"", link, charger,
+                    arguments.Replace(@"\", @"\\\\\\\\"), keepAcrossClose ? "" : ",wait-slave"))
             {
                 UseShellExecute = false,
             });
-            if (!SpinWait.SpinUntil(() => File.Exists(link), 5000))
+            string announced = arguments.Contains("--announce") ? link + ".pnp" : link;
+            if (!SpinWait.SpinUntil(() => File.Exists(link) && File.Exists(announced), 5000))
             {
-                throw new TimeoutException("socat did not link " + link);
+                throw new TimeoutException("socat did not start " + announced);
             }
         }
 
@@ -57,12 +61,18 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         /// </summary>
         public static DetectedDeviceArgs AddAndWait(string port, string pid, int seconds = 15, string serial = "", string product = "")
         {
+            return AddAndWait(new DeviceInfo(port, pid, serial, product), seconds);
+        }
+
+        public static DetectedDeviceArgs AddAndWait(DeviceInfo device, int seconds = 15)
+        {
+            string port = device.Port;
             var detected = new List<DetectedDeviceArgs>();
             EventHandler<DetectedDeviceArgs> handler = (sender, e) => { lock (detected) detected.Add(e); };
             EventSet.GetInstance().RealTimeDeviceEventHandler += handler;
             try
             {
-                Devices.DeviceHandler_AddDevice(new DeviceInfo(port, pid, serial, product), false);
+                Devices.DeviceHandler_AddDevice(device, false);
                 DetectedDeviceArgs found = null;
                 SpinWait.SpinUntil(() => { lock (detected) return (found = detected.Find(d => d.PortName == port)) != null; }, seconds * 1000);
                 return found;
@@ -80,6 +90,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
         public void Dispose()
         {
+            File.Delete(Path.Combine(Environment.CurrentDirectory, Port + ".pnp"));
             if (!Socat.HasExited)
             {
                 Socat.Kill();
