@@ -13,6 +13,13 @@ namespace Pritatro.IMPRESReprogrammer.UI
     /// <summary>
     /// Contains information about native win32 methods.
     /// </summary>
+    /// <summary>
+    /// Window messages.
+    /// </summary>
+    internal enum WM
+    {
+    }
+
     [System.Security.SuppressUnmanagedCodeSecurity]
     static class NativeMethods
     {
@@ -68,6 +75,8 @@ namespace Pritatro.IMPRESReprogrammer.UI
         [STAThread]
         public static void Main()
         {
+            // Logging as App.config's log4net section sets it (a file beside the exe).
+            log4net.Config.XmlConfigurator.Configure();
             // When this returns false another instance already holds the name, so Main returns
             // without creating or running an App.
             if (SingleInstance<App>.InitializeAsFirstInstance(Unique))

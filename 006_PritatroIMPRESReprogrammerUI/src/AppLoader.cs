@@ -132,7 +132,7 @@ namespace Pritatro.IMPRESReprogrammer.UI
             {
                 // UserData.xml is read on every call; if it is missing or unreadable, the last
                 // mode held is used, initially the enum default.
-                if (GetCheckVersionMode() == ChekVersionMode.Online)
+                if (GetCheckVersionMode() == ChekVersionMode.Auto)
                     DeviceViewModel.InstanceDevViewModel.CheckForLatestVersion(null);
 
                 // Create Firmware directory if it does not exists

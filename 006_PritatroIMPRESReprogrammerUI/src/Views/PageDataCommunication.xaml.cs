@@ -122,6 +122,11 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             }
         }
 
+        private void btnCheckVersion_Click(object sender, RoutedEventArgs e)
+        {
+            DeviceViewModel.InstanceDevViewModel.CheckForLatestVersion(message => tbNotification.Text = message);
+        }
+
         private void PopUpReprogram_StateChanged(object sender, EventArgs e)
         {
             if ((sender as Window).WindowState != WindowState.Minimized)
