@@ -24,8 +24,18 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         /// Get or Set Name of Device
         public string Name { get; set; }
 
-        /// Get or Set Type of Device
-        public string Type { get; set; }
+        /// Get or Set Type of Device; the list shows it, so a change is notified (a GEN2 charger
+        /// reports its tier after it is listed).
+        public string Type
+        {
+            get { return _Type; }
+            set
+            {
+                _Type = value;
+                OnPropertyChanged("Type");
+            }
+        }
+        private string _Type;
 
         /// Get or Set Port number of Device
         public string Port { get; set; }
@@ -39,8 +49,17 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         /// Get or Set Product of Device
         public string Product { get; set; }
 
-        /// Get or Set number of pocket
-        public uint? NumOfPocket { get; set; }
+        /// Get or Set number of pocket; notified, as the charger reports it after it is listed.
+        public uint? NumOfPocket
+        {
+            get { return _NumOfPocket; }
+            set
+            {
+                _NumOfPocket = value;
+                OnPropertyChanged("NumOfPocket");
+            }
+        }
+        private uint? _NumOfPocket;
 
         /// <summary>
         /// Gets or sets Version Number

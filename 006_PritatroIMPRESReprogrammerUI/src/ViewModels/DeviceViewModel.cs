@@ -132,7 +132,14 @@ namespace Pritatro.IMPRESReprogrammer.UI.ViewModels
             FileDownload download = new FileDownload();
             WebClient webclient = new WebClient();
             UpdateFile updateFile = null;
-            if (download.DownloadFile(FileDownload.UpdateServer, "UpdateFile.xml", AppDomain.CurrentDomain.BaseDirectory + "UpdateFile.xml", ref webclient))
+            string updateFileUri = string.Format("{0}/{1}", FileDownload.UpdateServer, "UpdateFile.xml");
+            // Where TLS to the server fails, wget fetches the file, as it does the firmware files.
+            if (download.BypassSecurityProtocol(updateFileUri))
+            {
+                download.DownloadUpdateFile(updateFileUri);
+                updateFile = download.GetFile();
+            }
+            else if (download.DownloadFile(FileDownload.UpdateServer, "UpdateFile.xml", AppDomain.CurrentDomain.BaseDirectory + "UpdateFile.xml", ref webclient))
             {
                 updateFile = download.GetFile();
             }
