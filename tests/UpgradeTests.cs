@@ -208,6 +208,22 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         }
 
         [Fact]
+        public void Gen2WhosePocketsAllStopAnsweringEndsWithReprogrammingError()
+        {
+            using (new ChargerStandIn("COM40", "GEN2 V02.00 --pockets 2 --fail-after 1"))
+            {
+                DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM40", "1606", 30, "0040", "Charger");
+                var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(64, 43)));
+
+                RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2, null, lines, 60);
+
+                Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+                Assert.Equal("ReprogrammingError", final.Result.Message);
+                ChargerStandIn.Remove("COM40", "1606");
+            }
+        }
+
+        [Fact]
         public void Gen2WithABatteryInAPocketIsNotReprogrammed()
         {
             using (new ChargerStandIn("COM37", "GEN2 V02.00 --pockets 2 --battery 2"))
