@@ -23,22 +23,20 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
                 image[i] = BlankFlash;
             }
             uint baseAddress = 0;
-            foreach (string rawLine in File.ReadLines(path))
+            foreach (string line in File.ReadLines(path))
             {
-                string line = rawLine.Trim();
-                if (!line.StartsWith(":"))
+                byte[] record = ParseRecord(line);
+                if (record == null)
                 {
                     continue;
                 }
-                byte[] record = new byte[(line.Length - 1) / 2];
-                byte sum = 0;
-                for (int i = 0; i < record.Length; i++)
-                {
-                    record[i] = Byte.Parse(line.Substring(1 + i * 2, 2), NumberStyles.AllowHexSpecifier);
-                    sum += record[i];
-                }
                 // Layout: length, address (2 bytes), type, data, checksum; all bytes sum to zero.
                 int length = record[0];
+                byte sum = 0;
+                foreach (byte value in record)
+                {
+                    sum += value;
+                }
                 if (record.Length != length + 5 || sum != 0)
                 {
                     throw new InvalidDataException("Bad HEX record: " + line);
@@ -67,6 +65,25 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
                         break;
                 }
             }
+        }
+
+        /// <summary>
+        /// The bytes of an Intel HEX record line (length, address, type, data, checksum), or null
+        /// for a line that is no record.
+        /// </summary>
+        public static byte[] ParseRecord(string line)
+        {
+            line = line.Trim();
+            if (!line.StartsWith(":") || line.Length < 11)
+            {
+                return null;
+            }
+            byte[] record = new byte[(line.Length - 1) / 2];
+            for (int i = 0; i < record.Length; i++)
+            {
+                record[i] = Byte.Parse(line.Substring(1 + i * 2, 2), NumberStyles.AllowHexSpecifier);
+            }
+            return record;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using Pritatro.IMPRESReprogrammer.CommonUtilsLib;
 
 namespace Pritatro.IMPRESReprogrammer.DeviceLib
@@ -77,7 +76,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         {
             while (LineNumber < HexLines.Count)
             {
-                byte[] record = ParseLine(HexLines[LineNumber++]);
+                byte[] record = HexFileTransformer.ParseRecord(HexLines[LineNumber++]);
                 if (record == null)
                 {
                     continue;
@@ -108,7 +107,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         {
             for (int i = LineNumber; i < HexLines.Count; i++)
             {
-                byte[] record = ParseLine(HexLines[i]);
+                byte[] record = HexFileTransformer.ParseRecord(HexLines[i]);
                 if (record != null && record[3] == 0x00)
                 {
                     return false;
@@ -134,25 +133,6 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 }
             }
             return true;
-        }
-
-        /// <summary>
-        /// The record's bytes (length, address, type, data, checksum), or null for a line that is
-        /// no record.
-        /// </summary>
-        private static byte[] ParseLine(string line)
-        {
-            line = line.Trim();
-            if (!line.StartsWith(":") || line.Length < 11)
-            {
-                return null;
-            }
-            byte[] record = new byte[(line.Length - 1) / 2];
-            for (int i = 0; i < record.Length; i++)
-            {
-                record[i] = byte.Parse(line.Substring(1 + i * 2, 2), NumberStyles.AllowHexSpecifier);
-            }
-            return record;
         }
     }
 }
