@@ -20,6 +20,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         private string _statusFileDownLoad;
         private string _statusReprogram;
         private bool _bIsUpdateInProgress;
+        private string _Type;
+        private uint? _NumOfPocket;
 
         /// Get or Set Name of Device
         public string Name { get; set; }
@@ -35,7 +37,6 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 OnPropertyChanged("Type");
             }
         }
-        private string _Type;
 
         /// Get or Set Port number of Device
         public string Port { get; set; }
@@ -59,7 +60,6 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 OnPropertyChanged("NumOfPocket");
             }
         }
-        private uint? _NumOfPocket;
 
         /// <summary>
         /// Gets or sets Version Number

@@ -11,15 +11,15 @@ using System.Windows;
 namespace Pritatro.IMPRESReprogrammer.UI
 {
     /// <summary>
-    /// Contains information about native win32 methods.
-    /// </summary>
-    /// <summary>
     /// Window messages.
     /// </summary>
     internal enum WM
     {
     }
 
+    /// <summary>
+    /// Contains information about native win32 methods.
+    /// </summary>
     [System.Security.SuppressUnmanagedCodeSecurity]
     static class NativeMethods
     {

@@ -67,7 +67,8 @@ namespace Pritatro.IMPRESReprogrammer.UI.Controls.UserControls
                 PritatroIMPRESLogger.log.Error(ex.Message);
             }
             // The event is marked handled even when an error occurs, so the Hyperlink never tries
-            // to navigate by itself without a NavigateUri.
+            // to navigate by itself to its NavigateUri, which is bound to the version text only so
+            // that RequestNavigate is raised.
             e.Handled = true;
         }
 
