@@ -97,18 +97,24 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             string wget = Path.Combine(Environment.CurrentDirectory, @".\wget.exe");
             File.Copy(Path.Combine(Base, "wget.exe"), wget, true);
 
-            byte[] pocket = TestFirmware.Data(5000, 3);
-            var files = new Dictionary<string, byte[]> { { "ciu_pocket_wget.bin", pocket } };
-            File.Delete(FirmwarePath("ciu_pocket_wget.bin"));
-            using (ServeUpdates(files, "ciu_usb_missing.bin", "ciu_pocket_wget.bin"))
+            byte[] usb = TestFirmware.Data(4000, 4), pocket = TestFirmware.Data(5000, 3);
+            var files = new Dictionary<string, byte[]> { { "ciu_usb_wget.bin", usb }, { "ciu_pocket_wget.bin", pocket } };
+            foreach (var name in files.Keys) File.Delete(FirmwarePath(name));
+            using (ServeUpdates(files, "ciu_usb_wget.bin", "ciu_pocket_wget.bin"))
             {
                 var download = new FileDownload();
                 var client = new WebClient();
                 Assert.True(download.DownloadFile(FileDownload.UpdateServer, "UpdateFile.xml", Base + "UpdateFile.xml", ref client));
-                string pocketPath = null;
+                string usbPath = null, pocketPath = null;
                 bool exists = false;
                 download.GetWgetDownloadedPocketFilePath(DeviceType.CIU, "2.0", ref pocketPath, ref exists);
                 Assert.Equal(pocket, File.ReadAllBytes(pocketPath));
+
+                // The page goes on to reprogram only when the fetched file is marked as there.
+                exists = false;
+                download.GetWgetDownloadedUSBFilePath(DeviceType.CIU, "2.0", ref usbPath, ref exists);
+                Assert.True(exists);
+                Assert.Equal(usb, File.ReadAllBytes(usbPath));
             }
         }
     }

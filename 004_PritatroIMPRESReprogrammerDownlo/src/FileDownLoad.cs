@@ -358,6 +358,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                     else if (AsyncWgetDownloadFile(FirmwareServer, file.FileName, firmwareFilePath))
                     {
                         txtUSBFile = firmwareFilePath;
+                        isFileExist = true;
                     }
                     else
                     {
