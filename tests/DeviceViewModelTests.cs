@@ -85,6 +85,36 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         }
 
         [Fact]
+        public void ChargersThatReportAfterTheCheckAreComparedWhenTheirVersionsArrive()
+        {
+            using (new ChargerStandIn("COM55", @"BDR 2.0.0 --silent --port COM55 --announce USB\VID_0CAD&PID_1602\0055", true))
+            using (new ChargerStandIn("COM56", @"BDR 1.10.0 --silent --port COM56 --announce USB\VID_0CAD&PID_1602\0056", true))
+            using (ServeVersions("1.10.0", "2.0.0"))
+            {
+                // At start the check runs before any charger has answered.
+                ViewModel.Getdevices();
+                DeviceInfo current = ViewModel.ListOfConnectedDevices.Single(d => d.Port == "COM55");
+                DeviceInfo old = ViewModel.ListOfConnectedDevices.Single(d => d.Port == "COM56");
+                ViewModel.CheckForLatestVersion(null);
+                Assert.False(current.HasVerDiff);
+                Assert.Equal(string.Empty, current.Recommendation);
+
+                // The stand-ins stay silent; the versions arrive as the device states send them.
+                EventSet.GetInstance().Fire(EventSet.DeviceVersionKey, null, new DetectedDeviceArgs(current.Name, "BDR", "COM55", "2.0.0", 0));
+                EventSet.GetInstance().Fire(EventSet.DeviceVersionKey, null, new DetectedDeviceArgs(old.Name, "BDR", "COM56", "1.10.0", 0));
+
+                Assert.False(current.HasVerDiff);
+                Assert.Equal("No update required", current.Recommendation);
+                Assert.True(old.HasVerDiff);
+                Assert.Equal("2.0.0", old.NewVersionNum);
+                Assert.Equal("Update recommended", old.Recommendation);
+
+                ChargerStandIn.Remove("COM55", "1602");
+                ChargerStandIn.Remove("COM56", "1602");
+            }
+        }
+
+        [Fact]
         public void PluggedChargerIsAddedAndRemovedAndStopClosesThePorts()
         {
             using (var charger = new ChargerStandIn("COM53", "CIU 1.02.0 --pockets 3"))

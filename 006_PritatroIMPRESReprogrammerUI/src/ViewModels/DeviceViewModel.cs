@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -25,6 +26,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.ViewModels
         private bool upgradeComplete = true;
         private bool isUpgradeEnabled;
         private bool isAllSelected;
+        private UpdateFile lastUpdateFile;
 
         private DeviceViewModel()
         {
@@ -124,8 +126,8 @@ namespace Pritatro.IMPRESReprogrammer.UI.ViewModels
 
         /// <summary>
         /// Reads UpdateFile.xml from the update server and gives each device the newest version
-        /// listed for its type and a recommendation. notify, when given, is told when the server
-        /// cannot be read.
+        /// listed for its type and a recommendation (a device that reports later gets them then).
+        /// notify, when given, is told when the server cannot be read.
         /// </summary>
         public void CheckForLatestVersion(Action<string> notify)
         {
@@ -136,6 +138,8 @@ namespace Pritatro.IMPRESReprogrammer.UI.ViewModels
             // Where TLS to the server fails, wget fetches the file, as it does the firmware files.
             if (download.BypassSecurityProtocol(updateFileUri))
             {
+                // wget would save beside an earlier UpdateFile.xml under another name.
+                File.Delete(AppDomain.CurrentDomain.BaseDirectory + "UpdateFile.xml");
                 download.DownloadUpdateFile(updateFileUri);
                 updateFile = download.GetFile();
             }
@@ -149,20 +153,30 @@ namespace Pritatro.IMPRESReprogrammer.UI.ViewModels
                 notify?.Invoke(GenUtils.GetResourceString("ID_SERVER_UNREACHABLE"));
                 return;
             }
+            lastUpdateFile = updateFile;
             foreach (DeviceInfo device in ListOfConnectedDevices)
             {
-                DeviceType type;
-                Device listed = Enum.TryParse(device.Type, out type) ? updateFile.Devices.FirstOrDefault(d => d.DeviceType == type) : null;
-                VersionInfo newest = listed == null ? null : listed.Versions.OrderBy(v => v.Text, Comparer<string>.Create(CompareVersions)).LastOrDefault();
-                if (newest == null)
-                {
-                    continue;
-                }
-                device.NewVersionNum = newest.Text;
-                device.HasVerDiff = CompareVersions(newest.Text, device.UIVersionNum) > 0;
-                device.Recommendation = GenUtils.GetResourceString(device.HasVerDiff ? "ID_RECOMENDATION_UPDATE" : "ID_RECOMENDATION_NO_UPDATE");
+                ShowNewestVersion(device);
             }
             EnableUpgradeButton();
+        }
+
+        /// <summary>
+        /// Gives the device the newest version that the last check read for its type, and a
+        /// recommendation; a device that has not reported its version yet is not compared.
+        /// </summary>
+        private void ShowNewestVersion(DeviceInfo device)
+        {
+            DeviceType type;
+            Device listed = lastUpdateFile != null && !string.IsNullOrEmpty(device.UIVersionNum) && Enum.TryParse(device.Type, out type) ? lastUpdateFile.Devices.FirstOrDefault(d => d.DeviceType == type) : null;
+            VersionInfo newest = listed == null ? null : listed.Versions.OrderBy(v => v.Text, Comparer<string>.Create(CompareVersions)).LastOrDefault();
+            if (newest == null)
+            {
+                return;
+            }
+            device.NewVersionNum = newest.Text;
+            device.HasVerDiff = CompareVersions(newest.Text, device.UIVersionNum) > 0;
+            device.Recommendation = GenUtils.GetResourceString(device.HasVerDiff ? "ID_RECOMENDATION_UPDATE" : "ID_RECOMENDATION_NO_UPDATE");
         }
 
         /// <summary>
@@ -227,7 +241,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.ViewModels
 
         /// <summary>
         /// A device answered: its version and pockets (and, for GEN2, the tier it reported) go to
-        /// the list, on the UI thread.
+        /// the list, with the newest version for them, on the UI thread.
         /// </summary>
         private void DeviceDetected(object sender, DetectedDeviceArgs e)
         {
@@ -241,6 +255,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.ViewModels
                     {
                         device.Type = e.Gen2Tier;
                     }
+                    ShowNewestVersion(device);
                 }
             };
             if (uiContext != null)
