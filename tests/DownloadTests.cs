@@ -87,6 +87,11 @@ namespace Pritatro.IMPRESReprogrammer.Tests
                 download.GetDownloadedPocketFilePath(DeviceType.CIU, "2.1", ref client, ref again, ref exists);
                 Assert.Equal(string.Empty, again);
                 Assert.False(exists);
+
+                // A type the update file does not list gets no file.
+                download.GetDownloadedUSBFilePath(DeviceType.BDR, "2.0", ref client, ref again, ref exists);
+                Assert.Equal(string.Empty, again);
+                Assert.False(exists);
             }
         }
 
@@ -97,17 +102,19 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             string wget = Path.Combine(Environment.CurrentDirectory, @".\wget.exe");
             File.Copy(Path.Combine(Base, "wget.exe"), wget, true);
 
-            byte[] usb = TestFirmware.Data(4000, 4), pocket = TestFirmware.Data(5000, 3);
+            // The pocket file is large enough for wget's progress to fill a pipe.
+            byte[] usb = TestFirmware.Data(4000, 4), pocket = TestFirmware.Data(64 << 20, 3);
             var files = new Dictionary<string, byte[]> { { "ciu_usb_wget.bin", usb }, { "ciu_pocket_wget.bin", pocket } };
             foreach (var name in files.Keys) File.Delete(FirmwarePath(name));
-            using (ServeUpdates(files, "ciu_usb_wget.bin", "ciu_pocket_wget.bin"))
+            File.Delete(FirmwarePath("ciu_usb_gone.bin"));
+            using (ServeUpdates(files, "ciu_usb_wget.bin", "ciu_pocket_wget.bin", "ciu_usb_gone.bin", "ciu_pocket_gone.bin"))
             {
                 var download = new FileDownload();
                 var client = new WebClient();
                 Assert.True(download.DownloadFile(FileDownload.UpdateServer, "UpdateFile.xml", Base + "UpdateFile.xml", ref client));
                 string usbPath = null, pocketPath = null;
                 bool exists = false;
-                download.GetWgetDownloadedPocketFilePath(DeviceType.CIU, "2.0", ref pocketPath, ref exists);
+                Assert.True(System.Threading.Tasks.Task.Run(() => download.GetWgetDownloadedPocketFilePath(DeviceType.CIU, "2.0", ref pocketPath, ref exists)).Wait(25000));
                 Assert.Equal(pocket, File.ReadAllBytes(pocketPath));
 
                 // The page goes on to reprogram only when the fetched file is marked as there.
@@ -115,6 +122,13 @@ namespace Pritatro.IMPRESReprogrammer.Tests
                 download.GetWgetDownloadedUSBFilePath(DeviceType.CIU, "2.0", ref usbPath, ref exists);
                 Assert.True(exists);
                 Assert.Equal(usb, File.ReadAllBytes(usbPath));
+
+                // A file the server does not have is not taken as downloaded, now or later.
+                exists = false;
+                download.GetWgetDownloadedUSBFilePath(DeviceType.CIU, "2.1", ref usbPath, ref exists);
+                Assert.False(exists);
+                Assert.Equal(string.Empty, usbPath);
+                Assert.False(File.Exists(FirmwarePath("ciu_usb_gone.bin")));
             }
         }
     }

@@ -65,14 +65,13 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.Arguments = QuoteArgument(remoteURI) + " -O " + QuoteArgument(targetDirectory);
             process.Start();
-            string standardOutput = "";
-            string standardError = "";
+            // Both pipes are read while wget runs, so neither fills and blocks it.
+            var standardOutput = process.StandardOutput.ReadToEndAsync();
+            var standardError = process.StandardError.ReadToEndAsync();
             int readWaitCount = 1;
             while (!process.HasExited)
             {
                 Thread.Sleep(1000);
-                standardOutput = process.StandardOutput.ReadToEnd();
-                standardError = process.StandardError.ReadToEnd();
                 readWaitCount++;
                 if(readWaitCount >= 30)
                 {
@@ -80,7 +79,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                     break;
                 }
             }
-            string result = "Standard Output : " + standardOutput + "\nStandard Error : " + standardError;
+            string result = "Standard Output : " + standardOutput.Result + "\nStandard Error : " + standardError.Result;
             process.Close();
 
             return result;
@@ -170,10 +169,14 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                 string totalPath = null;
                 totalPath = string.Format("{0}/{1}", remoteURI, inputFile);
                 string result = download.DownloadFirmwareFile(totalPath, outputFile);
-                if(result.Contains("unable to resolve host address") || result.Contains("Server Error"))
+                // wget prints "ERROR <status>: <reason>" for every error the server returns.
+                if(result.Contains("unable to resolve host address") || result.Contains("ERROR"))
                 {
                     PritatroIMPRESLogger.log.Error(string.Format("Wget Failed with result"));
                     PritatroIMPRESLogger.log.Error(string.Format("File Download failed. {0}", result));
+                    // wget leaves an empty file behind, which would later pass as downloaded.
+                    File.Delete(outputFile);
+                    return false;
                 }
                 
                 return true;
@@ -223,6 +226,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                 }
             }
             VersionInfo version = new VersionInfo();
+            if (device != null)
             foreach (VersionInfo ver in device.Versions)
             {
                 if (ver.Text == versionInfo)
@@ -277,6 +281,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                 }
             }
             VersionInfo version = new VersionInfo();
+            if (device != null)
             foreach (VersionInfo ver in device.Versions)
             {
                 if (ver.Text == versionInfo)
@@ -331,6 +336,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                 }
             }
             VersionInfo version = new VersionInfo();
+            if (device != null)
             foreach (VersionInfo ver in device.Versions)
             {
                 if (ver.Text == versionInfo)
@@ -386,6 +392,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
                 }
             }
             VersionInfo version = new VersionInfo();
+            if (device != null)
             foreach (VersionInfo ver in device.Versions)
             {
                 if (ver.Text == versionInfo)
@@ -430,10 +437,10 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(UpdateFile));
-                TextReader tr = new StreamReader(System.AppDomain.CurrentDomain.BaseDirectory + "UpdateFile.xml");
-                UpdateFile result = (UpdateFile)serializer.Deserialize(tr);
-                tr.Close();
-                return result;
+                using (TextReader tr = new StreamReader(System.AppDomain.CurrentDomain.BaseDirectory + "UpdateFile.xml"))
+                {
+                    return (UpdateFile)serializer.Deserialize(tr);
+                }
             }
             catch (Exception ex)
             {
