@@ -33,6 +33,21 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         }
 
         [Fact]
+        public void DictionaryCanBeWalkedWhileItChanges()
+        {
+            var table = new ThreadSafeDictionary<int, int>();
+            table.Add(1, 1);
+            table.Add(2, 2);
+
+            foreach (var pair in table.AsEnumerable())
+            {
+                table.Add(pair.Key + 10, 0);
+            }
+
+            Assert.True(table.ContainKey(12));
+        }
+
+        [Fact]
         public void UnansweredResultIsDroppedWithItsSessionOnTheThirdTick()
         {
             var token = new SessionToken { TTL = 2 };

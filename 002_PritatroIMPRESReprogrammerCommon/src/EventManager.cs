@@ -17,9 +17,11 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
     {
         public static string Compute(string data)
         {
-            var sha = new System.Security.Cryptography.SHA1CryptoServiceProvider();
-            return BitConverter.ToString(sha.ComputeHash(
-                System.Text.Encoding.Default.GetBytes(data)));
+            using (var sha = new System.Security.Cryptography.SHA1CryptoServiceProvider())
+            {
+                return BitConverter.ToString(sha.ComputeHash(
+                    System.Text.Encoding.Default.GetBytes(data)));
+            }
         }
 
         public static string Compute(Type t)
@@ -320,8 +322,17 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
                 catch (GenericException<int>)
                 {
                     // This exception type is treated as a recovery. Events are re-registered at
-                    // once, with no wait, and no message is handled.
-                    RefreshEvents();
+                    // once, with no wait, and no message is handled. If that fails, the next
+                    // successful receive tries again.
+                    try
+                    {
+                        RefreshEvents();
+                    }
+                    catch
+                    {
+                        isNetException = true;
+                        continue;
+                    }
                     isNetException = false;
                     if (OnRecovered != null)
                     {

@@ -40,9 +40,12 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
 
         public static EventSet GetInstance()
         {
-            if (Instance == null)
+            lock (LockObject)
             {
-                Instance = new EventSet();
+                if (Instance == null)
+                {
+                    Instance = new EventSet();
+                }
             }
 
             return Instance;

@@ -39,8 +39,9 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
                         // checksum must wrap to zero. Example: length 02, address 0100, type 00,
                         // data 10 20 sum to 0x33, so the stored byte must be 0xCD.
                         chsum = (byte)(data_len + (byte)((addr >> 8)) + (addr & 0xff) + type);
-                        // Records with zero length skip the checksum check and add nothing.
-                        if (data_len > 0)
+                        // Only data records (type 00) add to the image; other records and records
+                        // with zero length skip the checksum check and add nothing.
+                        if (data_len > 0 && type == 0)
                         {
                             // The first data record's address becomes the image start. Nothing
                             // before it is stored.
@@ -102,8 +103,8 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
             }
         }
         /// <summary>
-        /// Lines shorter than 10 characters yield all zeros. Fields are parsed in order, and a hex
-        /// error leaves that field and the later ones at zero.
+        /// Lines shorter than 10 characters yield all zeros. A hex error in a field throws, so the
+        /// file is not read as complete.
         /// </summary>
         private static void ParseString(string content, out uint length, out uint address, out uint type)
         {
@@ -122,7 +123,7 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
             }
             catch
             {
-                return;
+                throw;
             }
         }
     }

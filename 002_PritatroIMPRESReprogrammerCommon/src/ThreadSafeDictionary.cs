@@ -61,15 +61,18 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
         {
             lock (List)
             {
-                // The lock covers only creating the enumerable. Iterating it runs outside the
-                // lock.
-                return List.AsEnumerable();
+                // A copy taken under the lock, so iterating it is safe while others change the
+                // dictionary.
+                return List.ToList();
             }
         }
 
         public bool ContainKey(TKey key)
         {
-            return List.ContainsKey(key);
+            lock (List)
+            {
+                return List.ContainsKey(key);
+            }
         }
     }
 }
