@@ -62,7 +62,10 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         public void BdrFirmwareIsReadAsHfx()
         {
             byte[] image = TestFirmware.Data(512, 9);
-            string usb = Encrypted("bdr.hfx", TestFirmware.HfxLines(0x0000, image));
+            var lines = TestFirmware.HfxLines(0x0000, image);
+            // An address record among the data records adds nothing to the image.
+            lines.Insert(1, TestFirmware.Record(0, 4, new byte[] { 0, 0 }));
+            string usb = Encrypted("bdr.hfx", lines);
 
             FirmwareData data = new Reprogrammer().GetUpdateData(DeviceType.BDR, usb, null);
 
@@ -71,15 +74,16 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         }
 
         [Fact]
-        public void BadChecksumGivesNoImage()
+        public void FileThatCannotBeReadFailsTheLoad()
         {
             var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(32, 4)));
             lines[0] = lines[0].Substring(0, lines[0].Length - 2) + "00";
             string pocket = Encrypted("bad.hex", lines);
+            string usb = Path.Combine(Work, "plain.hex");
+            File.WriteAllLines(usb, TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(32, 4))));
 
-            FirmwareData data = new Reprogrammer().GetUpdateData(DeviceType.CIU, null, pocket);
-
-            Assert.Null(data.PocketImage);
+            Assert.ThrowsAny<Exception>(() => new Reprogrammer().GetUpdateData(DeviceType.CIU, null, pocket));
+            Assert.ThrowsAny<Exception>(() => new Reprogrammer().GetUpdateData(DeviceType.CIU, usb, null));
             AssertNoDecryptedCopies();
         }
     }

@@ -118,8 +118,10 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
                             // whole decrypted Pocket/BT file.
                             data.HexFile.Add(strLine);
                             // Intel HEX layout: ':' at index 0, byte count in chars 1-2, address
-                            // in 3-6, record type in 7-8. Any line shorter than 9 characters
-                            // throws here, which drops to the catch and leaves ImageSize unset.
+                            // in 3-6, record type in 7-8. A shorter line, such as a blank one,
+                            // holds no record and adds nothing.
+                            if (strLine.Length < 9)
+                                continue;
                             strHex = strLine.Substring(1, 2);
                             // Only type 00 (data) records add to the size; address, end-of-file
                             // and other records are skipped. For example, two data lines with
@@ -136,9 +138,10 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
             }
             catch (Exception ex)
             {
-                // Errors are logged and swallowed, so callers get a partly filled FirmwareData
-                // with null images, never an exception.
+                // Errors are logged and passed on, so no caller takes a partly filled FirmwareData
+                // for a loaded one.
                 PritatroIMPRESLogger.log.Error(ex.Message);
+                throw;
             }
             finally
             {
@@ -185,7 +188,8 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
                 byte[] GorillaImage = new byte[(128 * 1024)];
                 HxfFileTransformer tTransformer = new HxfFileTransformer();                
                 GorillaImage = tTransformer.LoadHxfFile(filePath.Trim());
-                return GorillaImage;                
+                // LoadHxfFile gives null for a file it cannot read.
+                return GorillaImage ?? throw new InvalidDataException("Bad HFX file: " + filePath);
             }
             return null;
         }
