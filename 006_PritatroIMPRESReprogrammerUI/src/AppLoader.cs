@@ -245,9 +245,11 @@ namespace Pritatro.IMPRESReprogrammer.UI
                 XmlSerializer deserializer = new XmlSerializer(typeof(UserData));
                 // The path is built from the executable folder, so the working directory does not
                 // affect which file is read.
-                TextReader reader = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + "UserData.xml");
-                UserData userData = (UserData)deserializer.Deserialize(reader);
-                reader.Close();
+                UserData userData;
+                using (TextReader reader = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + "UserData.xml"))
+                {
+                    userData = (UserData)deserializer.Deserialize(reader);
+                }
                 // Stored in the field so a later failed read falls back to the last value read
                 // successfully.
                 chekVersionMode = userData.ChekVersion;

@@ -367,15 +367,14 @@ namespace Pritatro.IMPRESReprogrammer.UI
                     try
                     {
                         // The device service is restarted only when it is installed and currently
-                        // stopped. WaitForStatus has no timeout, so closing can block until the
-                        // service reports Running.
+                        // stopped. A service that is not Running within 30 s is only logged.
                         if (DoesServiceExist("Pritatro IMPRES Fleet Management Device Service"))
                         {
                             ServiceController sc = new ServiceController("Pritatro IMPRES Fleet Management Device Service");
                             if (sc.Status == ServiceControllerStatus.Stopped)
                             {
                                 sc.Start();
-                                sc.WaitForStatus(ServiceControllerStatus.Running);
+                                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                             }
                         }
                     }

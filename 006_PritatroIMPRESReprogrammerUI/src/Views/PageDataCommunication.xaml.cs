@@ -58,6 +58,9 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             new SendOrPostCallback(delegate (object d)
             {
                 timer.Stop();
+                // The next device gets a request of its own, so a late reply to this one is not
+                // taken for it.
+                programEvent = new ProgramingEvent(SitePointHelper.TheSite, SitePointHelper.AnySite);
                 foreach (var CurrentDevice in DeviceViewModel.InstanceDevViewModel.ListOfRepDevices.Where(x => x.bIsUpdateInProgress == true))
                 {
                     CurrentDevice.statusReprogram = GenUtils.GetResourceString("UpdateTimeout");
@@ -138,6 +141,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
 
                 }
             }
+            else
             foreach (var currentWindow in Application.Current.Windows.OfType<MainWindow>())
             {
                 var mainWindow = (MainWindow)currentWindow;
@@ -155,8 +159,14 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                 if (isFileExist)
                 {
                     DeviceViewModel.InstanceDevViewModel.ListOfRepDevices[nDeviceCount].statusFileDownLoad = GenUtils.GetResourceString("ID_FILE_EXISTS");
-                    PrepareProgrammingData(DeviceViewModel.InstanceDevViewModel.ListOfRepDevices[nDeviceCount] , ref programEvent);
-                    InitiateReprogramming(nDeviceCount);
+                    if (PrepareProgrammingData(DeviceViewModel.InstanceDevViewModel.ListOfRepDevices[nDeviceCount] , ref programEvent))
+                        InitiateReprogramming(nDeviceCount);
+                }
+                else
+                {
+                    // A download under way restarts the timer with its progress; a device that got
+                    // no file times out, and the next device follows.
+                    timer.Start();
                 }
             }), null);
         }
@@ -226,6 +236,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             }
             catch (Exception ex)
             {
+                isFileExist = false;
                 PritatroIMPRESLogger.log.Error(ex.Message);
             }
         }
@@ -236,7 +247,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             timer.Start();
         }
 
-        private void PrepareProgrammingData(DeviceInfo deviceInfo, ref ProgramingEvent programevent)
+        private bool PrepareProgrammingData(DeviceInfo deviceInfo, ref ProgramingEvent programevent)
         {
             try
             {
@@ -252,10 +263,14 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                 programevent.hexfile = fwData.HexFile;
                 uSBFilePath = string.Empty;
                 pocketFilePath = string.Empty;
+                return true;
             }
             catch (Exception ex)
             {
                 PritatroIMPRESLogger.log.Error(ex.Message);
+                // The device fails; the event still holds another device's firmware.
+                Complete(new RemoteEventArgs { Result = new DefaultAsyncRemoteResult { State = AsyncRemoteState.Failed }, SessionId = programevent.Token });
+                return false;
             }
         }
 
@@ -286,6 +301,9 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background,
             new SendOrPostCallback(delegate (object d)
             {
+                // A reply to a request that already timed out.
+                if (e.SessionId != programEvent.Token)
+                    return;
                 if (e.Result.State == AsyncRemoteState.Completed)
                 {
                     timer.Stop();
@@ -406,7 +424,8 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                     {
                         CurrentDevice.statusFileDownLoad = GenUtils.GetResourceString("ID_DOWNLOAD_SUCCESSFUL");
                         CurrentDevice.Progress = 100;
-                        PrepareProgrammingData(CurrentDevice, ref programEvent);
+                        if (!PrepareProgrammingData(CurrentDevice, ref programEvent))
+                            return;
                     }
 
                     RemoteEventManager.InstanceRemoteEventManager.RaiseEvent(programEvent, eventResult);
@@ -490,7 +509,8 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                     }
                     else
                     {
-                     PrepareProgrammingData(CurrentDevice, ref programEvent);
+                     if (!PrepareProgrammingData(CurrentDevice, ref programEvent))
+                         continue;
                      RemoteEventManager.InstanceRemoteEventManager.RaiseEvent(programEvent, eventResult);
                         timer.Start();
                     }

@@ -86,9 +86,10 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
 
         private void BtnOk_Click(object sender, RoutedEventArgs e)
         {
-            // The reset runs before Close, so the list is cleared even when Window_Closing cancels
-            // the close.
-            RefreshPopUp();
+            // The list is cleared only when the close goes through; Window_Closing cancels it
+            // while the upgrade runs.
+            if (DeviceViewModel.InstanceDevViewModel.UpgradeComplete)
+                RefreshPopUp();
             this.Close();
         }
         private void RefreshPopUp()

@@ -108,9 +108,14 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             psi.CreateNoWindow = true;
             using (Process myProcess = Process.Start(psi))
             {
-                // Blocks the UI thread until the downloader exits. The dialog then closes whatever
-                // the outcome.
+                // Blocks the UI thread until the downloader exits. On a failure the dialog stays
+                // open, so the programming can be tried again.
                 myProcess.WaitForExit();
+                if (myProcess.ExitCode != 0)
+                {
+                    PritatroIMPRESLogger.log.Error("fwDownload failed with exit code " + myProcess.ExitCode);
+                    return;
+                }
             }
             Close();
         }

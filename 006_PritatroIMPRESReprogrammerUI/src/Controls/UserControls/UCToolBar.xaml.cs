@@ -73,9 +73,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Controls.UserControls
             try
             {
                 //Find file path
-                string binaryLocation = Directory
-                                    .GetCurrentDirectory()
-                                    .ToString();
+                string binaryLocation = AppDomain.CurrentDomain.BaseDirectory;
 
                 PritatroIMPRESLogger.log.Info(binaryLocation);
                 ProcessStartInfo psinfo;
