@@ -15,7 +15,7 @@ DeviceLib/MessageIds.cs).
 Options: --pockets N, --id N (manufacture number), --tier GEN2|GEN2V|GEN2E, --battery N (a
 battery sits in pocket N), --silent (never answers), --store PATH, --fail-after N (stops
 answering after N image blocks), --refuse CODE (refuses a reprogramming session with that fault
-code).
+code), --fail-flash CODE (CIU and DUC: ends a session with that fault in place of REPROG_END).
 When the program closes the port, socat ends and so does this stand-in.
 
 --port COMn --announce DEVICEID [--product NAME] plugs it in: it writes the PnP entity it is
@@ -168,7 +168,10 @@ class Impres:
         if self.session and self.flash.blocks and not self.flash.failing() and not select.select([0], [], [], 1.0)[0]:
             self.session = False
             self.flash.save()
-            send(impres_frame(0, IMPRES_REPROG_END, b""))
+            if self.args.fail_flash is not None:
+                send(impres_frame(0, IMPRES_DEVICE_FAIL, [self.args.fail_flash]))
+            else:
+                send(impres_frame(0, IMPRES_REPROG_END, b""))
             return
         header = read_exact(4)
         length = header[1] | header[2] << 8
@@ -325,6 +328,7 @@ def main():
     parser.add_argument("--store")
     parser.add_argument("--fail-after", type=int)
     parser.add_argument("--refuse", type=int)
+    parser.add_argument("--fail-flash", type=int)
     parser.add_argument("--port")
     parser.add_argument("--announce")
     parser.add_argument("--product")

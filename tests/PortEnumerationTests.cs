@@ -54,5 +54,16 @@ namespace Pritatro.IMPRESReprogrammer.Tests
                 Assert.Null(ChargerStandIn.Devices.GetPortInfoOnRemoving("1603", notification));
             }
         }
+
+        [Fact]
+        public void PluggedGen2MissingFromTheCypressListIsNotMappedToAnotherPort()
+        {
+            using (new ChargerStandIn("COM45", @"GEN2 V04.20 --pockets 1 --port COM45 --announce USB\VID_0CAD&PID_1608\G45", true))
+            using (new ChargerStandIn("COM46", @"BDR 4.1.0 --port COM46 --announce USB\VID_0CAD&PID_1602\0046", true))
+            {
+                Assert.Null(ChargerStandIn.Devices.GetPortInfoOnAdding("1608", @"USB#VID_0CAD&PID_1608#G45#{a5dcbf10-6530-11d2-901f-00c04fb951ed}"));
+                Assert.Equal("COM46", ChargerStandIn.Devices.GetPortInfoOnAdding("1602", @"USB#VID_0CAD&PID_1602#0046#{a5dcbf10-6530-11d2-901f-00c04fb951ed}").Port);
+            }
+        }
     }
 }

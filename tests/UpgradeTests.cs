@@ -120,7 +120,8 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             {
                 DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM33", "1603");
                 byte[] low = TestFirmware.Data(700, 21), high = TestFirmware.Data(100, 22);
-                var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, low), new KeyValuePair<int, byte[]>(0x2000, high));
+                // The block at 0x1000 differs from blank flash only in its first byte.
+                var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, low), new KeyValuePair<int, byte[]>(0x1000, new byte[] { 0x5A }), new KeyValuePair<int, byte[]>(0x2000, high));
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.CIU, lines, null, 60);
 
@@ -142,7 +143,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             using (new ChargerStandIn("COM34", "DUC 1.00.0 --pockets 2 --store " + store))
             {
                 DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM34", "1604");
-                var usbLines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(600, 31)));
+                var usbLines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(600, 31)), new KeyValuePair<int, byte[]>(0x400, new byte[] { 0x5A }));
                 var pocketLines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0x100, TestFirmware.Data(900, 32)));
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.DUC, usbLines, pocketLines, 60);
@@ -155,7 +156,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
                     Assert.Contains("TransferPocketImage", Updates);
                 }
                 FirmwareData data = new Reprogrammer().GetUpdateData(DeviceType.DUC, Path.Combine(Work, device.DeviceName + ".usb"), Path.Combine(Work, device.DeviceName + ".pocket"));
-                AssertStored(data.USBImage, new byte[600], store + ".0");
+                AssertStored(data.USBImage, new byte[0x401], store + ".0");
                 AssertStored(data.PocketImage.Skip(0x100).ToArray(), new byte[900], store + ".1");
                 Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
                 Assert.True(SpinWait.SpinUntil(() => context.CurrentState is DUCDeviceAvailableState, 5000));
@@ -163,21 +164,23 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             }
         }
 
-        [Fact]
-        public void CiuThatRefusesTheSessionEndsWithItsFault()
+        [Theory]
+        [InlineData("COM35", "--refuse 1", "PocketNotAvailable")] // refused at the start
+        [InlineData("COM49", "--fail-flash 9", "ReprogrammingError")] // failed while flashing
+        public void CiuThatFailsTheSessionEndsWithItsFault(string port, string fault, string message)
         {
-            using (new ChargerStandIn("COM35", "CIU 1.00.0 --pockets 1 --refuse 1"))
+            using (new ChargerStandIn(port, "CIU 1.00.0 --pockets 1 " + fault))
             {
-                DetectedDeviceArgs device = ChargerStandIn.AddAndWait("COM35", "1603");
+                DetectedDeviceArgs device = ChargerStandIn.AddAndWait(port, "1603");
                 var lines = TestFirmware.HexLines(new KeyValuePair<int, byte[]>(0, TestFirmware.Data(300, 23)));
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.CIU, lines, null, 30);
 
                 Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
-                Assert.Equal("PocketNotAvailable", final.Result.Message);
+                Assert.Equal(message, final.Result.Message);
                 Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
                 Assert.True(SpinWait.SpinUntil(() => context.CurrentState is CIUDeviceAvailableState, 5000));
-                ChargerStandIn.Remove("COM35", "1603");
+                ChargerStandIn.Remove(port, "1603");
             }
         }
 

@@ -179,6 +179,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         state.ConnectMessage = MessageType.DisconnectBattery;
                         state.PocketNumber = 1;
                         state.DeviceName = Context.Adapter.DeviceName;
+                        Context.AddMessage(state);
                         break;
                     }
                 case BDR_MSG.MSG_DEVICE_REPROGRAM_BEGIN:

@@ -62,7 +62,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             bool eraseSus = (Context.Adapter as BDRAdapter).SendEraseSector(BDRUpdater.LATEST_SW_SECTOR);
             PritatroIMPRESLogger.log.Info("DoEntry BDRDeviceReprogrammingState eraseSus = " + Convert.ToString(eraseSus));
             result = new DefaultAsyncRemoteResult();
-            // If the erase fails, no block is sent. Setting End and calling HandleEnd moves the
+            // If the erase fails, no block is sent. Setting Fail and calling HandleEnd moves the
             // device to the available state, so the failure is reported first.
             if (!eraseSus)
             {
@@ -75,7 +75,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 EventMngr.Response(_bdrUpdater.updateEvent, result);
 
                 // set Reprogram state to fail
-                _bdrUpdater.State = BDRUpdateState.End;
+                _bdrUpdater.State = BDRUpdateState.Fail;
                 HandleEnd(Context);
                 return;
             }

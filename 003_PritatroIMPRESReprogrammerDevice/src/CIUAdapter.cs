@@ -440,9 +440,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         private bool BlankCheck(byte[] image, int len)
         {
             bool blank = true;
-            // Index 0 is never checked, so a one-byte block, or a block that differs only in its
-            // first byte, counts as blank.
-            while (len > 1 && blank)
+            // Every byte down to index 0 is checked.
+            while (len > 0 && blank)
             {
                 len--;
                 blank = (image[len] == 0xFF);

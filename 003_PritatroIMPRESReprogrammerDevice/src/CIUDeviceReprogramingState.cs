@@ -237,6 +237,11 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
                             Context.TimeoutStart(150);
                         }
+                        else
+                        {
+                            // Any other message keeps the wait for READY going.
+                            Context.TimeoutStart(150);
+                        }
                         break;
                     }
                 case CiuUpdateState.InUSBPrograming:
@@ -332,6 +337,18 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             var availableState = new CIUDeviceAvailableState();
                             Context.SetState(availableState);
                         }
+                        else if (stateMessageReceived == CIU_MSG.MSG_DEVICE_FAIL)
+                        {
+                            // The device could not finish flashing: its fault ends the update.
+                            var remoteResult = new DefaultAsyncRemoteResult();
+                            remoteResult.IsCompleted = true;
+                            remoteResult.ProgressRatio = ciuUpdater.Progress;
+                            remoteResult.Message = AnalysisFaultMsg(stateMsg.RecvBuffer.GetBytes());
+                            remoteResult.State = AsyncRemoteState.RemoteException;
+                            EventMngr.Response(ciuUpdater.updateEvent, remoteResult);
+                            ciuUpdater.State = CiuUpdateState.End;
+                            Context.TimeoutStart(150);
+                        }
                         else
                         {
                             TimeSpan ts = DateTime.Now.Subtract(flashBeginTime);
@@ -339,12 +356,22 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             var remoteResult = new DefaultAsyncRemoteResult();
                             remoteResult.IsCompleted = false;
                             // A rough estimate of one percent for every three elapsed seconds, for
-                            // example 90 s gives 30. Only minutes and seconds are counted, and
-                            // nothing caps the value at 100.
+                            // example 90 s gives 30. Only minutes and seconds are counted.
                             ciuUpdater.Progress = (ts.Minutes * 60 + ts.Seconds) / 3;
                             remoteResult.Message = "flashing";
                             remoteResult.ProgressRatio = ciuUpdater.Progress;
                             EventMngr.Response(ciuUpdater.updateEvent, remoteResult);
+                            // Past 100 the wait is given up with an UpdateTimeout result.
+                            if (ciuUpdater.Progress > 100)
+                            {
+                                remoteResult = new DefaultAsyncRemoteResult();
+                                remoteResult.IsCompleted = true;
+                                remoteResult.State = AsyncRemoteState.InterruptFinished;
+                                remoteResult.Message = "UpdateTimeout";
+                                remoteResult.ProgressRatio = ciuUpdater.Progress;
+                                EventMngr.Response(ciuUpdater.updateEvent, remoteResult);
+                                ciuUpdater.State = CiuUpdateState.End;
+                            }
                             Context.TimeoutStart(5000);
                         }
                         break;

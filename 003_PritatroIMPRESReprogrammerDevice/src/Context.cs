@@ -20,11 +20,14 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         private const int TimeoutInterval = 1000; //1000msec (1sec)
 
         // Timer interval is incremented by 100 Milli Seconds on every iteration
-        private static int ChargerConnectedTimeout = 0;
+        private int ChargerConnectedTimeout = 0;
 
         // Lock to Update the interval of ChargerConnectedTimeout
         private object connectedTimeoutLock = new object();
         private const int ChargerConnectedTimeoutInterval = 5000;
+
+        // Held while a message is processed and while the charger check changes the state
+        private readonly object stateLock = new object();
 
         // Device Information variables
         private DeviceInfo _DeviceNode = new DeviceInfo();
@@ -331,12 +334,14 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 object message = MessageList.Dequeue();
                 if (message != null)
                 {
+                    lock (stateLock)
                     try
                     {
                         CurrentState.ProcessMessage(message, this);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        PritatroIMPRESLogger.log.Error(ex.Message);
                         // Any exception from a state resets the machine to the available state for
                         // the adapter's product id; unknown ids leave the current state unchanged.
                         if (Adapter != null)
@@ -484,8 +489,6 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         /// </summary>
         public void ResetChargerConnectedTimeout()
         {
-            // The counter is static, so a reset here also clears the count seen by every other
-            // context's charger check.
             lock (connectedTimeoutLock)
             {
                 ChargerConnectedTimeout = 0;
@@ -551,9 +554,12 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         if (adapter.IsChargerPresent)
                         {
                             GEN2CheckChargerConnectedState state = new GEN2CheckChargerConnectedState();
-                            // SetState runs on this background task, at the same time as
-                            // ProcessMessage may be using CurrentState.
-                            SetState(state);
+                            // SetState runs on this background task; the lock keeps it apart from
+                            // ProcessMessage.
+                            lock (stateLock)
+                            {
+                                SetState(state);
+                            }
                         }
                     }
                 }

@@ -394,13 +394,12 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         }
 
         /// <summary>
-        /// Checks from the end toward the start; the loop stops with len at 1, so byte 0 is never
-        /// examined and a one-byte block always counts as blank.
+        /// Checks from the end toward the start, down to byte 0.
         /// </summary>
         private bool BlankCheck(byte[] image, int len)
         {
             bool bReturn = true;
-            while (len > 1 && bReturn == true)
+            while (len > 0 && bReturn == true)
             {
                 len--;
                 bReturn = (image[len] == 0xff);

@@ -182,6 +182,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     Context.Adapter.WriteMessage(stateMessage);
                     stateMessage.ConnectMessage = MessageType.DisconnectBattery;
                     stateMessage.DeviceName = Context.Adapter.DeviceName;
+                    Context.AddMessage(stateMessage);
                     break;
                 case DUC_MSG.MSG_DEVICE_REPROGRAM_BEGIN:
                     {

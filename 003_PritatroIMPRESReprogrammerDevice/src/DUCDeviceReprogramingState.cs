@@ -184,6 +184,11 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             ducUpdater.State = DucUpdateState.InUSBPrograming;
                             Context.TimeoutStart(150);
                         }
+                        else
+                        {
+                            // Any other message keeps the wait for READY going.
+                            Context.TimeoutStart(150);
+                        }
                     }
                     break;
                 case DucUpdateState.InUSBPrograming:

@@ -179,6 +179,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
                     // Find the device type from the PID in the DeviceId
                     portType = string.Empty;
+                    serial = string.Empty;
+                    devDescription = string.Empty;
                     // The PID is matched as a substring of the VID&PID segment, and the first
                     // match in the array wins.
                     foreach (string pid in Pids)
@@ -375,6 +377,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                                     break;
                                                 }
                                             }
+                                            // Without a description this port is not taken, and
+                                            // the search goes on.
+                                            PortName = string.Empty;
                                         }
                                     }
                                 }
@@ -755,12 +760,15 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             // EnumPorts.
             IsPickingThreadRunning = false;
             IsProcessThreadRunning = false;
-            foreach (var com in ComManagerList)
+            lock (ComManagerList)
             {
-                com.Value.Context.Stop();
-            }
+                foreach (var com in ComManagerList)
+                {
+                    com.Value.Context.Stop();
+                }
 
-            ComManagerList.Clear();
+                ComManagerList.Clear();
+            }
         }
     }
 }

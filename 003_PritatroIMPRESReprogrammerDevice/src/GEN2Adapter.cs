@@ -297,14 +297,14 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             return false;
         }
 
-        public static bool FM_Using_Attention_Line = false;
+        public bool FM_Using_Attention_Line = false;
 
         public bool get_fm_attention_line_status()
         {
             return FM_Using_Attention_Line;
         }
 
-        public static bool Charger_Using_Attention_Line = false;
+        public bool Charger_Using_Attention_Line = false;
 
         public bool get_charger_attention_line_status()
         {

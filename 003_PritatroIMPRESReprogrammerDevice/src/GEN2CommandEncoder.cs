@@ -23,8 +23,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             bytesBuilder.Add(destination_channel);
             // Source channel
             bytesBuilder.Add(source_channel);
-            // Length
-            bytesBuilder.Add((short)0x0006);
+            // Length: the whole packet, CRC included
+            bytesBuilder.Add((short)0x0007);
             // AcK type
             bytesBuilder.Add((byte)0x01);
             // Message 

@@ -521,7 +521,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     Context.ResetChargerConnectedTimeout();
                     adapter.IsChargerPresent = true;
                     // Channels are one-based, so pocket n is stored at index n - 1.
-                    DeviceData[Context.Adapter.DeviceName][msg.source_channel - 1].BatteryPresent = 1;
+                    if ((DeviceData.ContainsKey(Context.Adapter.DeviceName)) && (DeviceData[Context.Adapter.DeviceName].Count > msg.source_channel - 1))
+                        DeviceData[Context.Adapter.DeviceName][msg.source_channel - 1].BatteryPresent = 1;
                     msg.destination_channel = msg.source_channel;
                     msg.WriteMessage = MessageDefinition.GEN2_MSG_FW_ACK;
                     Context.Adapter.WriteMessage(msg);
@@ -606,11 +607,11 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         bool UnknownPocketPresent = false;
                         bool batteryPresentInPocket = false;
 
-                        // The loop bound comes from entry 0's pocket count. It stops at the first
-                        // pocket that is either unknown or holds a battery, so that pocket decides
-                        // the error. For example, a battery in pocket 2 and an unknown pocket 4
-                        // gives "BatteryInPocketCannotReprogram".
-                        for (int i = 0; (i < DeviceData[Context.Adapter.DeviceName][0].NumOfPocket); i++)
+                        // Every stored pocket is checked. The loop stops at the first pocket that
+                        // is either unknown or holds a battery, so that pocket decides the error.
+                        // For example, a battery in pocket 2 and an unknown pocket 4 gives
+                        // "BatteryInPocketCannotReprogram".
+                        for (int i = 0; (i < DeviceData[Context.Adapter.DeviceName].Count); i++)
                         {
                             // This checks is unknown Pocket is preset or Battery in present or not.
                             if (DeviceData[Context.Adapter.DeviceName][i].Gen2BuildVersion == "Unknown Device Information")
@@ -665,8 +666,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 							{
 								PritatroIMPRESLogger.log.Info("ProcessMessage GEN2DevAvailableState set state GEN2DeviceReprogramingState for device " + adapter.DeviceName);
 								var gen2Device = new GEN2DeviceReprogramingState();
-								// The serial-pocket flag is read from entry 0.
-								if (DeviceData[Context.Adapter.DeviceName][0].IsSerialPocketUpadteReq)
+								// The serial-pocket flag is on the first known pocket's entry.
+								if (DeviceData[Context.Adapter.DeviceName].Exists(d => d.IsSerialPocketUpadteReq))
 								{
 									gen2Device.RequiredSerialUpgradeOfPockets();
 								}

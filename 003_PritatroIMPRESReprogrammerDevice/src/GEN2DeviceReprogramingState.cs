@@ -257,19 +257,17 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     break;
 
                 // This state is entered only after a verification timeout on a pocket that is not
-                // the last. The next timer tick moves on to the following pocket, but no image
-                // block is sent here.
+                // the last. The next timer tick moves on to the following pocket with the image
+                // reloaded, and sends its first block.
                 case GEN2UpdateState.NextPocketProgramming:
                     {
                         if (NeedSerialUpgradeOfPockets && recvMsg == GEN2_MSG.MSG_CUSTOMIZED_TIMEOUT)
                         {
                             if (CurrentPocketNumber < NumberOfPockets)
                             {
-                                ++CurrentPocketNumber;
-                                gen2Updater.PocketNo = CurrentPocketNumber;
-                                gen2Updater.State = GEN2UpdateState.InPocketPrograming;
-                                RetryTimes = 0;
-                                Context.TimeoutStart(150);
+                                PrepareNextPocketProgramming();
+                                adapter.SendImage(ref gen2Updater);
+                                Context.TimeoutStart(2000);
                             }
                         }
                     }
@@ -351,12 +349,15 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             else
                             {
                                 // In non-serial mode a failed transfer ends programming for all
-                                // pockets. In serial mode only this pocket is given up and the
-                                // next one starts with a reloaded image.
+                                // pockets, and all count as failed. In serial mode only this
+                                // pocket is given up and the next one starts with a reloaded image.
                                 gen2Updater.FailedPockets.Add(CurrentPocketNumber);
 
                                 if (NeedSerialUpgradeOfPockets == false)
                                 {
+                                    // The one transfer was for every pocket, so none got the image.
+                                    for (int i = 1; i <= NumberOfPockets; i++)
+                                        gen2Updater.FailedPockets.Add(i);
                                     gen2Updater.State = GEN2UpdateState.InPocketReset;
                                     CurrentPocketNumber = (byte)NumberOfPockets;
                                     adapter.SendReset(CurrentPocketNumber);
@@ -552,13 +553,13 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             else
                             {
                                 // A pocket that never acknowledges its reset is recorded as
-                                // failed. The code then moves upward to the next pocket, and when
-                                // the highest one is reached it goes to End.
+                                // failed. The walk then goes on to the pocket below, and after
+                                // pocket 1 it goes to End.
                                 gen2Updater.FailedPockets.Add(CurrentPocketNumber);
 
-                                if (CurrentPocketNumber < NumberOfPockets)
+                                if (CurrentPocketNumber > 1)
                                 {
-                                    CurrentPocketNumber++;
+                                    CurrentPocketNumber--;
                                     RetryTimes = 0;
                                     adapter.SendReset(CurrentPocketNumber);
                                     Context.TimeoutStart(1000);
