@@ -108,6 +108,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 CurrentSerialPort.StopBits = StopBits.Two;
                 CurrentSerialPort.ReadTimeout = 10000;
                 CurrentSerialPort.WriteTimeout = 10000;
+                // A port object kept from an earlier Open has the handler already.
+                CurrentSerialPort.PinChanged -= new SerialPinChangedEventHandler(CurrentSerialPort_PinChanged);
                 CurrentSerialPort.PinChanged += new SerialPinChangedEventHandler(CurrentSerialPort_PinChanged);
                 // The timeouts set above are replaced by infinite ones whenever the port is opened
                 // here.
