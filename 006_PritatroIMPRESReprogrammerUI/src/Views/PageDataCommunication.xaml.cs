@@ -268,7 +268,8 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             catch (Exception ex)
             {
                 PritatroIMPRESLogger.log.Error(ex.Message);
-                // The device fails; the event still holds another device's firmware.
+                // The device fails here: the event, still holding the previous device's firmware,
+                // is not raised.
                 Complete(new RemoteEventArgs { Result = new DefaultAsyncRemoteResult { State = AsyncRemoteState.Failed }, SessionId = programevent.Token });
                 return false;
             }
