@@ -14,7 +14,7 @@ DeviceLib/MessageIds.cs).
 
 Options: --pockets N, --id N (manufacture number), --tier GEN2|GEN2V|GEN2E, --battery N (a
 battery sits in pocket N), --silent (never answers), --store PATH, --fail-after N (stops
-answering after N image blocks), --refuse CODE (refuses a reprogramming session with that fault
+answering after N image blocks; a GEN2 stops answering image blocks only), --refuse CODE (refuses a reprogramming session with that fault
 code), --fail-flash CODE (CIU and DUC: ends a session with that fault in place of REPROG_END).
 When the program closes the port, socat ends and so does this stand-in.
 
@@ -249,7 +249,7 @@ class Gen2:
         length = header[2] | header[3] << 8
         rest = read_exact(length - 4)
         pocket, message = header[0], rest[0]
-        if not 1 <= pocket <= self.args.pockets or (message != GEN2_PING and self.flash.failing()):
+        if not 1 <= pocket <= self.args.pockets or (message == GEN2_DEVICE_WRITE and self.flash.failing()):
             return
         if message == GEN2_ENTRY_MODE:
             send(gen2_frame(pocket, GEN2_ACK, [GEN2_ENTRY_MODE]))

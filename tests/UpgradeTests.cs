@@ -211,7 +211,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         }
 
         [Fact]
-        public void Gen2WhosePocketsAllStopAnsweringEndsWithReprogrammingError()
+        public void Gen2WhosePocketsStopTakingTheImageEndsWithReprogrammingError()
         {
             using (new ChargerStandIn("COM40", "GEN2 V02.00 --pockets 2 --fail-after 1"))
             {
