@@ -10,11 +10,6 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
         GEN2,
         GEN2V,
         GEN2E,
-        // Older names of the same types; left out of XML so UpdateFile.xml keeps the names above.
-        [System.Xml.Serialization.XmlIgnore]
-        Symbol_CS3000 = BDR,
-        [System.Xml.Serialization.XmlIgnore]
-        Pritatro_Gen2_E = GEN2E,
     }
 
     public class SitePointHelper

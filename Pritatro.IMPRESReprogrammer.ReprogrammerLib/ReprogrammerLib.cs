@@ -43,7 +43,7 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
     public class Reprogrammer
     {        
         /// <summary>
-        /// To decrypt and extrct firmware data from given file
+        /// To decrypt and extract firmware data from given file
         /// </summary>
         /// <param name="deviceType"> Device Type </param>
         /// <param name="txtUSBFile"> From USB File </param>
@@ -52,8 +52,8 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
         public FirmwareData GetUpdateData(DeviceType deviceType, string txtUSBFile, string txtPocketFile)
         {
             FirmwareData data = new FirmwareData();
-            string sUsbDecrptFile = string.Empty;
-            string sBtDecrptFile = string.Empty;
+            string sUsbDecryptFile = string.Empty;
+            string sBtDecryptFile = string.Empty;
             try
             {
                 // Usb file update
@@ -63,23 +63,23 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
 
                     // Both decrypted copies go to the same folder keyed only by file name, so a
                     // USB and Pocket file with the same name would share one path.
-                    sUsbDecrptFile = AppDomain.CurrentDomain.BaseDirectory + "FirmwareFiles\\" + fInfo.Name + ".pritatro";
+                    sUsbDecryptFile = AppDomain.CurrentDomain.BaseDirectory + "FirmwareFiles\\" + fInfo.Name + ".pritatro";
                     Crypt obCrypt = new Crypt();
-                    obCrypt.DecryptFile(txtUSBFile, sUsbDecrptFile);
+                    obCrypt.DecryptFile(txtUSBFile, sUsbDecryptFile);
 
-                    // The image format follows the device type: HFX for CS3000, a 512 KB HEX image
+                    // The image format follows the device type: HFX for BDR, a 512 KB HEX image
                     // for Gen2E, and a 128 KB HEX image otherwise.
-                    if (deviceType == DeviceType.Symbol_CS3000)
+                    if (deviceType == DeviceType.BDR)
                     {
-                        data.USBImage = GetHFXImage(sUsbDecrptFile);
+                        data.USBImage = GetHFXImage(sUsbDecryptFile);
                     }
-                    else if (deviceType == DeviceType.Pritatro_Gen2_E)
+                    else if (deviceType == DeviceType.GEN2E)
                     {
-                        data.USBImage = GetHEXImageGen2E(sUsbDecrptFile);
+                        data.USBImage = GetHEXImageGen2E(sUsbDecryptFile);
                     }
                     else
                     {
-                        data.USBImage = GetHEXImage(sUsbDecrptFile);
+                        data.USBImage = GetHEXImage(sUsbDecryptFile);
                     }
 
                         
@@ -88,29 +88,29 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
                 if (File.Exists(txtPocketFile))
                 {
                     FileInfo fInfo = new FileInfo(txtPocketFile);
-                    sBtDecrptFile = AppDomain.CurrentDomain.BaseDirectory + "FirmwareFiles\\" + fInfo.Name + ".pritatro";
+                    sBtDecryptFile = AppDomain.CurrentDomain.BaseDirectory + "FirmwareFiles\\" + fInfo.Name + ".pritatro";
                     Crypt obCrypt = new Crypt();
-                    obCrypt.DecryptFile(txtPocketFile, sBtDecrptFile);
+                    obCrypt.DecryptFile(txtPocketFile, sBtDecryptFile);
 
-                    if (deviceType == DeviceType.Symbol_CS3000)
+                    if (deviceType == DeviceType.BDR)
                     {
-                        data.PocketImage = GetHFXImage(sBtDecrptFile);
+                        data.PocketImage = GetHFXImage(sBtDecryptFile);
                     }
-                    else if (deviceType == DeviceType.Pritatro_Gen2_E)
+                    else if (deviceType == DeviceType.GEN2E)
                     {
-                        data.PocketImage = GetHEXImageGen2E(sBtDecrptFile);
+                        data.PocketImage = GetHEXImageGen2E(sBtDecryptFile);
                     }
                     else
                     {
-                        data.PocketImage = GetHEXImage(sBtDecrptFile);
+                        data.PocketImage = GetHEXImage(sBtDecryptFile);
                     }
                     String strHex;
                     String strLine;
                     //Sum the byte counts of the data records
-                    int change = 0;
+                    int imageSize = 0;
                     // The file is read again as text after the image is built, so it must still
                     // exist until this point; deletion waits for the finally block.
-                    using (StreamReader srHexFile = new StreamReader(sBtDecrptFile))
+                    using (StreamReader srHexFile = new StreamReader(sBtDecryptFile))
                     {
                         while ((strLine = srHexFile.ReadLine()) != null)
                         {
@@ -128,11 +128,11 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
                             // counts 10 and 08 give 16 + 8 = 24.
                             if (strLine.Substring(7, 2) == "00")
                             {
-                                change = change + Convert.ToInt32(strHex, 16);
+                                imageSize = imageSize + Convert.ToInt32(strHex, 16);
                             }
 
                         }
-                        data.ImageSize = change;
+                        data.ImageSize = imageSize;
                     }
                 }
             }
@@ -147,10 +147,10 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
             {
                 // Runs on success and failure, so decrypted plain files never outlive this call.
                 // An empty path fails File.Exists, so a skipped file is not touched.
-                if (File.Exists(sUsbDecrptFile))
-                    File.Delete(sUsbDecrptFile);
-                if (File.Exists(sBtDecrptFile))
-                    File.Delete(sBtDecrptFile);
+                if (File.Exists(sUsbDecryptFile))
+                    File.Delete(sUsbDecryptFile);
+                if (File.Exists(sBtDecryptFile))
+                    File.Delete(sBtDecryptFile);
             }
             return data;
         }
@@ -165,7 +165,7 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
             if (File.Exists(filePath))
             {
                 // Fixed 128 KB image that ReadInHex fills; the same size is passed as the limit.
-                byte[] GorillaImage = new byte[(128 * 1024)];
+                byte[] GorillaImage = new byte[128 * 1024];
                 HexFileTransformer tTransformer = new HexFileTransformer();
                 tTransformer.ReadInHex(GorillaImage, 128 * 1024, filePath.Trim());
                 return GorillaImage;
@@ -183,11 +183,8 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
         {
             if (File.Exists(filePath))
             {
-                // This buffer is replaced by the array LoadHxfFile returns, so its size does not
-                // bound the HFX image.
-                byte[] GorillaImage = new byte[(128 * 1024)];
-                HxfFileTransformer tTransformer = new HxfFileTransformer();                
-                GorillaImage = tTransformer.LoadHxfFile(filePath.Trim());
+                HxfFileTransformer tTransformer = new HxfFileTransformer();
+                byte[] GorillaImage = tTransformer.LoadHxfFile(filePath.Trim());
                 // LoadHxfFile gives null for a file it cannot read.
                 return GorillaImage ?? throw new InvalidDataException("Bad HFX file: " + filePath);
             }
@@ -205,7 +202,7 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
             if (File.Exists(filePath))
             {
                 // Gen2E parts use a 512 KB image, four times the size of the standard one.
-                byte[] Gen2EFlashImage = new byte[(512 * 1024)];
+                byte[] Gen2EFlashImage = new byte[512 * 1024];
                 HexFileTransformer tTransformer = new HexFileTransformer();
                 tTransformer.ReadInHexgGen2E(Gen2EFlashImage, 512 * 1024, filePath.Trim());
                 return Gen2EFlashImage;
