@@ -133,7 +133,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
             catch(Exception ex)
             {
                 PritatroIMPRESLogger.log.Error(string.Format("Pritatro Server Error. {0}", ex.Message));
-                return ex.Message == errorMessage ? true : false;
+                return ex.Message == errorMessage;
             }
             
 
@@ -147,8 +147,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
             {
                 PritatroIMPRESLogger.log.Info(string.Format("RemoteURI:{0}, InputFile:{1}, OutputFile:{2}",
                     remoteURI, inputFile, outputFile));
-                string totalPath = null;
-                totalPath = string.Format("{0}/{1}", remoteURI, inputFile);
+                string totalPath = string.Format("{0}/{1}", remoteURI, inputFile);
                 webclient.DownloadFileAsync(new Uri(totalPath), outputFile);
                 return true;
             }
@@ -163,16 +162,14 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
         {
             try
             {
-                FileDownload download = new FileDownload();
                 PritatroIMPRESLogger.log.Info(string.Format("RemoteURI:{0}, InputFile:{1}, OutputFile:{2}",
                     remoteURI, inputFile, outputFile));
-                string totalPath = null;
-                totalPath = string.Format("{0}/{1}", remoteURI, inputFile);
-                string result = download.DownloadFirmwareFile(totalPath, outputFile);
+                string totalPath = string.Format("{0}/{1}", remoteURI, inputFile);
+                string result = DownloadFirmwareFile(totalPath, outputFile);
                 // wget prints "ERROR <status>: <reason>" for every error the server returns.
                 if(result.Contains("unable to resolve host address") || result.Contains("ERROR"))
                 {
-                    PritatroIMPRESLogger.log.Error(string.Format("Wget Failed with result"));
+                    PritatroIMPRESLogger.log.Error("Wget Failed with result");
                     PritatroIMPRESLogger.log.Error(string.Format("File Download failed. {0}", result));
                     // wget leaves an empty file behind, which would later pass as downloaded.
                     File.Delete(outputFile);
@@ -196,8 +193,7 @@ namespace Pritatro.IMPRESReprogrammer.DownloadLib
             {
                 PritatroIMPRESLogger.log.Info(string.Format("RemoteURI:{0}, InputFile:{1}, OutputFile:{2}",
                     remoteURI, inputFile, outputFile));
-                string totalPath = null;
-                totalPath = string.Format("{0}/{1}", remoteURI, inputFile);
+                string totalPath = string.Format("{0}/{1}", remoteURI, inputFile);
                 webclient.DownloadFile(new Uri(totalPath), outputFile);
                 return true;
             }
