@@ -26,14 +26,6 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
         Success,    // 成功
         Fail,       // 失败
         Exception,  // 异常
-        // The device states and the UI use these names; each is the same value as Success or Fail.
-        Completed = Success,
-        COMPLETED = Success,
-        Failed = Fail,
-        FAILED = Fail,
-        ERROR = Fail,
-        RemoteException = Fail,
-        InterruptFinished = Fail,
     }
 
     /// <summary>

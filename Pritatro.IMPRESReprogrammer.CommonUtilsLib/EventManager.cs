@@ -215,7 +215,7 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
                 return false;
             }
             string id = SHACreater.Compute(typeof(TEvent));
-            RemoteEventBase basedEvt = (RemoteEventBase)evt;
+            RemoteEventBase basedEvt = evt;
             if (basedEvt == null)
             {
                 return false;
@@ -486,7 +486,6 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
             }
             catch
             {
-                ;
             }
         }
         /// <summary>

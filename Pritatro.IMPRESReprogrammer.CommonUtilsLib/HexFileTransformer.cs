@@ -89,7 +89,7 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
         /// <summary>
         /// The 512 KB Gen2E image.
         /// </summary>
-        public void ReadInHexgGen2E(byte[] image, int size, string path)
+        public void ReadInHexGen2E(byte[] image, int size, string path)
         {
             ReadInHex(image, size, path);
         }

@@ -24,7 +24,6 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
                 using (StreamReader sr = fi.OpenText())
                 {
                     uint len = 0;
-                    #region
 
                     uint data_len = 0;
                     uint addr = 0;
@@ -54,7 +53,7 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
                             // gets no fill and is appended as it is.
                             while (len < addr)
                             {
-                                tempBuffer.Add((byte)255);
+                                tempBuffer.Add(255);
                                 len++;
                             }
                             for (int off = 0; off < data_len; off++)
@@ -89,7 +88,6 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
                     {
                         return null;
                     }
-                    #endregion
                 }
                 if (tempBuffer.Count == 0)
                 {
@@ -115,16 +113,9 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
             {
                 return;
             }
-            try
-            {
-                length = uint.Parse(content.Substring(1, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
-                address = uint.Parse(content.Substring(3, 4), System.Globalization.NumberStyles.AllowHexSpecifier);
-                type = uint.Parse(content.Substring(7, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
-            }
-            catch
-            {
-                throw;
-            }
+            length = uint.Parse(content.Substring(1, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
+            address = uint.Parse(content.Substring(3, 4), System.Globalization.NumberStyles.AllowHexSpecifier);
+            type = uint.Parse(content.Substring(7, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
         }
     }
 }

@@ -55,7 +55,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 // A "Begin" progress report is sent with state COMPLETED and IsCompleted false.
                 // The caller must read IsCompleted, not State, to tell a finished run from a
                 // progress update.
-                result.State = AsyncRemoteState.COMPLETED;
+                result.State = AsyncRemoteState.Success;
                 EventMngr.Response(_bdrUpdater.updateEvent, result);
 
             // send erase msg
@@ -71,7 +71,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 _bdrUpdater.Progress = 0;
                 result.ProgressRatio = _bdrUpdater.Progress;
                 result.Message = "Failed";
-                result.State = AsyncRemoteState.FAILED;
+                result.State = AsyncRemoteState.Fail;
                 EventMngr.Response(_bdrUpdater.updateEvent, result);
 
                 // set Reprogram state to fail
@@ -84,7 +84,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             _bdrUpdater.Progress = 5;
             result.ProgressRatio = _bdrUpdater.Progress;
             result.Message = "Begin";
-            result.State = AsyncRemoteState.COMPLETED;
+            result.State = AsyncRemoteState.Success;
             EventMngr.Response(_bdrUpdater.updateEvent, result);
             // The state must be set before SendImage, because the reply to the write is routed
             // through the STATE_WRITE_DATA branch.
@@ -117,7 +117,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             bdrUpdater.Progress = 0;
             result.ProgressRatio = bdrUpdater.Progress;
             result.Message = "DeviceIsNotFound";
-            result.State = AsyncRemoteState.FAILED;
+            result.State = AsyncRemoteState.Fail;
             EventMngr.Response(bdrUpdater.updateEvent, result);
         }
 
@@ -139,7 +139,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     _bdrUpdater.Progress = 0;
                     result.ProgressRatio = _bdrUpdater.Progress;
                     result.Message = "Busy";
-                    result.State = AsyncRemoteState.FAILED;
+                    result.State = AsyncRemoteState.Fail;
                     EventMngr.Response(updateEvent, result);
                 }
                 return;
@@ -314,7 +314,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 _bdrUpdater.Progress = 100;
                 result.ProgressRatio = _bdrUpdater.Progress;
                 result.Message = "Finished";
-                result.State = AsyncRemoteState.COMPLETED;
+                result.State = AsyncRemoteState.Success;
                 EventMngr.Response(_bdrUpdater.updateEvent, result);
                 
 
@@ -332,7 +332,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 _bdrUpdater.Progress = 0;
                 result.ProgressRatio = _bdrUpdater.Progress;
                 result.Message = "Failed";
-                result.State = AsyncRemoteState.FAILED;
+                result.State = AsyncRemoteState.Fail;
                 EventMngr.Response(_bdrUpdater.updateEvent, result);
                 BDRDeviceAvailableState state = new BDRDeviceAvailableState();
                 c.SetState(state);

@@ -50,7 +50,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             ciuUpdater.Progress = 0;
             remoteResult.ProgressRatio = ciuUpdater.Progress;
             remoteResult.Message = "DeviceIsNotFound";
-            remoteResult.State = AsyncRemoteState.RemoteException;
+            remoteResult.State = AsyncRemoteState.Fail;
             EventMngr.Response(ciuUpdater.updateEvent, remoteResult);
         }
 
@@ -81,7 +81,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     ciuUpdater.Progress = 0;
                     remoteResult.ProgressRatio = ciuUpdater.Progress;
                     remoteResult.Message = "Busy";
-                    remoteResult.State = AsyncRemoteState.RemoteException;
+                    remoteResult.State = AsyncRemoteState.Fail;
                     EventMngr.Response(updateEvent, remoteResult);
                 }
                 return;
@@ -166,7 +166,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 ciuUpdater.Progress = 0;
                                 remoteResult.ProgressRatio = ciuUpdater.Progress;
                                 remoteResult.Message = "FailedToWriteDataToDevice";
-                                remoteResult.State = AsyncRemoteState.RemoteException;
+                                remoteResult.State = AsyncRemoteState.Fail;
                                 EventMngr.Response(ciuUpdater.updateEvent, remoteResult);
                                 // The timer is restarted so that the next timeout moves the End
                                 // state back to available.
@@ -181,7 +181,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             ciuUpdater.Progress = 0;
                             remoteResult.ProgressRatio = ciuUpdater.Progress;
                             remoteResult.Message = AnalysisFaultMsg(stateMsg.RecvBuffer.GetBytes());
-                            remoteResult.State = AsyncRemoteState.RemoteException;
+                            remoteResult.State = AsyncRemoteState.Fail;
                             EventMngr.Response(ciuUpdater.updateEvent, remoteResult);
 
                             Context.TimeoutStart(150);
@@ -201,7 +201,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             remoteResult.IsCompleted = true;
                             ciuUpdater.Progress = 0;
                             remoteResult.ProgressRatio = ciuUpdater.Progress;
-                            remoteResult.State = AsyncRemoteState.RemoteException;
+                            remoteResult.State = AsyncRemoteState.Fail;
                             if (stateMessageReceived == CIU_MSG.MSG_CUSTOMIZED_TIMEOUT)
                             {
                                 remoteResult.Message = "Failed";
@@ -293,7 +293,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                     remoteResult.IsCompleted = true;
                                     remoteResult.ProgressRatio = ciuUpdater.Progress;
                                     remoteResult.Message = "FailedToWriteDataToDevice";
-                                    remoteResult.State = AsyncRemoteState.RemoteException;
+                                    remoteResult.State = AsyncRemoteState.Fail;
                                     EventMngr.Response(ciuUpdater.updateEvent, remoteResult);
                                     Context.TimeoutStart(150);
                                     ciuUpdater.State = CiuUpdateState.End;
@@ -344,7 +344,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             remoteResult.IsCompleted = true;
                             remoteResult.ProgressRatio = ciuUpdater.Progress;
                             remoteResult.Message = AnalysisFaultMsg(stateMsg.RecvBuffer.GetBytes());
-                            remoteResult.State = AsyncRemoteState.RemoteException;
+                            remoteResult.State = AsyncRemoteState.Fail;
                             EventMngr.Response(ciuUpdater.updateEvent, remoteResult);
                             ciuUpdater.State = CiuUpdateState.End;
                             Context.TimeoutStart(150);
@@ -366,7 +366,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             {
                                 remoteResult = new DefaultAsyncRemoteResult();
                                 remoteResult.IsCompleted = true;
-                                remoteResult.State = AsyncRemoteState.InterruptFinished;
+                                remoteResult.State = AsyncRemoteState.Fail;
                                 remoteResult.Message = "UpdateTimeout";
                                 remoteResult.ProgressRatio = ciuUpdater.Progress;
                                 EventMngr.Response(ciuUpdater.updateEvent, remoteResult);

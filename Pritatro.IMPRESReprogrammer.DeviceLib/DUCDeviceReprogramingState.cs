@@ -34,7 +34,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 ducUpdater.Progress = 0;
                 state.ProgressRatio = ducUpdater.Progress;
                 state.Message = "DeviceIsNotFound";
-                state.State = AsyncRemoteState.InterruptFinished;
+                state.State = AsyncRemoteState.Fail;
                 EventMngr.AsyncResponse<ProgramingEvent>(ducUpdater.updateEvent, state, null);
             }   
         }
@@ -58,7 +58,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     ducUpdater.Progress = 0;
                     state.ProgressRatio = ducUpdater.Progress;
                     state.Message = "Busy";
-                    state.State = AsyncRemoteState.InterruptFinished;
+                    state.State = AsyncRemoteState.Fail;
                     EventMngr.AsyncResponse<ProgramingEvent>(Event, state, null);
                 }
                 return;
@@ -123,7 +123,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 ducUpdater.Progress = 0;
                                 state.ProgressRatio = ducUpdater.Progress;
                                 state.Message = "FailedToWriteDataToDevice";
-                                state.State = AsyncRemoteState.InterruptFinished;
+                                state.State = AsyncRemoteState.Fail;
                                 EventMngr.AsyncResponse<ProgramingEvent>(ducUpdater.updateEvent, state, null);
                                 // The timer is re-armed after End is set, so the next timeout runs
                                 // the End case. That case returns the context to the available
@@ -144,7 +144,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             // AnalysisFaultMsg returns null for a buffer that is not 6 bytes or an
                             // unknown fault code, so the message sent can be null.
                             state.Message = AnalysisFaultMsg(sm.RecvBuffer.GetBytes());
-                            state.State = AsyncRemoteState.InterruptFinished;
+                            state.State = AsyncRemoteState.Fail;
                             EventMngr.AsyncResponse<ProgramingEvent>(ducUpdater.updateEvent, state, null);
                             Context.TimeoutStart(150);
                             ducUpdater.State = DucUpdateState.End;
@@ -163,7 +163,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             state.IsCompleted = true;
                             ducUpdater.Progress = 0;
                             state.ProgressRatio = ducUpdater.Progress;
-                            state.State = AsyncRemoteState.InterruptFinished;
+                            state.State = AsyncRemoteState.Fail;
                             if (message_enum == DUC_MSG.MSG_CUSTOMIZED_TIMEOUT)
                                 state.Message = "Failed";
                             else
@@ -242,7 +242,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 state.IsCompleted = true;
                                 state.ProgressRatio = ducUpdater.Progress;
                                 state.Message = "FailedToWriteDataToDevice";
-                                state.State = AsyncRemoteState.InterruptFinished;
+                                state.State = AsyncRemoteState.Fail;
                                 EventMngr.AsyncResponse<ProgramingEvent>(ducUpdater.updateEvent, state, null);
                                 Context.TimeoutStart(150);
                                 ducUpdater.State = DucUpdateState.End;
@@ -312,7 +312,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 state.IsCompleted = true;
                                 state.ProgressRatio = ducUpdater.Progress;
                                 state.Message = "FailedToWriteDataToDevice";
-                                state.State = AsyncRemoteState.InterruptFinished;
+                                state.State = AsyncRemoteState.Fail;
                                 EventMngr.AsyncResponse<ProgramingEvent>(ducUpdater.updateEvent, state, null);
                                 Context.TimeoutStart(150);
                                 ducUpdater.State = DucUpdateState.End;
@@ -374,7 +374,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         {
                             state = new DefaultAsyncRemoteResult();
                             state.IsCompleted = true;
-                            state.State = AsyncRemoteState.InterruptFinished;
+                            state.State = AsyncRemoteState.Fail;
                             ducUpdater.Progress = 100;
                             state.Message = "UpdateTimeout";
                             state.ProgressRatio = ducUpdater.Progress;

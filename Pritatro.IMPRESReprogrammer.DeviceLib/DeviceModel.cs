@@ -63,7 +63,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 RemoteEventManager.InstanceRemoteEventManager.Response(programingEvent, new DefaultAsyncRemoteResult
                 {
                     IsCompleted = true,
-                    State = AsyncRemoteState.Failed,
+                    State = AsyncRemoteState.Fail,
                     Message = "DeviceIsNotFound"
                 });
                 return;

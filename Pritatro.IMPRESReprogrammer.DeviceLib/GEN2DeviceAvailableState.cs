@@ -634,7 +634,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             // to the request that asked for reprogramming.
                             RemoteEventManager.InstanceRemoteEventManager.Response((ProgramingEvent)msg.Tag, new DefaultAsyncRemoteResult()
                             {
-                                State = AsyncRemoteState.ERROR,
+                                State = AsyncRemoteState.Fail,
                                 IsCompleted = true,
                                 Message = "InvalidPocketNoUpgrade"
                             }
@@ -645,7 +645,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             PritatroIMPRESLogger.log.Info("ProcessMessage GEN2DevAvailableState battery_present for device " + adapter.DeviceName);
                             RemoteEventManager.InstanceRemoteEventManager.Response((ProgramingEvent)msg.Tag, new DefaultAsyncRemoteResult()
                             {
-                                State = AsyncRemoteState.ERROR,
+                                State = AsyncRemoteState.Fail,
                                 IsCompleted = true,
                                 Message = "BatteryInPocketCannotReprogram"
                             }
@@ -688,7 +688,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         PritatroIMPRESLogger.log.Info("ProcessMessage GEN2DevAvailableState Charger not present exit reprogramming for device " + Context.Adapter.DeviceName);
                         RemoteEventManager.InstanceRemoteEventManager.Response((ProgramingEvent)msg.Tag, new DefaultAsyncRemoteResult()
                         {
-                            State = AsyncRemoteState.ERROR,
+                            State = AsyncRemoteState.Fail,
                             IsCompleted = true,
                             Message = "NoChargerPresent"
                         }

@@ -56,7 +56,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             gen2Updater.Progress = 0;
             remoteEventResult.ProgressRatio = gen2Updater.Progress;
             remoteEventResult.Message = "DeviceIsNotFound";
-            remoteEventResult.State = AsyncRemoteState.Failed;
+            remoteEventResult.State = AsyncRemoteState.Fail;
             rEventMngr.AsyncResponse<ProgramingEvent>(gen2Updater.updateEvent, remoteEventResult);
         }
 
@@ -79,7 +79,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     gen2Updater.Progress = 0;
                     result.ProgressRatio = gen2Updater.Progress;
                     result.Message = "Busy";
-                    result.State = AsyncRemoteState.Failed;
+                    result.State = AsyncRemoteState.Fail;
                     rEventMngr.AsyncResponse(eventData, result);
                 }
                 return;
@@ -153,7 +153,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 gen2Updater.Progress = 0;
                                 result.ProgressRatio = gen2Updater.Progress;
                                 result.Message = "FailedToWriteDataToDevice";
-                                result.State = AsyncRemoteState.Failed;
+                                result.State = AsyncRemoteState.Fail;
                                 rEventMngr.AsyncResponse(gen2Updater.updateEvent, result);
                                 // A short timer makes the End state run soon, so the device is
                                 // restored and the state changes back.
@@ -168,7 +168,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             gen2Updater.Progress = 0;
                             result.ProgressRatio = gen2Updater.Progress;
                             result.Message = AnalysisFaultMsg(msg.RecvBuffer.GetBytes());
-                            result.State = AsyncRemoteState.Failed;
+                            result.State = AsyncRemoteState.Fail;
                             rEventMngr.AsyncResponse(gen2Updater.updateEvent, result);
                             Context.TimeoutStart(150);
                             gen2Updater.State = GEN2UpdateState.End;
@@ -195,7 +195,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 result.IsCompleted = true;
                                 gen2Updater.Progress = 0;
                                 result.ProgressRatio = gen2Updater.Progress;
-                                result.State = AsyncRemoteState.Failed;
+                                result.State = AsyncRemoteState.Fail;
                                 if(recvMsg == GEN2_MSG.MSG_CUSTOMIZED_TIMEOUT)
                                     result.Message = "Failed";
                                 else
@@ -594,7 +594,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             if (needRetry)
                                 result.Message = "ProgPartiallyComplete";
                             else result.Message = "ReprogrammingError";
-                            result.State = AsyncRemoteState.Failed;
+                            result.State = AsyncRemoteState.Fail;
                             result.ProgressRatio = gen2Updater.Progress;
 
                             rEventMngr.AsyncResponse(gen2Updater.updateEvent, result);

@@ -29,7 +29,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         {
             if (updateEvent == null)
                 return;
-            Respond(true, AsyncRemoteState.Failed, "DeviceIsNotFound", 0);
+            Respond(true, AsyncRemoteState.Fail, "DeviceIsNotFound", 0);
         }
 
         public void ProcessMessage(object message, Context Context)
@@ -42,24 +42,24 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 return;
             GEN2Adapter adapter = (GEN2Adapter)Context.Adapter;
             Context.IsUpgradeInProgress = true;
-            Respond(false, AsyncRemoteState.Completed, "Begin", 0);
+            Respond(false, AsyncRemoteState.Success, "Begin", 0);
 
             // The serial port is closed while the entry calls hold the line.
             adapter.Close();
             bool status = adapter.PortOpen() && adapter.SetReprogrammingMode() && adapter.SetBaudRate() && adapter.SiliconSignature();
             if (status)
             {
-                Respond(false, AsyncRemoteState.Completed, "Begin", 10);
+                Respond(false, AsyncRemoteState.Success, "Begin", 10);
                 status = adapter.Erase();
             }
             if (status)
             {
-                Respond(false, AsyncRemoteState.Completed, "TransferPocketImage", 30);
+                Respond(false, AsyncRemoteState.Success, "TransferPocketImage", 30);
                 status = adapter.Program(updateEvent.pocketImage);
             }
             if (status)
             {
-                Respond(false, AsyncRemoteState.Completed, "TransferPocketImage", 70);
+                Respond(false, AsyncRemoteState.Success, "TransferPocketImage", 70);
                 status = adapter.Verify(updateEvent.pocketImage);
             }
             adapter.CloseHandle();
@@ -67,9 +67,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             PritatroIMPRESLogger.log.Info("GEN2EntryDeviceReprogramingState result " + status + " for device " + adapter.DeviceName);
 
             if (status)
-                Respond(true, AsyncRemoteState.Completed, "Complete", 100);
+                Respond(true, AsyncRemoteState.Success, "Complete", 100);
             else
-                Respond(true, AsyncRemoteState.Failed, "ReprogrammingError", 0);
+                Respond(true, AsyncRemoteState.Fail, "ReprogrammingError", 0);
             updateEvent = null;
             Context.IsUpgradeInProgress = false;
             GEN2DeviceAvailableState availableState = new GEN2DeviceAvailableState();

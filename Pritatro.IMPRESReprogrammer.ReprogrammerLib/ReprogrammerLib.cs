@@ -204,7 +204,7 @@ namespace Pritatro.IMPRESReprogrammer.ReprogrammerLib
                 // Gen2E parts use a 512 KB image, four times the size of the standard one.
                 byte[] Gen2EFlashImage = new byte[512 * 1024];
                 HexFileTransformer tTransformer = new HexFileTransformer();
-                tTransformer.ReadInHexgGen2E(Gen2EFlashImage, 512 * 1024, filePath.Trim());
+                tTransformer.ReadInHexGen2E(Gen2EFlashImage, 512 * 1024, filePath.Trim());
                 return Gen2EFlashImage;
             }
             return null;

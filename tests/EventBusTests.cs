@@ -34,8 +34,8 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             Assert.True(Manager.Register<BusTestEvent>(new DelegateReference<BusTestEvent>(evt =>
             {
                 received = evt;
-                Manager.Response(evt, new DefaultAsyncRemoteResult { State = AsyncRemoteState.COMPLETED, Message = "Begin", ProgressRatio = 5 });
-                Manager.AsyncResponse(evt, new DefaultAsyncRemoteResult { State = AsyncRemoteState.COMPLETED, Message = "Done", ProgressRatio = 100, IsCompleted = true }, null);
+                Manager.Response(evt, new DefaultAsyncRemoteResult { State = AsyncRemoteState.Success, Message = "Begin", ProgressRatio = 5 });
+                Manager.AsyncResponse(evt, new DefaultAsyncRemoteResult { State = AsyncRemoteState.Success, Message = "Done", ProgressRatio = 100, IsCompleted = true }, null);
             })));
             try
             {
@@ -53,7 +53,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
                 Assert.True(completed.Wait(TimeSpan.FromSeconds(15)));
 
                 Assert.Equal("BDR (COM1)", received.device);
-                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Success, final.Result.State);
                 Assert.True(result.IsCompleted);
                 Assert.Equal(100, result.ProgressRatio);
                 Assert.Equal("Done", result.Message);
@@ -68,17 +68,6 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             {
                 Assert.True(Manager.Remove<BusTestEvent>());
             }
-        }
-
-        [Fact]
-        public void EveryFailureNameIsTheStateTheUiTests()
-        {
-            foreach (var state in new[] { AsyncRemoteState.Fail, AsyncRemoteState.FAILED, AsyncRemoteState.ERROR, AsyncRemoteState.RemoteException, AsyncRemoteState.InterruptFinished })
-            {
-                Assert.Equal(AsyncRemoteState.Failed, state);
-            }
-            Assert.Equal(AsyncRemoteState.Completed, AsyncRemoteState.COMPLETED);
-            Assert.NotEqual(AsyncRemoteState.Completed, AsyncRemoteState.Failed);
         }
     }
 }

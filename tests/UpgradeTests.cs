@@ -73,7 +73,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.BDR, lines, null, 60);
 
-                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Success, final.Result.State);
                 Assert.Equal("Finished", final.Result.Message);
                 lock (Updates) Assert.Contains("TransferImage", Updates);
                 Assert.Equal(image, File.ReadAllBytes(store + ".0"));
@@ -93,7 +93,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.BDR, lines, null, 60);
 
-                Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Fail, final.Result.State);
                 Assert.Equal("Failed", final.Result.Message);
                 Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
                 Assert.True(SpinWait.SpinUntil(() => context.CurrentState is BDRDeviceAvailableState, 5000));
@@ -125,7 +125,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.CIU, lines, null, 60);
 
-                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Success, final.Result.State);
                 Assert.Equal("Complete", final.Result.Message);
                 lock (Updates) Assert.Contains("TransferImage", Updates);
                 byte[] image = new Reprogrammer().GetUpdateData(DeviceType.CIU, Path.Combine(Work, device.DeviceName + ".usb"), null).USBImage;
@@ -148,7 +148,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.DUC, usbLines, pocketLines, 60);
 
-                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Success, final.Result.State);
                 Assert.Equal("Complete", final.Result.Message);
                 lock (Updates)
                 {
@@ -176,7 +176,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.CIU, lines, null, 30);
 
-                Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Fail, final.Result.State);
                 Assert.Equal(message, final.Result.Message);
                 Context context = ChargerStandIn.Devices.GetContextByName(device.DeviceName);
                 Assert.True(SpinWait.SpinUntil(() => context.CurrentState is CIUDeviceAvailableState, 5000));
@@ -196,7 +196,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2, null, lines, 90);
 
-                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Success, final.Result.State);
                 Assert.Equal("Complete", final.Result.Message);
                 lock (Updates)
                 {
@@ -220,7 +220,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2, null, lines, 60);
 
-                Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Fail, final.Result.State);
                 Assert.Equal("ReprogrammingError", final.Result.Message);
                 ChargerStandIn.Remove("COM40", "1606");
             }
@@ -236,7 +236,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2, null, lines, 30);
 
-                Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Fail, final.Result.State);
                 Assert.Equal("BatteryInPocketCannotReprogram", final.Result.Message);
                 ChargerStandIn.Remove("COM37", "1606");
             }
@@ -255,7 +255,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2E, null, lines, 90);
 
-                Assert.Equal(AsyncRemoteState.Completed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Success, final.Result.State);
                 Assert.Equal("Complete", final.Result.Message);
                 lock (Updates) Assert.Contains("TransferPocketImage", Updates);
                 byte[] image = new Reprogrammer().GetUpdateData(DeviceType.GEN2E, null, Path.Combine(Work, device.DeviceName + ".pocket")).PocketImage;
@@ -279,7 +279,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
 
                 RemoteEventArgs final = Upgrade(device.DeviceName, DeviceType.GEN2E, null, lines, 60);
 
-                Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+                Assert.Equal(AsyncRemoteState.Fail, final.Result.State);
                 Assert.Equal("ReprogrammingError", final.Result.Message);
                 ChargerStandIn.Remove("COM39", "1606");
             }
@@ -291,7 +291,7 @@ namespace Pritatro.IMPRESReprogrammer.Tests
             GC.KeepAlive(ChargerStandIn.Devices);
             RemoteEventArgs final = Upgrade("Pritatro IMPRES CIU (COM99)", DeviceType.CIU, null, null, 15);
 
-            Assert.Equal(AsyncRemoteState.Failed, final.Result.State);
+            Assert.Equal(AsyncRemoteState.Fail, final.Result.State);
             Assert.Equal("DeviceIsNotFound", final.Result.Message);
         }
     }

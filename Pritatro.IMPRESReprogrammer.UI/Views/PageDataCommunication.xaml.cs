@@ -270,7 +270,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                 PritatroIMPRESLogger.log.Error(ex.Message);
                 // The device fails here: the event, still holding the previous device's firmware,
                 // is not raised.
-                Complete(new RemoteEventArgs { Result = new DefaultAsyncRemoteResult { State = AsyncRemoteState.Failed }, SessionId = programevent.Token });
+                Complete(new RemoteEventArgs { Result = new DefaultAsyncRemoteResult { State = AsyncRemoteState.Fail }, SessionId = programevent.Token });
                 return false;
             }
         }
@@ -305,7 +305,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                 // A reply to a request that already timed out.
                 if (e.SessionId != programEvent.Token)
                     return;
-                if (e.Result.State == AsyncRemoteState.Completed)
+                if (e.Result.State == AsyncRemoteState.Success)
                 {
                     timer.Stop();
                     foreach (var CurrentDevice in DeviceViewModel.InstanceDevViewModel.ListOfRepDevices.Where(x => x.bIsUpdateInProgress == true))
@@ -321,7 +321,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                         CurrentDevice.bIsUpdateInProgress = false;
                     }
                 }
-                else if (e.Result.State == AsyncRemoteState.Failed)
+                else if (e.Result.State == AsyncRemoteState.Fail)
                 {
                     foreach (var CurrentDevice in DeviceViewModel.InstanceDevViewModel.ListOfRepDevices.Where(x => x.bIsUpdateInProgress == true))
                     {
