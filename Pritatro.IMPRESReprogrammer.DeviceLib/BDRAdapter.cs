@@ -436,19 +436,19 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             builder.Add(size);
             builder.Add(data);
 
-            bool flag = SendMsg(builder.GetBytes(), builder.Length);
+            bool isSent = SendMsg(builder.GetBytes(), builder.Length);
 
             //Save message length
             MessageLength = 7 + size;
 
-            if (flag)
+            if (isSent)
             {
                 // Sleep takes milliseconds, so this pauses 10 ms, not the 10-second protocol
                 // timeout.
                 System.Threading.Thread.Sleep(TIMEOUT_SECONDS);
             }
 
-            return flag;
+            return isSent;
         }
 
         public bool SendEraseSector(byte sector)
@@ -457,15 +457,15 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             builder.Add((byte)BDR_MSG.MSG_FLASH_ERASE);
             builder.Add(sector);
 
-            bool flag = SendMsg(builder.GetBytes(), builder.Length);
+            bool isSent = SendMsg(builder.GetBytes(), builder.Length);
 
-            if (flag)
+            if (isSent)
             {
                 // Gives the sector erase 3 seconds to complete before the next command is sent.
                 System.Threading.Thread.Sleep(3000);
             }
 
-            return flag;
+            return isSent;
         }
 
         public bool SendACKMsg()

@@ -62,13 +62,13 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             {
                 return null;
             }
-            byte[] soruceBlock = new byte[len];
-            System.Array.Copy(Image, NextBlkAddress, soruceBlock, 0, len);
-            curBlock = soruceBlock;
+            byte[] sourceBlock = new byte[len];
+            System.Array.Copy(Image, NextBlkAddress, sourceBlock, 0, len);
+            curBlock = sourceBlock;
             Address = NextBlkAddress;
             NextBlkAddress += len;
 
-            return soruceBlock;
+            return sourceBlock;
         }
 
         /// <summary>

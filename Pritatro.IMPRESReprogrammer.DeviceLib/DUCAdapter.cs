@@ -35,7 +35,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         /// Both 128 KB image buffers are refilled with 0xff by SendReprogramStartMsg before each
         /// reprogramming run.
         /// </summary>
-        private byte[]  ubsImage = new byte[0x20000];
+        private byte[] usbImage = new byte[0x20000];
         private byte[]  pocketImage = new byte[0x20000];
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             // A non-positive size means the header already held the whole frame.
             if (size <= 0) return true;
 
-            TimeSpan Now1 = new TimeSpan(DateTime.Now.Ticks);
+            TimeSpan startTimeSpan = new TimeSpan(DateTime.Now.Ticks);
 
             try
             {
@@ -262,8 +262,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
                     if (nLeft > 0)
                     {
-                        TimeSpan Now2 = new TimeSpan(DateTime.Now.Ticks);
-                        if (Now2.Subtract(Now1).TotalSeconds > 2)
+                        TimeSpan nowTimeSpan = new TimeSpan(DateTime.Now.Ticks);
+                        if (nowTimeSpan.Subtract(startTimeSpan).TotalSeconds > 2)
                         {
                             IsReadingTimeout = false;
                         }
@@ -354,7 +354,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         {
             for (int i=0; i<0x20000; i++)
             {
-                ubsImage[i] = 0xff;
+                usbImage[i] = 0xff;
                 pocketImage[i] = 0xff;
             }
             byte[] txbuff = CommandEncoder.ReprogramStartCmd();

@@ -14,7 +14,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         private bool _IsUpadtedReq;
         private bool _IsSerialPocketUpadteReq;
         private bool _HasVerDiff;
-        private bool _bbUpgradeFailed;
+        private bool _bUpgradeFailed;
         private string _ProgressString;
         private int _Progress;
         private string _statusFileDownLoad;
@@ -159,12 +159,12 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         {
             get
             {
-                return _bbUpgradeFailed;
+                return _bUpgradeFailed;
             }
 
             set
             {
-                _bbUpgradeFailed = value;
+                _bUpgradeFailed = value;
                 OnPropertyChanged("bUpgradeFailed");
             }
         }

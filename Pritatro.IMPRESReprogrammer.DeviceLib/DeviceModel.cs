@@ -260,13 +260,13 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 // 2.
                                 if (!string.IsNullOrEmpty(PortName) && DevDeviceIDSplit != null && DevDeviceIDSplit.Length >= 3)
                                 {
-                                    var DevDeviceId01 = DevDeviceIDSplit[1].Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                    var DevVidPidSplit = DevDeviceIDSplit[1].Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                     // This builds the same key format that GetPortInfoOnRemoving
                                     // rebuilds, so only the first two '&' pieces are kept.
                                     // Example: "VID_1234&PID_1606&MI_00" with instance "AB12"
                                     // becomes "USB\VID_1234&PID_1606\AB12", whether the entry came
                                     // from USB or PORTS.
-                                    portId = "USB\\" + DevDeviceId01[0] + "&" + DevDeviceId01[1] + "\\" + DevDeviceIDSplit[2];
+                                    portId = "USB\\" + DevVidPidSplit[0] + "&" + DevVidPidSplit[1] + "\\" + DevDeviceIDSplit[2];
                                     DeviceInfo val = new DeviceInfo(PortName, portType, serial, devDescription);
                                     // Dictionary.Add throws ArgumentException when this portId is
                                     // already a key. The outer catch then ends the whole scan, and
@@ -396,8 +396,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
                 if (DevDeviceIDSplit != null && DevDeviceIDSplit.Length >= 3)
                 {
-                    var DevDeviceId01 = DevDeviceIDSplit[1].Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                    portId = "USB\\" + DevDeviceId01[0] + "&" + DevDeviceId01[1] + "\\" + DevDeviceIDSplit[2];
+                    var DevVidPidSplit = DevDeviceIDSplit[1].Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    portId = "USB\\" + DevVidPidSplit[0] + "&" + DevVidPidSplit[1] + "\\" + DevDeviceIDSplit[2];
                     DeviceInfo val = new DeviceInfo(PortName, pid, serial, devDescription);
                     _computerDevices.Add(portId, PortName);
                     return val;
@@ -407,9 +407,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     return null;
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                PritatroIMPRESLogger.log.Error(e1.Message);
+                PritatroIMPRESLogger.log.Error(ex.Message);
                 return null;
             }
         }
@@ -417,12 +417,12 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
         public DeviceInfo GetPortInfoOnRemoving(string pid, string value)
         {
             string[] Remove_DevDeviceIDSplit = value.ToUpper().Split("#".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            string[] Remove_DevDeviceIDSplit1 = Remove_DevDeviceIDSplit[1].Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            string[] Remove_VidPidSplit = Remove_DevDeviceIDSplit[1].Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             // This must rebuild exactly the key that the add paths stored, so the first '#' piece
             // has to be "USB". Example: "USB#VID_1234&PID_1606#AB12" becomes
             // "USB\VID_1234&PID_1606\AB12". If there are fewer than three '#' pieces, or fewer
             // than two '&' pieces in the second, the IndexOutOfRangeException reaches the caller.
-            string Remove_PortID = Remove_DevDeviceIDSplit[0] + "\\" + Remove_DevDeviceIDSplit1[0] + "&" + Remove_DevDeviceIDSplit1[1] + "\\" + Remove_DevDeviceIDSplit[2];
+            string Remove_PortID = Remove_DevDeviceIDSplit[0] + "\\" + Remove_VidPidSplit[0] + "&" + Remove_VidPidSplit[1] + "\\" + Remove_DevDeviceIDSplit[2];
             string Remove_PortName = string.Empty;
             if (_computerDevices.ContainsKey(Remove_PortID))
             {
@@ -466,9 +466,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 StateMessage message = null;
                 if (_DeviceInfo.PID == "1602")
                 {
-                    BDRAdapter adapter1 = new BDRAdapter(_DeviceInfo.Name, _DeviceInfo.Port);
-                    ((IDeviceAdapter)adapter1).DeviceType = "1602";
-                    context = new Context(adapter1);
+                    BDRAdapter bdrAdapter = new BDRAdapter(_DeviceInfo.Name, _DeviceInfo.Port);
+                    bdrAdapter.DeviceType = "1602";
+                    context = new Context(bdrAdapter);
                     context.IsSendBatteryReadMessage = IsSendBatteryReadMessage;
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
@@ -480,9 +480,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 }
                 else if (_DeviceInfo.PID == "1603")
                 {
-                    CIUAdapter adapter2 = new CIUAdapter(_DeviceInfo.Name, _DeviceInfo.Port);
-                    ((IDeviceAdapter)adapter2).DeviceType = "1603";
-                    context = new Context(adapter2);
+                    CIUAdapter ciuAdapter = new CIUAdapter(_DeviceInfo.Name, _DeviceInfo.Port);
+                    ciuAdapter.DeviceType = "1603";
+                    context = new Context(ciuAdapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
                     message.DeviceName = _DeviceInfo.Name;
@@ -491,9 +491,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 }
                 else if (_DeviceInfo.PID == "1604")
                 {
-                    DUCAdapter adapter3 = new DUCAdapter(_DeviceInfo.Name, _DeviceInfo.Port);
-                    ((IDeviceAdapter)adapter3).DeviceType = "1604";
-                    context = new Context(adapter3);
+                    DUCAdapter ducAdapter = new DUCAdapter(_DeviceInfo.Name, _DeviceInfo.Port);
+                    ducAdapter.DeviceType = "1604";
+                    context = new Context(ducAdapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
                     message.DeviceName = _DeviceInfo.Name;
@@ -502,9 +502,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 }
                 else if (_DeviceInfo.PID == "1606")
                 {
-                    GEN2Adapter adapter4 = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    ((IDeviceAdapter)adapter4).DeviceType = "1606";
-                    context = new Context(adapter4);
+                    GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
+                    gen2Adapter.DeviceType = "1606";
+                    context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
                     message.DeviceName = _DeviceInfo.Name;
@@ -513,9 +513,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 }
                 else if (_DeviceInfo.PID == "1607")
                 {
-                    GEN2Adapter adapter5 = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    ((IDeviceAdapter)adapter5).DeviceType = "1607";
-                    context = new Context(adapter5);
+                    GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
+                    gen2Adapter.DeviceType = "1607";
+                    context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
                     message.DeviceName = _DeviceInfo.Name;
@@ -524,9 +524,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 }
                 else if (_DeviceInfo.PID == "1608")
                 {
-                    GEN2Adapter adapter6 = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    ((IDeviceAdapter)adapter6).DeviceType = "1608";
-                    context = new Context(adapter6);
+                    GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
+                    gen2Adapter.DeviceType = "1608";
+                    context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
                     message.DeviceName = _DeviceInfo.Name;
@@ -535,9 +535,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 }
                 else if (_DeviceInfo.PID == "1609")
                 {
-                    GEN2Adapter adapter7 = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    ((IDeviceAdapter)adapter7).DeviceType = "1609";
-                    context = new Context(adapter7);
+                    GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
+                    gen2Adapter.DeviceType = "1609";
+                    context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
                     message.DeviceName = _DeviceInfo.Name;
@@ -546,9 +546,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 }
                 else if (_DeviceInfo.PID == "1610")
                 {
-                    GEN2Adapter adapter8 = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    ((IDeviceAdapter)adapter8).DeviceType = "1610";
-                    context = new Context(adapter8);
+                    GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
+                    gen2Adapter.DeviceType = "1610";
+                    context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
                     message.DeviceName = _DeviceInfo.Name;
@@ -557,9 +557,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 }
                 else if (_DeviceInfo.PID == "1611")
                 {
-                    GEN2Adapter adapter9 = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    ((IDeviceAdapter)adapter9).DeviceType = "1611";
-                    context = new Context(adapter9);
+                    GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
+                    gen2Adapter.DeviceType = "1611";
+                    context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
                     message.DeviceName = _DeviceInfo.Name;

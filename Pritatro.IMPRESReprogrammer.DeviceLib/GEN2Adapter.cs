@@ -508,14 +508,14 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             // false once no lines remain.
             updator.writeAttempt = 0;
             Array.Resize(ref updator.data, 0);
-            bool flag = updator.NextHexLine();
-            if (flag)
+            bool hasLine = updator.NextHexLine();
+            if (hasLine)
             {
                 byte[] hexData = CommandEncoder.DeviceWriteCmd(updator.PocketNo, updator.OriginalAddress, updator.data);
                 return SendMsg(hexData, hexData.Length);
 
             }
-            return flag;
+            return hasLine;
         }
 
         public bool Resend(ref GEN2Updater updator)
@@ -984,17 +984,17 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
         private bool BlockIsBlank(byte[] pBlock, uint offset)
         {
-            bool flag = true;
+            bool isBlank = true;
             // Checks BUFF_LENGTH (1024) bytes, which matches the 1024-byte erase and program block
             // step; pBlock must hold at least offset + 1024 bytes.
-            for (int i = 0; flag && (i < BUFF_LENGTH); i++)
+            for (int i = 0; isBlank && (i < BUFF_LENGTH); i++)
             {
                 if (pBlock[offset + i] != 0xFF)
                 {
-                    flag = false;
+                    isBlank = false;
                 }
             }
-            return flag;
+            return isBlank;
         }
 
         public byte[] rxBuffer = new byte[BUFF_LENGTH];

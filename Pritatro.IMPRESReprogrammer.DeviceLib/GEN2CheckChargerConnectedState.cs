@@ -179,8 +179,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             Context.SetState(state);
                             return;
                         }
-                        var state1 = new GEN2DeviceAvailableState();
-                        Context.SetState(state1);
+                        var availableState = new GEN2DeviceAvailableState();
+                        Context.SetState(availableState);
                         return;
                     }
                 case GEN2_MSG.MSG_ACK:
@@ -303,8 +303,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             Context.SetState(state);
                             return;
                         }
-                        var State1 = new GEN2DeviceAvailableState();
-                        Context.SetState(State1);
+                        var availableState = new GEN2DeviceAvailableState();
+                        Context.SetState(availableState);
                         return;
                     }
                 // Device info replies are not handled in this state.

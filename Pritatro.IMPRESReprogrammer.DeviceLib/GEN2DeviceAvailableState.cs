@@ -342,22 +342,18 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     else
                     {
                         Context.TimeoutStop();
-                        // msg1 and msg2 are the same object as msg, so each field set here carries
-                        // into later writes. The PONG goes to the same channel as the ACK, and
-                        // only the PING is redirected to channel 1.
-                        StateMessage msg1;
-                        StateMessage msg2;
-                        msg1 = message as StateMessage;
-                        msg2 = message as StateMessage;
+                        // One message is written three times, so each field set here carries into
+                        // later writes. The PONG goes to the same channel as the ACK, and only the
+                        // PING is redirected to channel 1.
                         Context.ResetChargerConnectedTimeout();
                         msg.WriteMessage = MessageDefinition.GEN2_MSG_FW_ACK;
                         msg.destination_channel = DeviceInfoChannel;
                         Context.Adapter.WriteMessage(msg);
-                        msg1.WriteMessage = MessageDefinition.GEN2_MSG_FW_PONG;
-                        Context.Adapter.WriteMessage(msg1);
-                        msg2.destination_channel = 1;
-                        msg2.WriteMessage = MessageDefinition.GEN2_MSG_FW_PING;
-                        Context.Adapter.WriteMessage(msg2);
+                        msg.WriteMessage = MessageDefinition.GEN2_MSG_FW_PONG;
+                        Context.Adapter.WriteMessage(msg);
+                        msg.destination_channel = 1;
+                        msg.WriteMessage = MessageDefinition.GEN2_MSG_FW_PING;
+                        Context.Adapter.WriteMessage(msg);
                         Context.TimeoutStart();
                         Context.ResetChargerConnectedTimeout();
                         // Replacing the state with a fresh instance restarts the scan at channel
@@ -489,9 +485,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         {
                             DeviceInfo deviceInfo = DeviceData[Context.Adapter.DeviceName][firstPocketIndex];
 
-                            DetectedDeviceArgs args22 = new DetectedDeviceArgs(Context.Adapter.DeviceName, Context.Adapter.DeviceType, Context.Adapter.PortName,
+                            DetectedDeviceArgs detectedDeviceArgs = new DetectedDeviceArgs(Context.Adapter.DeviceName, Context.Adapter.DeviceType, Context.Adapter.PortName,
      deviceInfo.Gen2BuildVersion, (int)deviceInfo.NumOfPocket, GetDeviceTypeFromMessage(Context));
-                            EventSet.GetInstance().Fire(EventSet.DeviceVersionKey, null, args22);
+                            EventSet.GetInstance().Fire(EventSet.DeviceVersionKey, null, detectedDeviceArgs);
                         }
                         msg.Gen2DeviceData = DeviceData[Context.Adapter.DeviceName];
                         Context.AddMessage(msg);
