@@ -60,7 +60,6 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             {
                 return;
             }
-            int TestLength = GEN2DeviceAvailableState.InitialBatteryReadList.Count;
         }
 
         /// <summary>
