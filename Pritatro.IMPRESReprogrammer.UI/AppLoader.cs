@@ -170,16 +170,16 @@ namespace Pritatro.IMPRESReprogrammer.UI
                 UCToolBar uCToolBar = new UCToolBar();
 
                 pageContainer = new Grid();
-                System.Windows.Controls.RowDefinition row_1 = new System.Windows.Controls.RowDefinition();
+                RowDefinition toolbarRow = new RowDefinition();
                 // The toolbar row is fixed at 25 pixels; the single star row takes all remaining
                 // height, so 250 only matters relative to other star rows.
-                row_1.Height = new System.Windows.GridLength(25, System.Windows.GridUnitType.Pixel);
+                toolbarRow.Height = new System.Windows.GridLength(25, System.Windows.GridUnitType.Pixel);
 
-                System.Windows.Controls.RowDefinition row_2 = new System.Windows.Controls.RowDefinition();
-                row_2.Height = new System.Windows.GridLength(250, System.Windows.GridUnitType.Star);
+                RowDefinition pageRow = new RowDefinition();
+                pageRow.Height = new System.Windows.GridLength(250, System.Windows.GridUnitType.Star);
 
-                pageContainer.RowDefinitions.Add(row_1);
-                pageContainer.RowDefinitions.Add(row_2);
+                pageContainer.RowDefinitions.Add(toolbarRow);
+                pageContainer.RowDefinitions.Add(pageRow);
 
                 Grid.SetRow(uCToolBar, 0);
                 Grid.SetRow(activePage, 1);

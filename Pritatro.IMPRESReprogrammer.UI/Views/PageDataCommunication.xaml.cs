@@ -22,10 +22,10 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
     /// </summary>
     public partial class PageDataCommunication : BasePageControl
     {
-        Reprogrammer reprogm;
+        Reprogrammer reprogrammer;
         DefaultAsyncRemoteResult eventResult;
         ProgramingEvent programEvent;
-        private string uSBFilePath = string.Empty;
+        private string usbFilePath = string.Empty;
         private string pocketFilePath = string.Empty;
         private bool isFileExist;
         private System.Timers.Timer timer;
@@ -40,7 +40,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             // Interval in milliseconds
             timer.Interval = 90000;
             timer.Elapsed += Timer_Elapsed;
-            reprogm = new Reprogrammer();
+            reprogrammer = new Reprogrammer();
             eventResult = new DefaultAsyncRemoteResult();
             eventResult.OnComplete += Complete;
             eventResult.OnUpdate += UpdateStatus;
@@ -176,30 +176,30 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             try
             {
                 var tempDevType = GetDeviceType(deviceInfo.Type);
-                FileDownload wget = new FileDownload();
+                FileDownload download = new FileDownload();
                 PritatroIMPRESLogger.log.Info("Prepare Download for Device Type " + tempDevType.ToString());
 
-                if (wget.BypassSecurityProtocol(String.Format("{0}/{1}", FileDownload.UpdateServer, "UpdateFile.xml")))
+                if (download.BypassSecurityProtocol(String.Format("{0}/{1}", FileDownload.UpdateServer, "UpdateFile.xml")))
                 {
 
                     if (tempDevType == DeviceType.DUC || tempDevType == DeviceType.GEN2 || tempDevType == DeviceType.GEN2V || tempDevType == DeviceType.GEN2E)
                     {
                         isFileExist = false;
                         PritatroIMPRESLogger.log.Info("Start Pocket File Download for " + deviceInfo.Name);
-                        wget.GetWgetDownloadedPocketFilePath(tempDevType, deviceInfo.NewVersionNum, ref pocketFilePath, ref isFileExist);
+                        download.GetWgetDownloadedPocketFilePath(tempDevType, deviceInfo.NewVersionNum, ref pocketFilePath, ref isFileExist);
 
                         if (tempDevType == DeviceType.DUC && isFileExist)
                         {
                             isFileExist = false;
                             PritatroIMPRESLogger.log.Info("Start USB File Download for " + deviceInfo.Name);
-                            wget.GetWgetDownloadedUSBFilePath(tempDevType, deviceInfo.NewVersionNum, ref uSBFilePath, ref isFileExist);
+                            download.GetWgetDownloadedUSBFilePath(tempDevType, deviceInfo.NewVersionNum, ref usbFilePath, ref isFileExist);
                         }
                     }
                     else
                     {
                         isFileExist = false;
                         PritatroIMPRESLogger.log.Info("Start USB File Download for " + deviceInfo.Name);
-                        wget.GetWgetDownloadedUSBFilePath(tempDevType, deviceInfo.NewVersionNum, ref uSBFilePath, ref isFileExist);
+                        download.GetWgetDownloadedUSBFilePath(tempDevType, deviceInfo.NewVersionNum, ref usbFilePath, ref isFileExist);
                     }
                 }
                 else
@@ -211,7 +211,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                         wc.DownloadFileCompleted += Webclient_DownloadPocketFileCompleted;
                         isFileExist = false;
                         PritatroIMPRESLogger.log.Info("Start Pocket File Download for " + deviceInfo.Name);
-                        wget.GetDownloadedPocketFilePath(tempDevType, deviceInfo.NewVersionNum, ref wc, ref pocketFilePath, ref isFileExist);
+                        download.GetDownloadedPocketFilePath(tempDevType, deviceInfo.NewVersionNum, ref wc, ref pocketFilePath, ref isFileExist);
 
                         if (tempDevType == DeviceType.DUC && isFileExist)
                         {
@@ -220,7 +220,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                             wcUSB.DownloadFileCompleted += Webclient_DownloadFileCompleted;
                             isFileExist = false;
                             PritatroIMPRESLogger.log.Info("Start USB File Download for " + deviceInfo.Name);
-                            wget.GetDownloadedUSBFilePath(tempDevType, deviceInfo.NewVersionNum, ref wcUSB, ref uSBFilePath, ref isFileExist);
+                            download.GetDownloadedUSBFilePath(tempDevType, deviceInfo.NewVersionNum, ref wcUSB, ref usbFilePath, ref isFileExist);
                         }
                     } 
                     else
@@ -230,7 +230,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                         wc.DownloadFileCompleted += Webclient_DownloadFileCompleted;
                         isFileExist = false;
                         PritatroIMPRESLogger.log.Info("Start USB File Download for " + deviceInfo.Name);
-                        wget.GetDownloadedUSBFilePath(tempDevType, deviceInfo.NewVersionNum, ref wc, ref uSBFilePath, ref isFileExist);
+                        download.GetDownloadedUSBFilePath(tempDevType, deviceInfo.NewVersionNum, ref wc, ref usbFilePath, ref isFileExist);
                     }
                 }
             }
@@ -253,7 +253,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
             {
                 PritatroIMPRESLogger.log.Info("Prepare Programming Data for " + deviceInfo.Name);
                 var tempDevType = GetDeviceType(deviceInfo.Type);
-                var fwData = reprogm.GetUpdateData(tempDevType, uSBFilePath, pocketFilePath);
+                var fwData = reprogrammer.GetUpdateData(tempDevType, usbFilePath, pocketFilePath);
 
                 programevent.devType = tempDevType;
                 programevent.device = deviceInfo.Name;
@@ -261,7 +261,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                 programevent.usbImage = fwData.USBImage;
                 programevent.ImageSize = fwData.ImageSize;
                 programevent.hexfile = fwData.HexFile;
-                uSBFilePath = string.Empty;
+                usbFilePath = string.Empty;
                 pocketFilePath = string.Empty;
                 return true;
             }
@@ -436,10 +436,10 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                 {
                     foreach (var CurrentDevice in DeviceViewModel.InstanceDevViewModel.ListOfRepDevices.Where(x => x.bIsUpdateInProgress == true))
                     {
-                        if (File.Exists(uSBFilePath))
+                        if (File.Exists(usbFilePath))
                         {
-                            File.Delete(uSBFilePath);
-                           uSBFilePath = string.Empty;
+                            File.Delete(usbFilePath);
+                           usbFilePath = string.Empty;
                         }
                         CurrentDevice.statusFileDownLoad = GenUtils.GetResourceString("ID_FAILED_DOWNLOAD");
                         CurrentDevice.statusReprogram = GenUtils.GetResourceString("ID_UNABLE_TO_REPROGRAM");
@@ -487,12 +487,12 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                     DeviceType tempDevType = GetDeviceType(CurrentDevice.Type);
                     if (tempDevType == DeviceType.DUC)
                     {
-                        FileDownload wget = new FileDownload();
-                        if (wget.BypassSecurityProtocol(String.Format("{0}/{1}", FileDownload.UpdateServer, "UpdateFile.xml")))
+                        FileDownload download = new FileDownload();
+                        if (download.BypassSecurityProtocol(String.Format("{0}/{1}", FileDownload.UpdateServer, "UpdateFile.xml")))
                         {
                             isFileExist = false;
                             PritatroIMPRESLogger.log.Info("Start USB File Download for " + CurrentDevice.Name);
-                            wget.GetWgetDownloadedUSBFilePath(tempDevType, CurrentDevice.NewVersionNum, ref uSBFilePath, ref isFileExist);
+                            download.GetWgetDownloadedUSBFilePath(tempDevType, CurrentDevice.NewVersionNum, ref usbFilePath, ref isFileExist);
                         }
                         else
                         {
@@ -501,7 +501,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Views
                             wc.DownloadFileCompleted += Webclient_DownloadFileCompleted;
                             isFileExist = false;
                             PritatroIMPRESLogger.log.Info("Start USB File Download for " + CurrentDevice.Name);
-                            wget.GetDownloadedUSBFilePath(tempDevType, CurrentDevice.NewVersionNum, ref wc, ref uSBFilePath, ref isFileExist);
+                            download.GetDownloadedUSBFilePath(tempDevType, CurrentDevice.NewVersionNum, ref wc, ref usbFilePath, ref isFileExist);
                         }
                     }
                     else if (tempDevType != DeviceType.GEN2 && tempDevType != DeviceType.GEN2V && tempDevType != DeviceType.GEN2E)

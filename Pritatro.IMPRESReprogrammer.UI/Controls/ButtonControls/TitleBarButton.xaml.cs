@@ -41,7 +41,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Controls.ButtonControls
         /// <summary>
         /// Normal view inner border thickness
         /// </summary>
-        private static Thickness m_NormalInnrBrdr = new Thickness(0);
+        private static Thickness m_NormalInnerBrdr = new Thickness(0);
 
         /// <summary>
         /// Mouse hi-light view outer border thickness
@@ -134,7 +134,7 @@ namespace Pritatro.IMPRESReprogrammer.UI.Controls.ButtonControls
         /// <param name="e">Routed event arguments</param>
         private void Border_MouseLeave(object sender, MouseEventArgs e)
         {
-            this.SetBorderThickness(TitleBarButton.m_NormalOuterBrdr, TitleBarButton.m_NormalInnrBrdr);
+            this.SetBorderThickness(TitleBarButton.m_NormalOuterBrdr, TitleBarButton.m_NormalInnerBrdr);
             this.ImgCrtl.Opacity = 0.7;
         }
 
