@@ -7,7 +7,7 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
     {
         private static EventSet Instance = null;
 
-        private System.Collections.Generic.Dictionary<Object, Delegate> EventTable;
+        private Dictionary<Object, Delegate> EventTable;
         private static readonly object LockObject = new object();
 
         public static readonly object DeviceVersionKey = new object();
@@ -58,40 +58,33 @@ namespace Pritatro.IMPRESReprogrammer.CommonUtilsLib
             // Null once every handler has been removed.
             if (del != null)
             {
-                try
+                foreach (Delegate handler in del.GetInvocationList())
                 {
-                    foreach (Delegate handler in del.GetInvocationList())
+                    // Each handler is tried alone so one failure is logged and the rest still
+                    // run; exceptions thrown inside a handler arrive wrapped in
+                    // TargetInvocationException.
+                    try
                     {
-                        // Each handler is tried alone so one failure is logged and the rest still
-                        // run; exceptions thrown inside a handler arrive wrapped in
-                        // TargetInvocationException.
-                        try
-                        {
-                            // Handlers on static methods have no target and are never invoked.
-                            if (handler.Target != null)
-                                handler.DynamicInvoke(new object[] { sender, e });
-                        }
-                        catch (System.MemberAccessException ex)
-                        {
-                            Trace.WriteLine(String.Format("{0}\n\n{1}", ex.Message, ex.StackTrace));
-                        }
-                        catch (System.Reflection.TargetException ex)
-                        {
-                            Trace.WriteLine(String.Format("{0}\n\n{1}", ex.Message, ex.StackTrace));
-                        }
-                        catch (System.Reflection.TargetInvocationException ex)
-                        {
-                            Trace.WriteLine(String.Format("{0}\n\n{1}", ex.Message, ex.StackTrace));
-                        }
-                        catch (Exception ex)
-                        {
-                            Trace.WriteLine(String.Format("{0}\n\n{1}", ex.Message, ex.StackTrace));
-                        }
+                        // Handlers on static methods have no target and are never invoked.
+                        if (handler.Target != null)
+                            handler.DynamicInvoke(new object[] { sender, e });
                     }
-                }
-                catch
-                {
-                    throw;
+                    catch (System.MemberAccessException ex)
+                    {
+                        Trace.WriteLine(String.Format("{0}\n\n{1}", ex.Message, ex.StackTrace));
+                    }
+                    catch (System.Reflection.TargetException ex)
+                    {
+                        Trace.WriteLine(String.Format("{0}\n\n{1}", ex.Message, ex.StackTrace));
+                    }
+                    catch (System.Reflection.TargetInvocationException ex)
+                    {
+                        Trace.WriteLine(String.Format("{0}\n\n{1}", ex.Message, ex.StackTrace));
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine(String.Format("{0}\n\n{1}", ex.Message, ex.StackTrace));
+                    }
                 }
             }
         }        
