@@ -346,19 +346,19 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         // the adapter's product id; unknown ids leave the current state unchanged.
                         if (Adapter != null)
                         {
-                            if (Adapter.DeviceType == "1602")
+                            if (Adapter.DeviceType == ADAPTER_TYPE.BDR)
                             {
                                 BDRDeviceAvailableState state = new BDRDeviceAvailableState();
                                 SetState(state);
                             }
 
-                            if (Adapter.DeviceType == "1603")
+                            if (Adapter.DeviceType == ADAPTER_TYPE.CIU)
                             {
                                 CIUDeviceAvailableState state = new CIUDeviceAvailableState();
                                 SetState(state);
                             }
 
-                            if (Adapter.DeviceType == "1604")
+                            if (Adapter.DeviceType == ADAPTER_TYPE.DUC)
                             {
                                 DUCDeviceAvailableState state = new DUCDeviceAvailableState();
                                 SetState(state);
@@ -367,7 +367,12 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
                             // Every GEN2 product id, 1606 to 1611, falls back to the same GEN2
                             // available state.
-                            if (Adapter.DeviceType == "1606" || Adapter.DeviceType == "1607" || Adapter.DeviceType == "1608" || Adapter.DeviceType == "1609" || Adapter.DeviceType == "1610" || Adapter.DeviceType == "1611")
+                            if (Adapter.DeviceType == ADAPTER_TYPE.GEN2_MUC_COMM_MODULE ||
+                                Adapter.DeviceType == ADAPTER_TYPE.GEN2_SUC_COMM_MODULE ||
+                                Adapter.DeviceType == ADAPTER_TYPE.GEN2_MUC_CHARGE_HUB ||
+                                Adapter.DeviceType == ADAPTER_TYPE.GEN2_MUC_DATA_HUB ||
+                                Adapter.DeviceType == ADAPTER_TYPE.GEN2_DOC_USB_HUB ||
+                                Adapter.DeviceType == ADAPTER_TYPE.GEN2_COLLABORATIVE_MUC)
                             {
 
                                 GEN2DeviceAvailableState state = new GEN2DeviceAvailableState();

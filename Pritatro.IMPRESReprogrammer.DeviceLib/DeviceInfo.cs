@@ -283,13 +283,13 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             Type = "BDR";
             NumOfPocket = null;
 
-            if (productId == "1603")
+            if (productId == ADAPTER_TYPE.CIU)
             {
                 Name = "Pritatro IMPRES CIU (" + port + ")";
                 NumOfPocket = (uint)0;
                 Type = "CIU";
             }
-            else if (productId == "1604")
+            else if (productId == ADAPTER_TYPE.DUC)
             {
                 Name = "Pritatro IMPRES DUC (" + port + ")";
                 // Only DUC starts with a fixed pocket count of 2. CIU and GEN2 start at 0 and BDR
@@ -297,7 +297,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 NumOfPocket = (uint)2;
                 Type = "DUC";
             }
-            else if (productId == "1606")
+            else if (productId == ADAPTER_TYPE.GEN2_MUC_COMM_MODULE)
             {
                 // GEN2 names show product and serial, so two units on different ports still get
                 // different names.
@@ -305,31 +305,31 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 NumOfPocket = (uint)0;
                 Type = "GEN2";
             }
-            else if (productId == "1607")
+            else if (productId == ADAPTER_TYPE.GEN2_SUC_COMM_MODULE)
             {
                 Name = "Pritatro IMPRES GEN2 " + Product + ":" + serial + " (" + port + ")";
                 NumOfPocket = (uint)0;
                 Type = "GEN2";
             }
-            else if (productId == "1608")
+            else if (productId == ADAPTER_TYPE.GEN2_MUC_CHARGE_HUB)
             {
                 Name = "Pritatro IMPRES GEN2 " + Product + ":" + serial + " (" + port + ")";
                 NumOfPocket = (uint)0;
                 Type = "GEN2";
             }
-            else if (productId == "1609")
+            else if (productId == ADAPTER_TYPE.GEN2_MUC_DATA_HUB)
             {
                 Name = "Pritatro IMPRES GEN2 " + Product + ":" + serial + " (" + port + ")";
                 NumOfPocket = (uint)0;
                 Type = "GEN2";
             }
-            else if (productId == "1610")
+            else if (productId == ADAPTER_TYPE.GEN2_DOC_USB_HUB)
             {
                 Name = "Pritatro IMPRES GEN2 " + Product + ":" + serial + " (" + port + ")";
                 NumOfPocket = (uint)0;
                 Type = "GEN2";
             }
-            else if (productId == "1611")
+            else if (productId == ADAPTER_TYPE.GEN2_COLLABORATIVE_MUC)
             {
                 Name = "Pritatro IMPRES GEN2 " + Product + ":" + serial + " (" + port + ")";
                 NumOfPocket = (uint)0;

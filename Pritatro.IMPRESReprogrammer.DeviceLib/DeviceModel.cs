@@ -154,7 +154,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             ObservableCollection<DeviceInfo> devices = new ObservableCollection<DeviceInfo>();
             try
             {
-                string[] Pids = { "1602", "1603", "1604", "1606", "1607", "1608", "1609", "1610", "1611" };
+                string[] Pids = { ADAPTER_TYPE.BDR, ADAPTER_TYPE.CIU, ADAPTER_TYPE.DUC,
+                    ADAPTER_TYPE.GEN2_MUC_COMM_MODULE, ADAPTER_TYPE.GEN2_SUC_COMM_MODULE,
+                    ADAPTER_TYPE.GEN2_MUC_CHARGE_HUB, ADAPTER_TYPE.GEN2_MUC_DATA_HUB,
+                    ADAPTER_TYPE.GEN2_DOC_USB_HUB, ADAPTER_TYPE.GEN2_COLLABORATIVE_MUC };
 
                 string suspectPortId = string.Empty;
                 string PortName = string.Empty;
@@ -209,8 +212,12 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 {
                                     PortName = string.Empty;
                                 }
-                                else if (DevDeviceIDSplit[1].Contains("1606") || DevDeviceIDSplit[1].Contains("1607") || DevDeviceIDSplit[1].Contains("1608") ||
-                                    DevDeviceIDSplit[1].Contains("1609") || DevDeviceIDSplit[1].Contains("1610") || DevDeviceIDSplit[1].Contains("1611"))
+                                else if (DevDeviceIDSplit[1].Contains(ADAPTER_TYPE.GEN2_MUC_COMM_MODULE) ||
+                                    DevDeviceIDSplit[1].Contains(ADAPTER_TYPE.GEN2_SUC_COMM_MODULE) ||
+                                    DevDeviceIDSplit[1].Contains(ADAPTER_TYPE.GEN2_MUC_CHARGE_HUB) ||
+                                    DevDeviceIDSplit[1].Contains(ADAPTER_TYPE.GEN2_MUC_DATA_HUB) ||
+                                    DevDeviceIDSplit[1].Contains(ADAPTER_TYPE.GEN2_DOC_USB_HUB) ||
+                                    DevDeviceIDSplit[1].Contains(ADAPTER_TYPE.GEN2_COLLABORATIVE_MUC))
                                 {
                                     unsafe
                                     {
@@ -333,7 +340,12 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                     // For non-GEN2 PIDs the first new COM port wins. The break
                                     // keeps this entry's PortName and DevDeviceIDSplit for
                                     // building the result.
-                                    if (pid != "1606" && pid != "1607" && pid != "1608" && pid != "1609" && pid != "1610" && pid != "1611")
+                                    if (pid != ADAPTER_TYPE.GEN2_MUC_COMM_MODULE &&
+                                        pid != ADAPTER_TYPE.GEN2_SUC_COMM_MODULE &&
+                                        pid != ADAPTER_TYPE.GEN2_MUC_CHARGE_HUB &&
+                                        pid != ADAPTER_TYPE.GEN2_MUC_DATA_HUB &&
+                                        pid != ADAPTER_TYPE.GEN2_DOC_USB_HUB &&
+                                        pid != ADAPTER_TYPE.GEN2_COLLABORATIVE_MUC)
                                     {
                                         break;
                                     }
@@ -464,10 +476,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
                 Context context = null;
                 StateMessage message = null;
-                if (_DeviceInfo.PID == "1602")
+                if (_DeviceInfo.PID == ADAPTER_TYPE.BDR)
                 {
                     BDRAdapter bdrAdapter = new BDRAdapter(_DeviceInfo.Name, _DeviceInfo.Port);
-                    bdrAdapter.DeviceType = "1602";
+                    bdrAdapter.DeviceType = ADAPTER_TYPE.BDR;
                     context = new Context(bdrAdapter);
                     context.IsSendBatteryReadMessage = IsSendBatteryReadMessage;
                     message = new StateMessage();
@@ -478,10 +490,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     message.NumberOfPocket = 1;
 
                 }
-                else if (_DeviceInfo.PID == "1603")
+                else if (_DeviceInfo.PID == ADAPTER_TYPE.CIU)
                 {
                     CIUAdapter ciuAdapter = new CIUAdapter(_DeviceInfo.Name, _DeviceInfo.Port);
-                    ciuAdapter.DeviceType = "1603";
+                    ciuAdapter.DeviceType = ADAPTER_TYPE.CIU;
                     context = new Context(ciuAdapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
@@ -489,10 +501,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     message.DeviceType = "CIU";
                     message.NumberOfPocket = 0;
                 }
-                else if (_DeviceInfo.PID == "1604")
+                else if (_DeviceInfo.PID == ADAPTER_TYPE.DUC)
                 {
                     DUCAdapter ducAdapter = new DUCAdapter(_DeviceInfo.Name, _DeviceInfo.Port);
-                    ducAdapter.DeviceType = "1604";
+                    ducAdapter.DeviceType = ADAPTER_TYPE.DUC;
                     context = new Context(ducAdapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
@@ -500,10 +512,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     message.DeviceType = "DUC";
                     message.NumberOfPocket = 2;
                 }
-                else if (_DeviceInfo.PID == "1606")
+                else if (_DeviceInfo.PID == ADAPTER_TYPE.GEN2_MUC_COMM_MODULE)
                 {
                     GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    gen2Adapter.DeviceType = "1606";
+                    gen2Adapter.DeviceType = ADAPTER_TYPE.GEN2_MUC_COMM_MODULE;
                     context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
@@ -511,10 +523,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     message.DeviceType = "GEN2";
                     message.NumberOfPocket = 0;
                 }
-                else if (_DeviceInfo.PID == "1607")
+                else if (_DeviceInfo.PID == ADAPTER_TYPE.GEN2_SUC_COMM_MODULE)
                 {
                     GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    gen2Adapter.DeviceType = "1607";
+                    gen2Adapter.DeviceType = ADAPTER_TYPE.GEN2_SUC_COMM_MODULE;
                     context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
@@ -522,10 +534,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     message.DeviceType = "GEN2";
                     message.NumberOfPocket = 0;
                 }
-                else if (_DeviceInfo.PID == "1608")
+                else if (_DeviceInfo.PID == ADAPTER_TYPE.GEN2_MUC_CHARGE_HUB)
                 {
                     GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    gen2Adapter.DeviceType = "1608";
+                    gen2Adapter.DeviceType = ADAPTER_TYPE.GEN2_MUC_CHARGE_HUB;
                     context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
@@ -533,10 +545,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     message.DeviceType = "GEN2";
                     message.NumberOfPocket = 0;
                 }
-                else if (_DeviceInfo.PID == "1609")
+                else if (_DeviceInfo.PID == ADAPTER_TYPE.GEN2_MUC_DATA_HUB)
                 {
                     GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    gen2Adapter.DeviceType = "1609";
+                    gen2Adapter.DeviceType = ADAPTER_TYPE.GEN2_MUC_DATA_HUB;
                     context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
@@ -544,10 +556,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     message.DeviceType = "GEN2";
                     message.NumberOfPocket = 0;
                 }
-                else if (_DeviceInfo.PID == "1610")
+                else if (_DeviceInfo.PID == ADAPTER_TYPE.GEN2_DOC_USB_HUB)
                 {
                     GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    gen2Adapter.DeviceType = "1610";
+                    gen2Adapter.DeviceType = ADAPTER_TYPE.GEN2_DOC_USB_HUB;
                     context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
@@ -555,10 +567,10 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     message.DeviceType = "GEN2";
                     message.NumberOfPocket = 0;
                 }
-                else if (_DeviceInfo.PID == "1611")
+                else if (_DeviceInfo.PID == ADAPTER_TYPE.GEN2_COLLABORATIVE_MUC)
                 {
                     GEN2Adapter gen2Adapter = new GEN2Adapter(_DeviceInfo.Name, _DeviceInfo.Port, _DeviceInfo.Serial);
-                    gen2Adapter.DeviceType = "1611";
+                    gen2Adapter.DeviceType = ADAPTER_TYPE.GEN2_COLLABORATIVE_MUC;
                     context = new Context(gen2Adapter);
                     message = new StateMessage();
                     message.ConnectMessage = MessageType.ConnectDevice;
