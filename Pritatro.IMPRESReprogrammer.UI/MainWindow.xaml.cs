@@ -187,39 +187,39 @@ namespace Pritatro.IMPRESReprogrammer.UI
 
                     if (devName.IndexOf(REGISTER_BDR_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1602";
+                        productId = ADAPTER_TYPE.BDR;
                     }
                     else if (devName.IndexOf(REGISTER_CIU_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1603";
+                        productId = ADAPTER_TYPE.CIU;
                     }
                     else if (devName.IndexOf(REGISTER_DUC_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1604";
+                        productId = ADAPTER_TYPE.DUC;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_MUC_COMM_MODULE_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1606";
+                        productId = ADAPTER_TYPE.GEN2_MUC_COMM_MODULE;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_SUC_COMM_MODULE_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1607";
+                        productId = ADAPTER_TYPE.GEN2_SUC_COMM_MODULE;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_MUC_CHARGE_HUB_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1608";
+                        productId = ADAPTER_TYPE.GEN2_MUC_CHARGE_HUB;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_MUC_DATA_HUB_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1609";
+                        productId = ADAPTER_TYPE.GEN2_MUC_DATA_HUB;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_DOC_USB_HUB_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1610";
+                        productId = ADAPTER_TYPE.GEN2_DOC_USB_HUB;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_COLLABORATIVE_MUC_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1611";
+                        productId = ADAPTER_TYPE.GEN2_COLLABORATIVE_MUC;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_DEFAULT_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
@@ -287,39 +287,39 @@ namespace Pritatro.IMPRESReprogrammer.UI
 
                     if (devName.IndexOf(REGISTER_BDR_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1602";
+                        productId = ADAPTER_TYPE.BDR;
                     }
                     else if (devName.IndexOf(REGISTER_CIU_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1603";
+                        productId = ADAPTER_TYPE.CIU;
                     }
                     else if (devName.IndexOf(REGISTER_DUC_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1604";
+                        productId = ADAPTER_TYPE.DUC;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_MUC_COMM_MODULE_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1606";
+                        productId = ADAPTER_TYPE.GEN2_MUC_COMM_MODULE;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_SUC_COMM_MODULE_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1607";
+                        productId = ADAPTER_TYPE.GEN2_SUC_COMM_MODULE;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_MUC_CHARGE_HUB_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1608";
+                        productId = ADAPTER_TYPE.GEN2_MUC_CHARGE_HUB;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_MUC_DATA_HUB_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1609";
+                        productId = ADAPTER_TYPE.GEN2_MUC_DATA_HUB;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_DOC_USB_HUB_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1610";
+                        productId = ADAPTER_TYPE.GEN2_DOC_USB_HUB;
                     }
                     else if (devName.IndexOf(REGISTER_GEN2_COLLABORATIVE_MUC_STRING, StringComparison.CurrentCultureIgnoreCase) != -1)
                     {
-                        productId = "1611";
+                        productId = ADAPTER_TYPE.GEN2_COLLABORATIVE_MUC;
                     }
 
                     if (!String.IsNullOrEmpty(productId))
