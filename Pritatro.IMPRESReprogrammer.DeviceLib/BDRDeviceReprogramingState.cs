@@ -127,7 +127,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             StateMessage msg = message as StateMessage;
             if (msg == null) return;
             /// process CIU_PROGRAM_START_REQUEST
-            if (msg.DeviceMessage == 203)
+            if (msg.DeviceMessage == (int)BDR_MSG.MSG_DEVICE_REPROGRAM_BEGIN)
             {
                 ProgramingEvent updateEvent = msg.Tag as ProgramingEvent;
                 if (updateEvent != null)

@@ -156,7 +156,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     stateMsg.OriginalMessage = stateMsg.DeviceMessage;
                     // Message 5 carries battery data. Only the fixed-size payload after the header
                     // is kept, not the whole frame.
-                    if (stateMsg.DeviceMessage == 5)
+                    if (stateMsg.DeviceMessage == (int)CIU_MSG.MSG_BATT_READ)
                     {
                         stateMsg.RecvBuffer.Add(readBuffer, 4, SIZEOF_BATTERY_DATA);
                         stateMsg.RecvLength = SIZEOF_BATTERY_DATA;

@@ -181,11 +181,9 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             {
                 GEN2Adapter adapter = (GEN2Adapter)Adapter;
                 IsUpgradeInProgress = false;
-                StateMessage stateMessage = message;
-                // This changes the caller's message object, since stateMessage is the same
-                // reference as message, not a copy.
-                stateMessage.WriteMessage = Convert.ToByte(0x61);
-                Adapter.WriteMessage(stateMessage);
+                // This changes the caller's message object, not a copy.
+                message.WriteMessage = (int)WriteMsgStart.StartWriteInPocketReprogram;
+                Adapter.WriteMessage(message);
                 //Charging Check - all States
                 IsChargerConnectedThreadRunning = true;
                 ChargerConnectedThread = new Task(ChargerConnected);

@@ -44,7 +44,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
             if (IsSendDeviceInfoMessage)
             {
                 StateMessage stateMessage = new StateMessage();
-                stateMessage.WriteMessage = 3;
+                stateMessage.WriteMessage = (byte)DUC_MSG.MSG_DEVICE_INFO;
                 PritatroIMPRESLogger.log.Info("DoEntry DUCDevAvailableState before write-------->" + (DUC_MSG)stateMessage.WriteMessage);
                 c.Adapter.WriteMessage(stateMessage);
                 c.TimeoutStart();
@@ -106,7 +106,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         break;
                     }
 
-                    stateMessage.WriteMessage = 3;
+                    stateMessage.WriteMessage = (byte)DUC_MSG.MSG_DEVICE_INFO;
                     stateMessage.Channel = DeviceInfoChannel;
                     Context.Adapter.WriteMessage(stateMessage);
                     Context.TimeoutStart();
@@ -117,7 +117,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         // The timer is stopped before acknowledging, and is restarted only if
                         // another channel is queried.
                         Context.TimeoutStop();
-                        stateMessage.WriteMessage = 1;
+                        stateMessage.WriteMessage = (byte)DUC_MSG.MSG_ACK;
                         Context.Adapter.WriteMessage(stateMessage);
                         PritatroIMPRESLogger.log.Info("Device Channel: " + DeviceInfoChannel);
                         if (DeviceInfoChannel >= 0 && DeviceInfoChannel <= 2)
@@ -166,7 +166,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         else
                         {
                             DeviceInfoChannel++;
-                            stateMessage.WriteMessage = 3;
+                            stateMessage.WriteMessage = (byte)DUC_MSG.MSG_DEVICE_INFO;
                             stateMessage.Channel = DeviceInfoChannel;
                             Context.Adapter.WriteMessage(stateMessage);
                             Context.TimeoutStart();
@@ -174,11 +174,11 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         break;
                     }
                 case DUC_MSG.MSG_BATT_INSERTED:
-                    stateMessage.WriteMessage = 1;
+                    stateMessage.WriteMessage = (byte)DUC_MSG.MSG_ACK;
                     Context.Adapter.WriteMessage(stateMessage);
                     break;
                 case DUC_MSG.MSG_BATT_REMOVE:
-                    stateMessage.WriteMessage = 1;
+                    stateMessage.WriteMessage = (byte)DUC_MSG.MSG_ACK;
                     Context.Adapter.WriteMessage(stateMessage);
                     stateMessage.ConnectMessage = MessageType.DisconnectBattery;
                     stateMessage.DeviceName = Context.Adapter.DeviceName;
@@ -200,7 +200,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 case DUC_MSG.MSG_NAK:
                     break;
                 default:
-                    stateMessage.WriteMessage = 1;
+                    stateMessage.WriteMessage = (byte)DUC_MSG.MSG_ACK;
                     Context.Adapter.WriteMessage(stateMessage);
                     break;
             }

@@ -106,8 +106,8 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 CurrentSerialPort.PortName = PortName;
                 CurrentSerialPort.BaudRate = 38400;
                 CurrentSerialPort.StopBits = StopBits.Two;
-                CurrentSerialPort.ReadTimeout = 10000;
-                CurrentSerialPort.WriteTimeout = 10000;
+                CurrentSerialPort.ReadTimeout = TIMEOUT_SECONDS * 1000;
+                CurrentSerialPort.WriteTimeout = TIMEOUT_SECONDS * 1000;
                 // A port object kept from an earlier Open has the handler already.
                 CurrentSerialPort.PinChanged -= new SerialPinChangedEventHandler(CurrentSerialPort_PinChanged);
                 CurrentSerialPort.PinChanged += new SerialPinChangedEventHandler(CurrentSerialPort_PinChanged);
@@ -644,7 +644,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
 
             // Erases one 1024-byte block per command, from address 0 up to LastAddrCodeFlash,
             // stopping at the first failed block.
-            for (Addr = 0; Status && Addr < LastAddrCodeFlash; Addr += 1024)
+            for (Addr = 0; Status && Addr < LastAddrCodeFlash; Addr += BUFF_LENGTH)
             {
                 addrMask = 0xFF;
                 // Example: Addr 0x1C00 gives bytes 0x00, 0x1C, 0x00, least significant first.
@@ -706,7 +706,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     while (StartAddr < LastAddrCodeFlash
                         && this.BlockIsBlank(pData, StartAddr))
                     {
-                        StartAddr += 1024;
+                        StartAddr += BUFF_LENGTH;
                     }
 
                     //searching the end address of the non-blank blocks
@@ -714,7 +714,7 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                     while (EndAddr < LastAddrCodeFlash
                        && !this.BlockIsBlank(pData, EndAddr))
                     {
-                        EndAddr += 1024;
+                        EndAddr += BUFF_LENGTH;
                     }
 
                     // EndAddr becomes the last byte of the non-blank run. Example: one non-blank

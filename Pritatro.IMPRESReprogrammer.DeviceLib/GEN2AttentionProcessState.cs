@@ -200,24 +200,20 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                 break;
 
                 case GEN2_MSG.MSG_PING:
-                    // Both casts return the same object as state_message, so all three writes
-                    // below reuse and overwrite the fields of one instance.
-                    StateMessage state_message_without_channel = message as StateMessage;
-                    StateMessage state_message_with_channel = message as StateMessage;
-
+                    // All three writes below reuse and overwrite the fields of one instance.
                     Context.ResetChargerConnectedTimeout();
-                    state_message.WriteMessage = 1;
+                    state_message.WriteMessage = (int)GEN2_MSG.MSG_ACK;
                     state_message.destination_channel = DeviceInfoChannel;
                     Context.Adapter.WriteMessage(state_message);
 
                     // destination_channel is not set here, so this write keeps the channel
                     // assigned just above.
-                    state_message_without_channel.WriteMessage = 97;
-                    Context.Adapter.WriteMessage(state_message_without_channel);
+                    state_message.WriteMessage = (int)WriteMsgStart.StartWriteInPocketReprogram;
+                    Context.Adapter.WriteMessage(state_message);
 
-                    state_message_with_channel.destination_channel = 1;
-                    state_message_with_channel.WriteMessage = 3;
-                    Context.Adapter.WriteMessage(state_message_with_channel);
+                    state_message.destination_channel = 1;
+                    state_message.WriteMessage = (int)GEN2_MSG.MSG_DEVICE_INFO;
+                    Context.Adapter.WriteMessage(state_message);
 
                     // This uses the default duration, unlike the 150 used for the pings elsewhere
                     // in this state.
