@@ -91,9 +91,13 @@ namespace Pritatro.IMPRESReprogrammer.Tests
         public void Dispose()
         {
             File.Delete(Path.Combine(Environment.CurrentDirectory, Port + ".pnp"));
-            if (!Socat.HasExited)
+            try
             {
                 Socat.Kill();
+            }
+            catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception)
+            {
+                // socat had already ended, or ended between a check and the kill.
             }
         }
     }
