@@ -7,7 +7,6 @@ namespace Pritatro.IMPRESReprogrammer.UI.Controls.UserControls
     using Pritatro.IMPRESReprogrammer.UI.Views;
     using System.Diagnostics;
     using System.IO;
-    using Pritatro.IMPRESReprogrammer.CommonUtilsLib;
     using System.Windows.Controls;
 
     /// <summary>
