@@ -134,7 +134,6 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                             // Charger" as build version, build time 1970-01-01 and the unknown-id
                             // flag set.
                             var DeviceInfo = new DeviceInfo();
-                            DeviceInfo = new DeviceInfo();
                             DeviceInfo.Gen2BuildVersion = "Connect Charger";
                             DeviceInfo.Gen2BuildTime = new DateTime(1970, 1, 1);
                             DeviceInfo.Gen2hasUnknownId = 1;

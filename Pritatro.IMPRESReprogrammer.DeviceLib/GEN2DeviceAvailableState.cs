@@ -176,7 +176,6 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                                 // is compared literally elsewhere in this class, so it must stay
                                 // identical in every place.
                                 DeviceInfo UnknownDevice = new DeviceInfo();
-                                UnknownDevice = new DeviceInfo();
                                 UnknownDevice.Gen2BuildVersion = "Unknown Device Information";
                                 UnknownDevice.Gen2BuildTime = new DateTime(1970, 1, 1);
                                 UnknownDevice.Gen2hasUnknownId = 1;
@@ -272,7 +271,6 @@ namespace Pritatro.IMPRESReprogrammer.DeviceLib
                         // is "Connect Charger".
                         adapter.IsChargerPresent = false;
                         DeviceInfo UnknownDevice = new DeviceInfo();
-                        UnknownDevice = new DeviceInfo();
                         UnknownDevice.Gen2BuildVersion = "Connect Charger";
                         UnknownDevice.Gen2BuildTime = new DateTime(1970, 1, 1);
                         UnknownDevice.Gen2hasUnknownId = 1;
