@@ -169,8 +169,7 @@ namespace Pritatro.IMPRESReprogrammer.UI
 
                 if (devType.dbcc_devicetype == USBNotification.DBT_DEVTYP_DEVICEINTERFACE)
                 {
-                    USBNotification.DevBroadcastDeviceinterface DeviceInfo = new USBNotification.DevBroadcastDeviceinterface();
-                    DeviceInfo = (USBNotification.DevBroadcastDeviceinterface)Marshal.PtrToStructure(lparam,
+                    USBNotification.DevBroadcastDeviceinterface DeviceInfo = (USBNotification.DevBroadcastDeviceinterface)Marshal.PtrToStructure(lparam,
                                 typeof(USBNotification.DevBroadcastDeviceinterface));
 
                     string devName = new string(DeviceInfo.Name);
@@ -273,8 +272,7 @@ namespace Pritatro.IMPRESReprogrammer.UI
                 // reported.
                 if (devType.dbcc_devicetype == USBNotification.DBT_DEVTYP_DEVICEINTERFACE)
                 {
-                    USBNotification.DevBroadcastDeviceinterface DeviceInfo = new USBNotification.DevBroadcastDeviceinterface();
-                    DeviceInfo = (USBNotification.DevBroadcastDeviceinterface)Marshal.PtrToStructure(lparam,
+                    USBNotification.DevBroadcastDeviceinterface DeviceInfo = (USBNotification.DevBroadcastDeviceinterface)Marshal.PtrToStructure(lparam,
                                     typeof(USBNotification.DevBroadcastDeviceinterface));
 
                     string devName = new string(DeviceInfo.Name);
